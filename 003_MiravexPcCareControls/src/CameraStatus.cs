@@ -1,0 +1,10 @@
+namespace Miravex.PcCare.Controls;
+
+/// <summary>
+/// A snapshot of the cameras on this PC and whether Windows lets apps use them.
+/// </summary>
+public sealed record CameraStatus(ControlAvailability Availability,
+                                  IReadOnlyList<CameraInfo> Cameras,
+                                  bool? AppsMayUseCamera,
+                                  bool ManagedByOrganization,
+                                  string Detail);

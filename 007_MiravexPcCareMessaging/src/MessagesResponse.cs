@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace Miravex.PcCare.Messaging;
+
+/// <summary>The messages delivery and its withdrawal signal (spec §3.4, §6.2).</summary>
+public sealed record MessagesResponse(
+    [property: JsonPropertyName("messages")] IReadOnlyList<CampaignMessage> Messages,
+    [property: JsonPropertyName("withdrawn")] IReadOnlyList<string> Withdrawn,
+    [property: JsonPropertyName("pollAfterSeconds")] int PollAfterSeconds,
+    [property: JsonPropertyName("placements")] IReadOnlyList<PlacementMessage>? Placements = null,
+    [property: JsonPropertyName("refreshWhileOpenSeconds")] int? RefreshWhileOpenSeconds = null);

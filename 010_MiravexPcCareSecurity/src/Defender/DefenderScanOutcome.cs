@@ -1,0 +1,36 @@
+namespace Miravex.PcCare.Security.Defender;
+
+/// <summary>
+/// What a scan just did, once the screen has waited for it.
+///
+/// Falls out of comparing Get-MpComputerStatus's cumulative counters across a scan — there is no
+/// cmdlet that reports "threats found in scan X". Computed in
+/// <see cref="DefenderTelemetryService"/>, shaped here so none of the Defender-02 screens have to
+/// redo the arithmetic and none of them can slip back into implying that a scan guarantees anything.
+/// </summary>
+public sealed record DefenderScanOutcome(
+    ScanOutcomeKind Kind,
+    DefenderScanKind ScanKind,
+    DateTimeOffset StartedAt,
+    DateTimeOffset? FinishedAt,
+    string Headline,
+    string Detail,
+    IReadOnlyList<DefenderFinding> FindingsDuringScan,
+    int EarlierDetectionCount,
+    string? ErrorCode,
+    bool AdministratorApprovalMayHelp,
+    bool SuggestWindowsSecurity)
+{
+    /// <summary>Shown on every completed-scan card.</summary>
+    public const string NotAGuarantee =
+        "This covers only what Microsoft Defender checked in this scan. It isn't a guarantee that your PC is free of harmful software.";
+
+    /// <summary>
+    /// CouldNotConfirm counts as completed, so it also gets the completed-scan card and its notice.
+    /// Any kind not listed here is treated as not completed.
+    /// </summary>
+    public bool Completed => Kind is ScanOutcomeKind.NoThreatsFound
+        or ScanOutcomeKind.ThreatsFound
+        or ScanOutcomeKind.ThreatsFoundWithIssue
+        or ScanOutcomeKind.CouldNotConfirm;
+}

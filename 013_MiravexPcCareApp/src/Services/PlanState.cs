@@ -1,0 +1,12 @@
+namespace Miravex.PcCare.App.Services;
+
+/// <summary>
+/// NotActivated is the first member, so an unset PlanState reads as NotActivated.
+/// </summary>
+public enum PlanState { NotActivated, Trial, Paid, Expired, RegisteredElsewhere, ConfirmingPayment, Checking, Unknown }
+public enum OutcomeTone { Neutral, Good, Attention, Problem }
+
+/// <summary>
+/// None is the default for an unset scan state.
+/// </summary>
+public enum ScanOperationState { None, Starting, Running, Completed, Failed, OutcomeUnavailable, Cancelled }

@@ -1,0 +1,9 @@
+using Miravex.PcCare.Cleanup.Browsers;
+using Miravex.PcCare.Cleanup.History;
+using Miravex.PcCare.Diagnostics;
+using Miravex.PcCare.Security;
+
+namespace Miravex.PcCare.App.ViewModels;
+
+/// <summary>Whole-flow step driving the step indicator.</summary>
+public enum BrowserCleanupStep { Browsers, Data, Review, Results }

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Miravex.PcCare.App.Views.Pages;
+
+public partial class SubscriptionPage : UserControl
+{
+    /// <summary>
+    /// Content comes entirely from the XAML and its DataContext.
+    /// </summary>
+    public SubscriptionPage() => InitializeComponent();
+}
