@@ -4,9 +4,9 @@ public sealed record AdditionalHelpConfiguration
 {
     public bool Enabled { get; init; } = true;
 
-    public string Heading { get; init; } = "Need help with other computer problems?";
+    public string? Heading { get; init; } = "Need help with other computer problems?";
 
-    public string Description { get; init; } =
+    public string? Description { get; init; } =
         "Talk to our team about troubleshooting your computer.";
 
     /// <summary>

@@ -9,7 +9,7 @@ public interface ISystemMetrics
     /// </summary>
     double? SampleCpuPercent();
 
-    MemorySnapshot GetMemory();
+    MemorySnapshot? GetMemory();
 
     /// <summary>
     /// Null when free space for the path cannot be determined.

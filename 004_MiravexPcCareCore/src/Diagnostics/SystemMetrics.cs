@@ -20,8 +20,8 @@ public sealed class SystemMetrics : ISystemMetrics
                 // reading any size properties.
                 if (d.DriveType != System.IO.DriveType.Fixed || !d.IsReady) continue;
                 list.Add(new DriveSpace(
-                    Letter: d.Name.TrimEnd('\\'),
-                    VolumeLabel: d.VolumeLabel,
+                    Name: d.Name.TrimEnd('\\'),
+                    Label: d.VolumeLabel,
                     Format: d.DriveFormat,
                     TotalBytes: d.TotalSize,
                     FreeBytes: d.AvailableFreeSpace));

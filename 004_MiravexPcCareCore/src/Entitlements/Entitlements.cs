@@ -53,3 +53,14 @@ public interface ISubscriptionStatusChecker
 {
     Task<SubscriptionStatus> CheckAsync(CancellationToken cancellationToken);
 }
+
+/// <summary>What this PC may use, from the verified licence token. A trial counts as a subscriber.</summary>
+public sealed record Entitlement(EntitlementLevel Level, DateTimeOffset? ExpiresAt, string? Status)
+{
+    public static Entitlement Locked { get; } = new(EntitlementLevel.Locked, null, null);
+
+    public bool IsSubscriber => Level == EntitlementLevel.Subscriber;
+
+    /// <summary>The token's own rule: a trial is the status "trial".</summary>
+    public bool IsTrial => Status == "trial";
+}

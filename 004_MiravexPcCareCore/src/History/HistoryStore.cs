@@ -1,3 +1,5 @@
+using Miravex.PcCare.Core.Storage;
+
 namespace Miravex.PcCare.Core.History;
 
 public enum HistoryEntryKind
@@ -26,4 +28,39 @@ public interface IHistoryStore
     void Clear();
 
     event EventHandler? Changed;
+}
+
+/// <summary>
+/// The history list, kept in one JSON file behind the cross-process lock, because the app and the
+/// scheduled-task process both append to it.
+/// </summary>
+public sealed class HistoryStore : IHistoryStore
+{
+    private readonly LockedJsonFile<List<HistoryEntry>> _file;
+
+    public HistoryStore(AppPaths paths)
+    {
+        _file = new LockedJsonFile<List<HistoryEntry>>(paths.HistoryFile);
+    }
+
+    public event EventHandler? Changed;
+
+    public void Append(HistoryEntry entry)
+    {
+        _file.Update(entries => [.. entries, entry]);
+        Changed?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>Newest first.</summary>
+    public IReadOnlyList<HistoryEntry> LoadAll() =>
+        _file.Read().OrderByDescending(e => e.FinishedAt).ToList();
+
+    public HistoryEntry? GetLatest(Func<HistoryEntry, bool> predicate) =>
+        LoadAll().FirstOrDefault(predicate);
+
+    public void Clear()
+    {
+        _file.Update(_ => []);
+        Changed?.Invoke(this, EventArgs.Empty);
+    }
 }
