@@ -22,7 +22,7 @@ public sealed class BrowserCleanupService
     private readonly TimeProvider _time;
     private readonly IToolAccess _access;
 
-    public BrowserCleanupService(BrowserEnvironment environment, IBrowserProcesses processes, IAppLog log, TimeProvider? time = null, IToolAccess? access = null)
+    public BrowserCleanupService(BrowserEnvironment environment, IBrowserProcesses processes, IAppLog log, TimeProvider? time = null, IToolAccess? toolAccess = null)
     {
         _environment = environment;
         _processes = processes;
@@ -30,7 +30,7 @@ public sealed class BrowserCleanupService
         // With no clock given, the system clock and local time zone are used.
         _time = time ?? TimeProvider.System;
         // With no access policy given, nothing is restricted, so Demand never blocks.
-        _access = access ?? ToolAccess.Unrestricted;
+        _access = toolAccess ?? ToolAccess.Unrestricted;
     }
 
     /// <summary>What's installed and present, and which profiles exist.</summary>
@@ -74,7 +74,7 @@ public sealed class BrowserCleanupService
     public AnalysisReport Analyze(CleanupSelection selection, CancellationToken cancellationToken = default)
     {
         // Checked before anything is read, so a denied area does no analysis at all.
-        _access.Demand(ToolArea.Junk);
+        _access.Demand(ToolArea.BrowserCleanup);
 
         // One moment is read once and used both to resolve the range and to stamp the report. The
         // range boundaries and the report time then agree, even across a midnight or DST change
@@ -133,7 +133,7 @@ public sealed class BrowserCleanupService
     public CleanupReport Clean(AnalysisReport analysis, CancellationToken cancellationToken = default)
     {
         // Demanded again rather than trusting that Analyze ran under the same rights.
-        _access.Demand(ToolArea.Junk);
+        _access.Demand(ToolArea.BrowserCleanup);
 
         // UTC is used for the start and end stamps, so the duration is unaffected by local clock
         // changes during the cleanup.

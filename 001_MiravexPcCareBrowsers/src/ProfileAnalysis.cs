@@ -26,7 +26,7 @@ public sealed record ProfileAnalysis(BrowserProfile Profile,
     /// <summary>
     /// Gives the default value when this category was not analysed for the profile.
     /// </summary>
-    public CategoryAnalysis For(DataCategory category) => Categories.FirstOrDefault(c => c.Category == category);
+    public CategoryAnalysis? For(DataCategory category) => Categories.FirstOrDefault(c => c.Category == category);
 
     /// <summary>A short status for the table, cleaning or not.</summary>
     public string Status => !BrowserRunning ? HasWork ? "Ready" : Categories.All(c => c.Status == CategoryStatus.Empty) ? "Nothing to remove" : "Can't be cleaned"

@@ -56,7 +56,7 @@ internal sealed class CacheCleaner : IDataCleaner
             Status = CategoryStatus.Ready,
             Items = measured.Files,
             ReclaimableBytes = measured.Bytes,
-            Summary = $"{Format.Bytes(measured.Bytes)} in {Words.Count(measured.Files, "cached file")}"
+            Summary = $"{Format.Bytes(measured.Bytes)} in {Format.Count(measured.Files, "cached file")}"
                       + (measured.Incomplete ? " (some folders couldn't be measured)" : ""),
         };
     }

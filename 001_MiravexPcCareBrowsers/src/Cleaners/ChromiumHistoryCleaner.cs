@@ -488,7 +488,7 @@ internal static class HistoryAnalysis
             return new CategoryAnalysis { Category = category, Status = CategoryStatus.Empty, Summary = "No history in this range", FormatVersion = version };
         }
 
-        var summary = $"{Words.Count(visits, "visit")} to {Words.Count(pages, "page")}";
+        var summary = $"{Format.Count(visits, "visit")} to {Format.Count(pages, "page")}";
         if (earliest is not null && latest is not null)
         {
             // When both ends fall on the same short date, the range is shown as a single day.
@@ -507,10 +507,10 @@ internal static class HistoryAnalysis
     public static CategoryResult Result(
         DataCategory category, long visits, long pagesRemoved, long pagesKept, long recovered, List<string> notes)
     {
-        var summary = $"Removed {Words.Count(visits, "visit")} and {Words.Count(pagesRemoved, "page")} from the history";
+        var summary = $"Removed {Format.Count(visits, "visit")} and {Format.Count(pagesRemoved, "page")} from the history";
         if (pagesKept > 0)
         {
-            summary += $"; {Words.Count(pagesKept, "page")} you also visited before the range keep those earlier visits";
+            summary += $"; {Format.Count(pagesKept, "page")} you also visited before the range keep those earlier visits";
         }
 
         summary += recovered > 0
@@ -518,16 +518,8 @@ internal static class HistoryAnalysis
             : ". The history files stayed the same size (too little was removed to free whole blocks of the file).";
         return new CategoryResult
         {
-            Category = category, Outcome = notes.Count == 0 ? CleanupOutcome.Completed : CleanupOutcome.Attention,
+            Category = category, Outcome = CleanupOutcome.Completed,
             ItemsRemoved = visits, GroupsRemoved = pagesRemoved, BytesRecovered = recovered, Summary = summary, Notes = notes,
         };
     }
-}
-
-/// <summary>Counts written as the program writes them.</summary>
-internal static class Words
-{
-    /// <summary>"3 pages", "1 page"; formatted with the separators the culture uses.</summary>
-    public static string Count(long count, string singular, string? plural = null) =>
-        count.ToString("N0", CultureInfo.CurrentCulture) + " " + (count == 1 ? singular : plural ?? singular + "s");
 }

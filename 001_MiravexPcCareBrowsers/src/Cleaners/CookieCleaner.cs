@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 
 using Microsoft.Data.Sqlite;
 
-using Miravex.PcCare.Browsers.Discovery;
 using Miravex.PcCare.Browsers.Sqlite;
 using Miravex.PcCare.Core.Formatting;
 
@@ -99,9 +98,9 @@ internal sealed partial class CookieCleaner : IDataCleaner
             if (cookies == 0 && siteCount == 0)
                 return new() { Category = Category, Status = CategoryStatus.Empty, Summary = "No cookies saved", FormatVersion = version };
 
-            string summary = Words.Count(cookies, "cookie") + " from " + Words.Count(sites, "site");
+            string summary = Format.Count(cookies, "cookie") + " from " + Format.Count(sites, "site");
             if (siteCount > 0)
-                summary += ", and site databases for " + Words.Count(siteCount, "website") + " (" + Format.Bytes(folderMeasurement.Bytes) + ")";
+                summary += ", and site databases for " + Format.Count(siteCount, "website") + " (" + Format.Bytes(folderMeasurement.Bytes) + ")";
             return new CategoryAnalysis
             {
                 Category = Category,
@@ -121,7 +120,7 @@ internal sealed partial class CookieCleaner : IDataCleaner
                     Category = Category,
                     Status = CategoryStatus.Ready,
                     ReclaimableBytes = folderMeasurement.Bytes,
-                    Summary = "No cookies; site databases for " + Words.Count(siteCount, "website") + " (" + Format.Bytes(folderMeasurement.Bytes) + ")",
+                    Summary = "No cookies; site databases for " + Format.Count(siteCount, "website") + " (" + Format.Bytes(folderMeasurement.Bytes) + ")",
                 }
                 : new() { Category = Category, Status = CategoryStatus.Empty, Summary = "No cookies saved" };
         }
@@ -196,16 +195,16 @@ internal sealed partial class CookieCleaner : IDataCleaner
             siteFolders = siteFolders.Add(FolderRemoval.RemoveContents(folder, flushDatabases: true, cancellationToken));
 
         recovered += siteFolders.BytesRemoved;
-        string summary = cookies > 0 ? "Removed " + Words.Count(cookies, "cookie") : "There were no cookies to remove";
+        string summary = cookies > 0 ? "Removed " + Format.Count(cookies, "cookie") : "There were no cookies to remove";
         if (folders.Count > 0)
-            summary += ", and " + Words.Count(siteFolders.FilesRemoved, "site database file") + " (" + Format.Bytes(siteFolders.BytesRemoved) + ") for " + Words.Count(folders.Count, "website");
+            summary += ", and " + Format.Count(siteFolders.FilesRemoved, "site database file") + " (" + Format.Bytes(siteFolders.BytesRemoved) + ") for " + Format.Count(folders.Count, "website");
         if (siteFolders.FilesKept > 0)
-            notes.Add(Words.Count(siteFolders.FilesKept, "site database file") + " (" + Format.Bytes(siteFolders.BytesKept) + ") couldn't be removed and were kept.");
+            notes.Add(Format.Count(siteFolders.FilesKept, "site database file") + " (" + Format.Bytes(siteFolders.BytesKept) + ") couldn't be removed and were kept.");
 
         return new()
         {
             Category = Category,
-            Outcome = siteFolders.FilesKept == 0 ? CleanupOutcome.Cleaned : CleanupOutcome.Partial,
+            Outcome = siteFolders.FilesKept == 0 ? CleanupOutcome.Completed : CleanupOutcome.PartiallyCompleted,
             ItemsRemoved = cookies,
             BytesRecovered = recovered,
             Summary = summary + ".",

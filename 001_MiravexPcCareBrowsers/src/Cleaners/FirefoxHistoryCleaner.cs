@@ -118,7 +118,7 @@ internal sealed class FirefoxHistoryCleaner : IDataCleaner
             return new CategoryResult
             {
                 Category = Category,
-                Outcome = problem.Problem == DatabaseProblem.Unsupported ? CleanupOutcome.Unsupported : CleanupOutcome.Failed,
+                Outcome = problem.Problem == DatabaseProblem.Unsupported ? CleanupOutcome.Skipped : CleanupOutcome.Failed,
                 Summary = problem.Problem == DatabaseProblem.Unsupported ? problem.Message
                     : "Nothing was removed. The history database couldn't be changed: " + problem.Message,
             };
@@ -152,7 +152,7 @@ internal sealed class FirefoxHistoryCleaner : IDataCleaner
         // Firefox visit dates are in microseconds; metadata uses milliseconds and shortcut
         // interactions seconds, so the start is scaled down for each. For example,
         // 1,700,000,000,000,000 µs becomes 1,700,000,000,000 ms and 1,700,000,000 s.
-        var parameters = new (string, object?)[] { ("@start", start), ("@startMs", start / 1_000), ("@startS", start / 1_000_000) };
+        var parameters = new (string, object)[] { ("@start", start), ("@startMs", start / 1_000), ("@startS", start / 1_000_000) };
         void Run(string sql) => BrowserDatabase.Execute(db, sql, tx, parameters);
         bool Has(string table, string[] columns) => BrowserDatabase.Has(schema, table, columns);
         // Temp tables live on the connection, so leftovers from an earlier run on the same
