@@ -28,13 +28,13 @@ public sealed class CleanupEngine : ICleanupEngine
         IAppLog log,
         TimeProvider? time = null,
         string? lockName = null,
-        IToolAccess? access = null)
+        IToolAccess? toolAccess = null)
     {
         _metrics = metrics;
         _log = log;
         _time = time ?? TimeProvider.System;
         _lockName = lockName ?? "Local\\MiravexPcCare-Maintenance";
-        _access = access ?? ToolAccess.Unrestricted;
+        _access = toolAccess ?? ToolAccess.Unrestricted;
     }
 
     public Task<CleanupResult> ExecuteAsync(CleanupRequest request, IProgress<CleanupProgress>? progress,
@@ -111,7 +111,7 @@ public sealed class CleanupEngine : ICleanupEngine
                 if (folder is not null)
                 {
                     // The key is the folder, so repeated files in one folder add only one entry.
-                    touchedFolders[folder] = roots[file.CategoryId].RootPath;
+                    touchedFolders[folder] = roots[file.CategoryId].RootPath!;
                 }
             }
             else
@@ -173,7 +173,7 @@ public sealed class CleanupEngine : ICleanupEngine
         // A file whose category is no longer available is never deleted.
         if (!categories.TryGetValue(file.CategoryId, out var category))
             return Skip(SkipReason.CategoryUnavailable);
-        var root = category.RootPath;
+        var root = category.RootPath!;
 
         string fullPath;
         try { fullPath = Path.GetFullPath(file.FullPath); }

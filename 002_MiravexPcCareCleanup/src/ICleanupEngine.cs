@@ -10,5 +10,5 @@ public interface ICleanupEngine
     ///
     /// Cancelling stops part-way; whatever already happened stays happened, with no undo.
     /// </summary>
-    Task<CleanupResult> ExecuteAsync(CleanupRequest request, IProgress<CleanupProgress> progress, CancellationToken cancellationToken);
+    Task<CleanupResult> ExecuteAsync(CleanupRequest request, IProgress<CleanupProgress>? progress, CancellationToken cancellationToken);
 }

@@ -35,6 +35,19 @@ namespace Miravex.PcCare.Scheduling
     }
 
     /// <summary>
+    /// What Task Scheduler reports for a task, copied out as plain data (never a live COM object).
+    /// LastTaskResult is the last run's exit code, a <see cref="ScheduledRunOutcome"/> for the cleanup task.
+    /// </summary>
+    public sealed record ScheduledTaskStatus(
+        ScheduledTaskState State,
+        DateTime? LastRunTime,
+        int? LastTaskResult,
+        DateTime? NextRunTime)
+    {
+        public bool Exists => State != ScheduledTaskState.NotRegistered;
+    }
+
+    /// <summary>
     /// A service that manages the scheduled Windows task for automatic checkups.
     /// </summary>
     public interface IScheduledTaskService

@@ -156,7 +156,7 @@ public sealed class ScheduledMaintenanceRunner(
 
         // Only a cleanup that really ran gets a Scheduled history entry. Each skip path writes its
         // own Skipped entry instead.
-        history.Append(HistoryMapping.FromCleanup(result, HistoryEntryKind.Scheduled, scan));
+        history.Append(HistoryMapping.FromCleanup(result, HistoryEntryKind.ScheduledCleanup, scan));
         return ScheduledRunOutcome.Completed;
     }
 
@@ -185,7 +185,7 @@ public sealed class ScheduledMaintenanceRunner(
 
         history.Append(new HistoryEntry
         {
-            Kind = HistoryEntryKind.Skipped,
+            Kind = HistoryEntryKind.ScheduledRunSkipped,
             StartedAt = started,
             FinishedAt = _time.GetLocalNow(),
             Summary = summary,
