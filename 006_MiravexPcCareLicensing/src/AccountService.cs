@@ -51,7 +51,7 @@ public sealed class AccountService : IAccountSession
                 "Please enter a complete email address, like name@example.com.");
         string? normalizedName = null;
         string? normalizedPhone = null;
-        if (mode == AccountMode.CreateAccount)
+        if (mode == AccountMode.Register)
         {
             normalizedName = AccountInput.NormalizeName(name);
             if (normalizedName is null)
@@ -75,7 +75,7 @@ public sealed class AccountService : IAccountSession
         // sign-in never carries profile fields.
         return await _api.StartAccountAsync(mode, normalizedEmail, normalizedName,
             string.IsNullOrEmpty(normalizedPhone) ? null : normalizedPhone,
-            mode == AccountMode.CreateAccount ? ageGroup : null, cancellationToken);
+            mode == AccountMode.Register ? ageGroup : null, cancellationToken);
     }
 
     /// <summary>
@@ -116,7 +116,7 @@ public sealed class AccountService : IAccountSession
         // merging with them.
         Save(new AccountState
         {
-            SessionToken = result.Value.SessionToken,
+            SessionToken = result.Value!.SessionToken,
             Profile = result.Value.Account,
             SignedInAt = _time.GetUtcNow(),
             Trial = result.Value.Trial
@@ -130,7 +130,7 @@ public sealed class AccountService : IAccountSession
 
     /// <summary>Refresh the locally shown account (and the trial riding along with it, 3.6) from
     /// the server — signing out locally when the server says the session is gone.</summary>
-    public async Task<ApiResult<AccountResponse>> RefreshAsync(CancellationToken cancellationToken)
+    public async Task<ApiResult<AccountResponse>> RefreshAsync(CancellationToken cancellationToken = default)
     {
         var token = _state.SessionToken;
         if (token is null) return ApiResult<AccountResponse>.Fail(ApiFailureKind.Rejected, "sign_in_required", "You're not signed in.");
@@ -139,7 +139,7 @@ public sealed class AccountService : IAccountSession
         {
             // The account response carries the trial's current display state; keep the last known one when
             // the server reports none.
-            Save(_state with { Profile = result.Value.Account, Trial = result.Value.Subscription?.Trial ?? _state.Trial });
+            Save(_state with { Profile = result.Value!.Account, Trial = result.Value.Subscription?.Trial ?? _state.Trial });
             return result;
         }
         // Only this error code clears the session; network failures and other rejections keep the
@@ -155,11 +155,11 @@ public sealed class AccountService : IAccountSession
     /// <summary>3.5: edit the name, phone, marketing-email preference and age group. The email
     /// address is not editable here, and a stored phone number may not be cleared
     /// (<c>phone_required</c> below).</summary>
-    public async Task<ApiResult<AccountProfile>> UpdateAsync(string? name, string? phone,
-        bool? marketingEmailOptIn, CancellationToken cancellationToken, AgeGroupUpdate? ageGroup = null)
+    public async Task<ApiResult<AccountProfile>> UpdateAsync(string? name = null, string? phone = null,
+        bool? marketingEmailOptIn = null, AgeGroupUpdate? ageGroupUpdate = null, CancellationToken cancellationToken = default)
     {
         // Age group is OPTIONAL (3.4); validated before the sign-in check like any other input error.
-        if (ageGroup is not null && !AgeGroups.IsValid(ageGroup.Value))
+        if (ageGroupUpdate is not null && !AgeGroups.IsValid(ageGroupUpdate.Value))
             return ApiResult<AccountProfile>.Fail(ApiFailureKind.Rejected, "invalid_age_group",
                 "Choose one of the age-group options, or leave it unanswered.");
         // Input checks run before the sign-in check, so a bad value is reported even while signed
@@ -191,7 +191,7 @@ public sealed class AccountService : IAccountSession
             if (normalizedPhone.Length == 0) normalizedPhone = null;
         }
         var result = await _api.UpdateAccountAsync(token, normalizedName, normalizedPhone, marketingEmailOptIn,
-            ageGroup, cancellationToken);
+            ageGroupUpdate, cancellationToken);
         // The server's returned profile replaces the local one, so stored fields match what the
         // server accepted, not what was typed.
         if (result.Succeeded) Save(_state with { Profile = result.Value });
@@ -199,7 +199,7 @@ public sealed class AccountService : IAccountSession
     }
 
     /// <summary>Sign out on this PC: best-effort revoke on the server, then forget the token locally even when the server couldn't be reached.</summary>
-    public async Task SignOutAsync(CancellationToken cancellationToken)
+    public async Task SignOutAsync(CancellationToken cancellationToken = default)
     {
         var token = _state.SessionToken;
         if (token is not null)

@@ -12,12 +12,5 @@ public interface IAccountSession
     /// <summary>
     /// Only the token is exposed through this interface.
     /// </summary>
-    string SessionToken { get; }
-}
-
-/// <summary>Storage for the account session.</summary>
-public interface IAccountStateStore
-{
-    AccountState Load();
-    void Save(AccountState state);
+    string? SessionToken { get; }
 }

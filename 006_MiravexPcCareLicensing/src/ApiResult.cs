@@ -9,7 +9,7 @@ public enum ApiFailureKind
     /// <summary>
     /// The service could not be contacted, so no answer was received.
     /// </summary>
-    Unreachable,
+    Network,
 
     /// <summary>
     /// The service answered but refused the request; ErrorCode carries its reason when one is
@@ -20,7 +20,18 @@ public enum ApiFailureKind
     /// <summary>
     /// The service failed while handling the request.
     /// </summary>
-    ServerError,
+    Server,
+
+    /// <summary>
+    /// The service refused the request's credentials (HTTP 401).
+    /// </summary>
+    Unauthorized,
+
+    /// <summary>
+    /// The service no longer accepts the account session (<c>sign_in_required</c> or
+    /// <c>session_expired</c>); the customer has to sign in again.
+    /// </summary>
+    SessionExpired,
 }
 
 /// <summary>The outcome of a licensing-service call.</summary>
@@ -37,6 +48,6 @@ public sealed record ApiResult<T>(T? Value, ApiFailureKind Failure, string? Erro
     /// <summary>
     /// Value is left at its default, so callers should check Succeeded before reading it.
     /// </summary>
-    public static ApiResult<T> Fail(ApiFailureKind kind, string? code, string message) =>
+    public static ApiResult<T> Fail(ApiFailureKind kind, string? code, string? message) =>
         new(default, kind, code, message);
 }

@@ -21,7 +21,7 @@ public interface ILicenseApiClient
 
     Task<ApiResult<IReadOnlyList<PlanInfo>>> GetPlansAsync(CancellationToken cancellationToken);
     Task<ApiResult<CodeSentResponse>> StartAccountAsync(AccountMode mode, string email, string? name, string? phone, string? ageGroup, CancellationToken cancellationToken);
-    Task<ApiResult<VerifyResponse>> VerifyAccountAsync(string email, string code, string? name, string? phone, string? ageGroup, string? appVersion, CancellationToken cancellationToken);
+    Task<ApiResult<VerifyResponse>> VerifyAccountAsync(string email, string code, string? name, string? phone, string? ageGroup, string appVersion, CancellationToken cancellationToken);
     Task<ApiResult<AccountResponse>> GetAccountAsync(string session, CancellationToken cancellationToken);
     Task<ApiResult<AccountProfile>> UpdateAccountAsync(string session, string? name, string? phone, bool? marketingEmailOptIn, AgeGroupUpdate? ageGroup, CancellationToken cancellationToken);
     Task<ApiResult<bool>> SignOutAsync(string session, CancellationToken cancellationToken);
@@ -29,15 +29,4 @@ public interface ILicenseApiClient
     Task<ApiResult<ActivationResponse>> ActivateAccountAsync(string session, DeviceProof device, string appVersion, CancellationToken cancellationToken);
     Task<ApiResult<bool>> DeactivateAccountAsync(string session, string deviceHash, CancellationToken cancellationToken);
     Task<ApiResult<UrlResponse>> CreateAccountPortalAsync(string session, CancellationToken cancellationToken);
-}
-
-/// <summary>
-/// None is the no-failure value. The others tell network, rejection and server failures apart.
-/// </summary>
-public enum ApiFailureKind
-{
-    None,
-    Network,
-    Rejected,
-    Server,
 }

@@ -12,7 +12,8 @@ namespace Miravex.PcCare.Licensing;
 /// policy for active PC Care licences — callers decide that.
 ///
 /// Error replies are read for an optional JSON <c>error</c>/<c>message</c> envelope;
-/// 5xx and 429 statuses count as server failures, other statuses as rejections.
+/// 5xx and 429 statuses count as server failures, 401 as unauthorized, a refused account session
+/// (<c>sign_in_required</c>, <c>session_expired</c>) as an expired session, other statuses as rejections.
 /// </summary>
 public sealed class LicenseApiClient : ILicenseApiClient
 {
@@ -258,10 +259,12 @@ public sealed class LicenseApiClient : ILicenseApiClient
                 // A proxy or an unreadable page can answer an error without JSON; fall through.
             }
 
-            // For example, 503 and 429 become Server failures, while 400, 401 and 404 become
-            // Rejected.
+            // For example, 503 and 429 become Server failures, 401 Unauthorized, while 400 and 404
+            // become Rejected unless they refuse the account session.
             var failure = (int)response.StatusCode >= 500 || response.StatusCode == HttpStatusCode.TooManyRequests
                 ? ApiFailureKind.Server
+                : response.StatusCode == HttpStatusCode.Unauthorized ? ApiFailureKind.Unauthorized
+                : code is "sign_in_required" or "session_expired" ? ApiFailureKind.SessionExpired
                 : ApiFailureKind.Rejected;
             // A message supplied by the server always wins; the fallback text is used only when
             // the envelope had none.

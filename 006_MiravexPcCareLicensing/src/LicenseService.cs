@@ -124,32 +124,32 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
             string? problem =
                 registeredElsewhere ? RegisteredElsewhereTitle + " " + RegisteredElsewhereMessage
                 : clockRolledBack ? ClockProblem
-                : verification.Result is TokenCheck.NotSigned or TokenCheck.DeviceMismatch
+                : verification.Result is TokenCheck.BadSignature or TokenCheck.WrongDevice
                     ? "PC Care needs to confirm your trial or subscription on this PC again. Connect to the internet and choose \"Check subscription now\"."
                     : (verification.Result == TokenCheck.Expired && (key != null || Session != null) && !TrialHasEnded
                         ? "PC Care hasn't been able to confirm your subscription recently. Connect to the internet and choose \"Check subscription now\"."
                         : null);
             return new SubscriptionView(
                 current.IsSubscriber,
-                HasKey: key != null,
+                HasLicenseKey: key != null,
                 MaskedKey: key == null ? null : LicenseKey.Mask(key),
                 Status: _state.ServerStatus,
-                PeriodEnd: _state.CurrentPeriodEnd,
+                CurrentPeriodEnd: _state.CurrentPeriodEnd,
                 CancelAtPeriodEnd: _state.CancelAtPeriodEnd,
                 LastVerifiedAt: _state.LastVerifiedAt,
-                ExpiresAt: verification.Result == TokenCheck.Valid ? verification.Payload!.ExpiresAtTime : null,
+                AccessValidUntil: verification.Result == TokenCheck.Valid ? verification.Payload!.ExpiresAtTime : null,
                 DevicesUsed: _state.DevicesUsed,
                 MaxDevices: _state.MaxDevices,
-                ActivationPending: IsActivationPending,
+                PurchasePending: IsActivationPending,
                 Problem: problem,
-                SignedIn: Session != null,
+                SignedInToAccount: Session != null,
                 IsTrial: current.IsTrial,
                 TrialEndsAt: _state.TrialEndsAt,
-                ReportTrialEnded: !current.IsSubscriber && TrialHasEnded && _state.TrialNoticeDismissedFor != _state.TrialEndsAt,
+                ShowTrialEndedNotice: !current.IsSubscriber && TrialHasEnded && _state.TrialNoticeDismissedFor != _state.TrialEndsAt,
                 RegisteredElsewhere: registeredElsewhere,
-                ShowSubscribeOptions: !current.IsSubscriber && (TrialHasEnded || _state.EverHadAccess || _endedCodes.Contains(_state.ServerStatus)),
+                AccessEnded: !current.IsSubscriber && (TrialHasEnded || _state.EverHadAccess || _endedCodes.Contains(_state.ServerStatus)),
                 // Plan specifics only make sense for a subscription; cleared with everything else when access goes.
-                PlanName: current.IsTrial ? null : _state.PlanDisplay,
+                PlanDisplay: current.IsTrial ? null : _state.PlanDisplay,
                 PlanInterval: current.IsTrial ? null : _state.PlanInterval);
         }
     }
@@ -218,40 +218,40 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
     {
         var (verification, clockRolledBack) = Evaluate();
         if (verification.Result == TokenCheck.Valid && verification.Payload!.GrantsAccess && !clockRolledBack)
-            return SubscriptionStatus.Active;
-        if (IsActivationPending) return SubscriptionStatus.Pending;
-        if (!HasCredential) return SubscriptionStatus.NotActive;
+            return SubscriptionStatus.Subscriber;
+        if (IsActivationPending) return SubscriptionStatus.ActivationPending;
+        if (!HasCredential) return SubscriptionStatus.Locked;
 
         // A valid signed answer that doesn't grant access is already the server's verdict; no need to ask again.
-        if (verification.Result == TokenCheck.Valid && !clockRolledBack) return SubscriptionStatus.NotActive;
+        if (verification.Result == TokenCheck.Valid && !clockRolledBack) return SubscriptionStatus.Locked;
 
         ApiResult<bool> refreshResult;
         try { refreshResult = await RefreshAsync(cancellationToken); }
-        catch (OperationCanceledException) { return SubscriptionStatus.Unavailable; } // shutdown or sign-out; do not lock the UI
+        catch (OperationCanceledException) { return SubscriptionStatus.Unknown; } // shutdown or sign-out; do not lock the UI
         if (refreshResult.Succeeded)
         {
             // The server has returned a fresh, locally verifiable token for this device, so use it.
-            if (Current.IsSubscriber) return SubscriptionStatus.Active;
+            if (Current.IsSubscriber) return SubscriptionStatus.Subscriber;
             // The server answered, but the clock still looks set back.
-            return ClockRolledBack ? SubscriptionStatus.Unavailable : SubscriptionStatus.NotActive;
+            return ClockRolledBack ? SubscriptionStatus.Unknown : SubscriptionStatus.Locked;
         }
 
         // payment_pending is checked before the rejection codes, so a purchase still in progress
-        // reports Pending whatever its failure kind.
-        if (refreshResult.ErrorCode == "payment_pending") return SubscriptionStatus.Pending;
+        // reports ActivationPending whatever its failure kind.
+        if (refreshResult.ErrorCode == "payment_pending") return SubscriptionStatus.ActivationPending;
         // A rejection that means the key or account no longer grants access.
         if (refreshResult.Failure == ApiFailureKind.Rejected && _notActiveCodes.Contains(refreshResult.ErrorCode))
-            return SubscriptionStatus.NotActive;
+            return SubscriptionStatus.Locked;
         // A network or server failure, or an unlisted rejection code, leaves the saved state
-        // untouched and reports Unavailable.
-        return SubscriptionStatus.Unavailable;
+        // untouched and reports Unknown.
+        return SubscriptionStatus.Unknown;
     }
 
     /// <summary>
     /// Sends a license key (paste, QR scan, or email deep link), saves the signed access on success,
     /// and remembers the key on this PC. Errors come back as a friendly message in the result.
     /// </summary>
-    public async Task<ApiResult<bool>> ActivateAsync(string? licenseKeyInput, CancellationToken cancellationToken)
+    public async Task<ApiResult<bool>> ActivateAsync(string? licenseKeyInput, CancellationToken cancellationToken = default)
     {
         var key = LicenseKey.Normalize(licenseKeyInput);
         if (key == null)
@@ -306,7 +306,7 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
     /// On a server rejection that means access is gone, the stored access is cleared (the key stays). On a network
     /// failure, the existing access stays in effect.
     /// </summary>
-    public async Task<ApiResult<bool>> RefreshAsync(CancellationToken cancellationToken)
+    public async Task<ApiResult<bool>> RefreshAsync(CancellationToken cancellationToken = default)
     {
         // Checked BEFORE the gate, so a paused check returns at once instead of queueing.
         if (Volatile.Read(ref _checksPaused) > 0)
@@ -366,7 +366,7 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
     /// Checks in with the server when due: once a day, whenever the saved answer isn't valid or the clock looks set
     /// back, and on every run once the signed access has less than three days left.
     /// </summary>
-    public async Task RefreshIfDueAsync(CancellationToken cancellationToken)
+    public async Task RefreshIfDueAsync(CancellationToken cancellationToken = default)
     {
         if (!HasCredential) return;
 
@@ -401,7 +401,7 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
     /// <summary>
     /// Same, with an optional <paramref name="campaignId"/> passed to the server along with the order.
     /// </summary>
-    public async Task<ApiResult<Uri>> StartCheckoutAsync(string planId, string? campaignId, CancellationToken cancellationToken)
+    public async Task<ApiResult<Uri>> StartCheckoutAsync(string planId, string? campaignId, CancellationToken cancellationToken = default)
     {
         // Only the signed-in path: a buyer with no account can't start a new purchase.
         var session = Session;
@@ -425,7 +425,7 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
     /// <summary>
     /// Waits for the server to confirm the pending purchase, then activates this device.
     /// </summary>
-    public async Task<ApiResult<bool>> WaitForPurchaseAsync(TimeSpan timeout, CancellationToken cancellationToken)
+    public async Task<ApiResult<bool>> WaitForPurchaseAsync(TimeSpan timeout, CancellationToken cancellationToken = default)
     {
         var requestId = _state.PendingRequestId;
         if (requestId == null)
@@ -455,9 +455,9 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
             if (claim.Succeeded && claim.Value!.Status == "ready" && claim.Value.LicenseKey is { } licenseKey)
                 return await ActivateAsync(licenseKey, cancellationToken);
 
-            // Only a rejection ends the claim loop. Network and server failures retry after the
+            // Only a refusal ends the claim loop. Network and server failures retry after the
             // poll interval.
-            if (!claim.Succeeded && claim.Failure == ApiFailureKind.Rejected)
+            if (!claim.Succeeded && claim.Failure is not (ApiFailureKind.Network or ApiFailureKind.Server))
                 return ApiResult<bool>.Fail(claim.Failure, claim.ErrorCode, claim.Message);
 
             await Task.Delay(_pollInterval, _time, cancellationToken);
@@ -476,14 +476,14 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
     }
 
     /// <summary>The current public plans from the server.</summary>
-    public Task<ApiResult<IReadOnlyList<PlanInfo>>> GetPlansAsync(CancellationToken cancellationToken) => _api.GetPlansAsync(cancellationToken);
+    public Task<ApiResult<IReadOnlyList<PlanInfo>>> GetPlansAsync(CancellationToken cancellationToken = default) => _api.GetPlansAsync(cancellationToken);
 
     /// <summary>
     /// Signed in but with no access here (a fresh PC, or access removed on another): sends the stored session
     /// to the check-in endpoint, which activates this PC under the account and returns access. Serialised
     /// the same way as a key activation, since both write the same saved state.
     /// </summary>
-    public async Task<ApiResult<bool>> RestoreAccessAsync(CancellationToken cancellationToken)
+    public async Task<ApiResult<bool>> RestoreAccessAsync(CancellationToken cancellationToken = default)
     {
         var session = Session;
         if (session == null)
@@ -521,7 +521,7 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
     /// <summary>
     /// Hosted Billing Portal link for the saved key or signed-in account (update payment method, view invoices). Returned URLs must be https.
     /// </summary>
-    public async Task<ApiResult<Uri>> GetBillingPortalAsync(CancellationToken cancellationToken)
+    public async Task<ApiResult<Uri>> GetBillingPortalAsync(CancellationToken cancellationToken = default)
     {
         var key = _store.UnprotectKey(_state);
         var session = Session;
@@ -537,7 +537,7 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
             : ApiResult<Uri>.Fail(ApiFailureKind.Server, "bad_url", "The billing link from the server wasn't a secure web address.");
     }
 
-    public async Task<ApiResult<bool>> DeactivateAsync(CancellationToken cancellationToken)
+    public async Task<ApiResult<bool>> DeactivateAsync(CancellationToken cancellationToken = default)
     {
         await _gate.WaitAsync(cancellationToken);
         try
@@ -551,7 +551,7 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
                     : await _api.DeactivateAccountAsync(session!, _device.DeviceHash, cancellationToken);
                 // A rejection, such as an unknown key, still clears local access. Only network or
                 // server failures leave it in place.
-                if (!result.Succeeded && result.Failure != ApiFailureKind.Rejected) return result;
+                if (!result.Succeeded && result.Failure is ApiFailureKind.Network or ApiFailureKind.Server) return result;
             }
             ClearAccessHere();
             _log.Info("Trial or subscription details removed from this PC (the PC stays registered to the account).");

@@ -25,7 +25,7 @@ public sealed class LicenseTokenVerifier : IDisposable
         }
     }
 
-    public TokenVerification Verify(string token, string expectedDeviceHash, DateTimeOffset now)
+    public TokenVerification Verify(string? token, string expectedDeviceHash, DateTimeOffset now)
     {
         if (string.IsNullOrWhiteSpace(token))
         {

@@ -36,7 +36,7 @@ public sealed record TrialInfo(
 }
 
 /// <summary>One age group's age-band update.</summary>
-public sealed record AgeGroupUpdate(string Value);
+public sealed record AgeGroupUpdate(string? Value);
 /// <summary>Answer to a code request.</summary>
 public sealed record CodeSentResponse(
     [property: System.Text.Json.Serialization.JsonPropertyName("status")] string Status,

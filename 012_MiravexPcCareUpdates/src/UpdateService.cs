@@ -40,7 +40,7 @@ public sealed class UpdateService : IUpdateService
 
     public Version CurrentVersion { get; }
 
-    public async Task<UpdateCheckResult> CheckAsync(CancellationToken cancellationToken)
+    public async Task<UpdateCheckResult> CheckAsync(CancellationToken cancellationToken = default)
     {
         UpdateManifest? manifest;
         try
@@ -129,7 +129,7 @@ public sealed class UpdateService : IUpdateService
     }
 
     public async Task<string> DownloadAndVerifyAsync(
-        UpdateManifest manifest, IProgress<double>? progress, CancellationToken cancellationToken)
+        UpdateManifest manifest, IProgress<double>? progress, CancellationToken cancellationToken = default)
     {
         // Validates again because callers may pass a manifest that didn't come through CheckAsync.
         var problem = ValidateManifest(manifest);
