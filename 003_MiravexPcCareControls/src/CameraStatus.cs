@@ -8,3 +8,8 @@ public sealed record CameraStatus(ControlAvailability Availability,
                                   bool? AppsMayUseCamera,
                                   bool ManagedByOrganization,
                                   string Detail);
+
+/// <summary>
+/// One camera device. IsEnabled is false when it is turned off in Windows (Device Manager or Camera settings).
+/// </summary>
+public sealed record CameraInfo(string Name, bool IsEnabled);

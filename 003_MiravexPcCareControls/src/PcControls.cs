@@ -19,6 +19,8 @@ public enum ControlAvailability
     DeniedByPrivacySettings,
     /// <summary>Windows didn't answer.</summary>
     Unavailable,
+    /// <summary>Not read yet.</summary>
+    Unknown,
 }
 
 /// <summary>The outcome of a change: whether it took, and why not when it didn't.</summary>
@@ -51,11 +53,11 @@ public sealed class PcControls
     }
 
     /// <summary>
-    /// Each read and change demands PermissionControl before touching the device, so a refused
+    /// Each read and change demands PcControls before touching the device, so a refused
     /// entitlement stops the call before Windows is asked.
     /// </summary>
-    public Task<ToggleStatus> RadioAsync(RadioType type) { _access.Demand(ToolArea.PermissionControl); return _radios.GetAsync(type); }
-    public Task<ControlChangeResult> SetRadioAsync(RadioType type, bool on) { _access.Demand(ToolArea.PermissionControl); return _radios.SetAsync(type, on); }
+    public Task<ToggleStatus> RadioAsync(RadioType type) { _access.Demand(ToolArea.PcControls); return _radios.GetAsync(type); }
+    public Task<ControlChangeResult> SetRadioAsync(RadioType type, bool on) { _access.Demand(ToolArea.PcControls); return _radios.SetAsync(type, on); }
 
     /// <summary>What the internet connection looks like right now, for the tray flyout's caption line — an identity read,
     /// never a control, so it bypasses <see cref="IToolAccess"/>.</summary>
@@ -65,15 +67,15 @@ public sealed class PcControls
     /// Volume and brightness are kept as 0–100 percent levels behind the audio and brightness
     /// controls.
     /// </summary>
-    public LevelStatus Volume() { _access.Demand(ToolArea.PermissionControl); return _audio.Get(); }
-    public ControlChangeResult SetVolume(int percent) { _access.Demand(ToolArea.PermissionControl); return _audio.SetVolume(percent); }
-    public ControlChangeResult SetMute(bool muted) { _access.Demand(ToolArea.PermissionControl); return _audio.SetMute(muted); }
-    public LevelStatus Brightness() { _access.Demand(ToolArea.PermissionControl); return _brightness.Get(); }
-    public ControlChangeResult SetBrightness(int percent) { _access.Demand(ToolArea.PermissionControl); return _brightness.Set(percent); }
+    public LevelStatus Volume() { _access.Demand(ToolArea.PcControls); return _audio.Get(); }
+    public ControlChangeResult SetVolume(int percent) { _access.Demand(ToolArea.PcControls); return _audio.SetVolume(percent); }
+    public ControlChangeResult SetMute(bool muted) { _access.Demand(ToolArea.PcControls); return _audio.SetMute(muted); }
+    public LevelStatus Brightness() { _access.Demand(ToolArea.PcControls); return _brightness.Get(); }
+    public ControlChangeResult SetBrightness(int percent) { _access.Demand(ToolArea.PcControls); return _brightness.Set(percent); }
     /// <summary>
     /// The camera status is gated like the controls even though it only reads.
     /// </summary>
-    public Task<CameraStatus> CameraAsync() { _access.Demand(ToolArea.PermissionControl); return _camera.GetAsync(); }
+    public Task<CameraStatus> CameraAsync() { _access.Demand(ToolArea.PcControls); return _camera.GetAsync(); }
 
     /// <summary>The one sentence for a switch's settled state.</summary>
     public static string Explain(ControlAvailability availability, string detail) => availability switch

@@ -16,21 +16,21 @@ public sealed record DefenderScanOutcome(
     string Headline,
     string Detail,
     IReadOnlyList<DefenderFinding> FindingsDuringScan,
-    int EarlierDetectionCount,
-    string? ErrorCode,
-    bool AdministratorApprovalMayHelp,
-    bool SuggestWindowsSecurity)
+    int EarlierDetectionCount = 0,
+    string? ErrorCode = null,
+    bool AdministratorApprovalMayHelp = false,
+    bool SuggestWindowsSecurity = false)
 {
     /// <summary>Shown on every completed-scan card.</summary>
     public const string NotAGuarantee =
         "This covers only what Microsoft Defender checked in this scan. It isn't a guarantee that your PC is free of harmful software.";
 
     /// <summary>
-    /// CouldNotConfirm counts as completed, so it also gets the completed-scan card and its notice.
+    /// CompletedResultUnavailable counts as completed, so it also gets the completed-scan card and its notice.
     /// Any kind not listed here is treated as not completed.
     /// </summary>
-    public bool Completed => Kind is ScanOutcomeKind.NoThreatsFound
-        or ScanOutcomeKind.ThreatsFound
-        or ScanOutcomeKind.ThreatsFoundWithIssue
-        or ScanOutcomeKind.CouldNotConfirm;
+    public bool Completed => Kind is ScanOutcomeKind.NoThreatsReported
+        or ScanOutcomeKind.ThreatsReported
+        or ScanOutcomeKind.CompletedNeedsAttention
+        or ScanOutcomeKind.CompletedResultUnavailable;
 }

@@ -30,9 +30,9 @@ public sealed class DefenderService
 
     public DefenderService(IDefenderStatusSource status, IDefenderDetectionSource detections,
         TrustedToolLocator locator, IExecutableVerifier verifier, IToolRunner runner,
-        SecurityOperationGate gate, IAppLog log, TimeProvider? time = null, IToolAccess? access = null)
+        SecurityOperationGate gate, IAppLog log, TimeProvider? time = null, IToolAccess? toolAccess = null)
     {
-        _access = access ?? ToolAccess.Unrestricted;
+        _access = toolAccess ?? ToolAccess.Unrestricted;
         _status = status;
         _detections = detections;
         _locator = locator;
@@ -142,8 +142,8 @@ public sealed class DefenderService
         bool withAdministratorApproval, CancellationToken stopWaiting, Action? toolStarted = null)
     {
         // Access is demanded before anything else. Folder scans and updates are both governed by
-        // ToolArea.Scans.
-        _access.Demand(ToolArea.Scans);
+        // ToolArea.Security.
+        _access.Demand(ToolArea.Security);
         var requestedAt = _time.GetUtcNow();
         string? scanFolder = null;
 
@@ -315,7 +315,7 @@ public sealed class DefenderService
                 + "to see what this scan found.", [], SuggestWindowsSecurity: true);
 
         // Detections are split by the scan's own start and finish, both taken from TimeProvider
-        // around the run. Entries from before the scan count toward EarlierCount and are never
+        // around the run. Entries from before the scan count toward EarlierDetectionCount and are never
         // listed as this scan's findings.
         var split = DefenderDetectionRules.Split(detections.Detections, started, finished);
         // Passive mode is read from the status taken before the scan, so the note reflects the
@@ -330,7 +330,7 @@ public sealed class DefenderService
             return new DefenderScanOutcome(ScanOutcomeKind.ThreatsReported, kind, started, finished,
                 "Microsoft Defender scan completed.",
                 "Microsoft Defender reported threats. Open Windows Security to review actions."
-                + notDisabled, split.DuringScan, EarlierCount: split.Earlier.Count,
+                + notDisabled, split.DuringScan, EarlierDetectionCount: split.Earlier.Count,
                 SuggestWindowsSecurity: true);
 
         // Detections inside the window take priority over exit code 2, so threats are reported
@@ -341,7 +341,7 @@ public sealed class DefenderService
                 "Scan outcome unavailable.",
                 "Microsoft Defender's tool reported a problem or something that needs attention, and PC "
                 + "Care can't read the details from a scan run with administrator approval. Open "
-                + "Windows Security to review.", [], EarlierCount: split.Earlier.Count,
+                + "Windows Security to review.", [], EarlierDetectionCount: split.Earlier.Count,
                 SuggestWindowsSecurity: true);
 
         // Exit code 2 without approval, and with no dated detections in the window, is reported as
@@ -351,7 +351,7 @@ public sealed class DefenderService
                 finished, "Microsoft Defender scan completed.",
                 "Microsoft Defender reported that something needs attention, for example a threat "
                 + "that wasn't removed or files it couldn't scan. Open Windows Security to "
-                + "review.", [], EarlierCount: split.Earlier.Count,
+                + "review.", [], EarlierDetectionCount: split.Earlier.Count,
                 SuggestWindowsSecurity: true);
 
         // Undated entries might belong to this scan. For that reason "no threats" is held back
@@ -361,21 +361,21 @@ public sealed class DefenderService
                 finished, "Microsoft Defender scan completed.",
                 "Scan outcome unavailable. Microsoft Defender's history has entries without dates, so "
                 + "PC Care can't tell whether any are from this scan. Open Windows Security to "
-                + "review.", [], EarlierCount: split.Earlier.Count, SuggestWindowsSecurity: true);
+                + "review.", [], EarlierDetectionCount: split.Earlier.Count, SuggestWindowsSecurity: true);
 
         // Reached only on exit code 0 or 2 with history available and no dated or undated
         // detections in question. Exit code 2 never reaches here, because the two checks above
         // always return for it.
         return new DefenderScanOutcome(ScanOutcomeKind.NoThreatsReported, kind, started, finished,
             "Microsoft Defender scan completed.", "Microsoft Defender reported no threats in this scan.",
-            [], EarlierCount: split.Earlier.Count);
+            [], EarlierDetectionCount: split.Earlier.Count);
     }
 
     /// <summary>Updates Microsoft Defender's security intelligence files through MpCmdRun.exe.</summary>
     public async Task<DefinitionUpdateOutcome> UpdateDefinitionsAsync(bool withAdministratorApproval,
         CancellationToken stopWaiting, Action? toolStarted = null)
     {
-        _access.Demand(ToolArea.Scans);
+        _access.Demand(ToolArea.Security);
         // An update follows the same find, verify and gate order as a scan. The "before" version
         // is kept for every outcome so the user always sees what was in use.
         var before = await GetStatusAsync();
@@ -424,7 +424,7 @@ public sealed class DefenderService
 
             // Status is read again only after a completed run. Declined, failed or stopped runs
             // pass null, and InterpretUpdate returns for those before using it.
-            var after = run.Status == ToolRunStatus.Completed ? await GetStatusAsync() : null;
+            var after = run.Status == ToolRunStatus.Exited ? await GetStatusAsync() : null;
             var outcome = InterpretUpdate(run, before, after);
 
             _log.Info($"Microsoft Defender definition update: {outcome.Kind}"
@@ -468,7 +468,7 @@ public sealed class DefenderService
         {
             var located = MpCmdRunResult.FindError(run.Output);
             var code = located is null ? null : MpCmdRunResult.Format(located.Value);
-            // A null located code compares unequal to 0x80070005, so ElevationMayHelp is true only
+            // A null located code compares unequal to 0x80070005, so AdministratorApprovalMayHelp is true only
             // for access denied.
             var reason = located == 0x80070005u
                 ? MpCmdRunResult.Explain(0x80070005u)
@@ -505,7 +505,7 @@ public sealed class DefenderService
     private static DefenderScanOutcome CouldNotStart(DefenderScanKind kind, DateTimeOffset at, string? reason,
         bool elevationMayHelp = false, bool suggestWindowsSecurity = false, string? errorCode = null)
         => new(ScanOutcomeKind.CouldNotStart, kind, at, null, "Scan could not start.", reason,
-            [], ElevationMayHelp: elevationMayHelp, SuggestWindowsSecurity: suggestWindowsSecurity,
+            [], AdministratorApprovalMayHelp: elevationMayHelp, SuggestWindowsSecurity: suggestWindowsSecurity,
             ErrorCode: errorCode);
 
     public static SecurityOperationKind ToOperationKind(DefenderScanKind kind) => kind switch

@@ -87,14 +87,14 @@ public sealed class WmiDefenderSource : IDefenderStatusSource, IDefenderDetectio
                 index.TryGetValue(threatId, out (string? Name, bool? IsActive) threat);
 
                 detections.Add(new DefenderDetection(
-                    AlertId: row.GetValueOrDefault("DetectionID") as string ?? "",
+                    DetectionId: row.GetValueOrDefault("DetectionID") as string ?? "",
                     ThreatId: threatId,
                     ThreatName: threat.Name,
                     ThreatStatusId: (int)(ToLong(row.GetValueOrDefault("ThreatStatusID")) ?? 0),
                     ThreatIsActive: threat.IsActive,
-                    SourceTypeId: (int)(ToLong(row.GetValueOrDefault("DetectionSourceTypeID")) ?? 0),
-                    InitialDetectionTimeUtc: row.GetValueOrDefault("InitialDetectionTime") as DateTimeOffset?,
-                    StatusChangedUtc: row.GetValueOrDefault("LastThreatStatusChangeTime") as DateTimeOffset?,
+                    DetectionSourceTypeId: (int)(ToLong(row.GetValueOrDefault("DetectionSourceTypeID")) ?? 0),
+                    InitialDetectionTime: row.GetValueOrDefault("InitialDetectionTime") as DateTimeOffset?,
+                    LastStatusChangeTime: row.GetValueOrDefault("LastThreatStatusChangeTime") as DateTimeOffset?,
                     ResourceCount: (row.GetValueOrDefault("Resources") as string[])?.Length ?? 0));
             }
 
@@ -123,7 +123,7 @@ public sealed class WmiDefenderSource : IDefenderStatusSource, IDefenderDetectio
         ObjectQuery query = new(wql);
 
         // Bounded by QueryTimeout; ReturnImmediately is turned off because every row is read anyway.
-        EnumerationOptions options = new()
+        System.Management.EnumerationOptions options = new()
         {
             Timeout = QueryTimeout,
             ReturnImmediately = false

@@ -7,7 +7,7 @@ public interface ISystemLocations
 {
     string WindowsDirectory { get; }
     string ProgramData { get; }
-    string ProgramFiles64 { get; }
+    string? ProgramFiles64 { get; }
     /// <summary>
     /// Kept apart from the OS flag: a 32-bit process on 64-bit Windows reports false here and true
     /// below, and sees a redirected file system.

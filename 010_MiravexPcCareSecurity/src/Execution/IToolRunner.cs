@@ -5,25 +5,9 @@ public interface IToolRunner
 {
     /// <summary>
     /// Cancelling stopWaiting ends only the wait. The result is StoppedWaiting and the tool may
-    /// still be running; started reports the process once it exists.
+    /// still be running; onStarted reports the process once it exists.
     /// </summary>
-    Task<ToolRunResult> RunAsync(ToolCommand command, Action<ToolProcessInfo> started, CancellationToken stopWaiting);
+    Task<ToolRunResult> RunAsync(ToolCommand command, Action<ToolProcessInfo>? onStarted = null, CancellationToken stopWaiting = default);
 
-    Task<ToolRunResult> RunElevatedAsync(ToolCommand command, bool showWindow, Action<ToolProcessInfo> started, CancellationToken stopWaiting);
-}
-
-/// <summary>Why an elevated-tool invocation ended.</summary>
-public enum ToolRunStatus
-{
-    /// <summary>The process started and finished.</summary>
-    Exited,
-
-    /// <summary>Windows refused to start it.</summary>
-    FailedToStart,
-
-    /// <summary>The UAC prompt was shown and declined.</summary>
-    ElevationDeclined,
-
-    /// <summary>We stopped waiting; the tool may still be running.</summary>
-    StoppedWaiting
+    Task<ToolRunResult> RunElevatedAsync(ToolCommand command, bool showWindow = false, Action<ToolProcessInfo>? onStarted = null, CancellationToken stopWaiting = default);
 }

@@ -17,10 +17,10 @@ public sealed class MrtService
     readonly TimeProvider _time;
     readonly IToolAccess _access;
 
-    public MrtService(TrustedToolLocator locator, IExecutableVerifier verifier, IToolRunner runner, SecurityOperationGate gate, ISystemLocations system, IAppLog log, TimeProvider time = null, IToolAccess access = null)
+    public MrtService(TrustedToolLocator locator, IExecutableVerifier verifier, IToolRunner runner, SecurityOperationGate gate, ISystemLocations system, IAppLog log, TimeProvider? time = null, IToolAccess? toolAccess = null)
     {
         // With no access policy given, every tool area is allowed.
-        _access = access ?? ToolAccess.Unrestricted;
+        _access = toolAccess ?? ToolAccess.Unrestricted;
         _locator = locator;
         _verifier = verifier;
         _runner = runner;
@@ -118,7 +118,7 @@ public sealed class MrtService
 
     public async Task<MrtLaunchOutcome> LaunchAsync(CancellationToken stopWaiting, Action toolStarted = null)
     {
-        _access.Demand(ToolArea.SecurityTools);
+        _access.Demand(ToolArea.Security);
         // requestedAt is stamped before the lookup so early failures still report when the user
         // asked.
         DateTimeOffset requestedAt = _time.GetUtcNow();
@@ -150,7 +150,7 @@ public sealed class MrtService
             // entries.
             DateTimeOffset launchedAt = _time.GetUtcNow();
             _log.Info("Opening Microsoft's Malicious Software Removal Tool (administrator approval requested by Windows).");
-            ToolRunResult result = await _runner.RunElevatedAsync(new(mrt, Array.Empty<string>()), wantsProcessId: true, delegate (ToolProcessInfo info)
+            ToolRunResult result = await _runner.RunElevatedAsync(new(mrt, Array.Empty<string>()), showWindow: true, delegate (ToolProcessInfo info)
             {
                 // Runs only once the elevated process exists, so the launch time is recorded only
                 // when MRT actually started, not when approval was declined.
@@ -160,7 +160,7 @@ public sealed class MrtService
             }, stopWaiting);
             // The log is read only after a completed run; declined, failed or abandoned runs are
             // judged from the run status alone.
-            MrtLaunchOutcome outcome = Interpret(result, launchedAt, _time.GetUtcNow(), (result.Status == ToolRunStatus.Completed) ? ReadLog() : null);
+            MrtLaunchOutcome outcome = Interpret(result, launchedAt, _time.GetUtcNow(), (result.Status == ToolRunStatus.Exited) ? ReadLog() : null);
             if (outcome.Run?.ReportsInfection == true)
             {
                 _gate.RecordThreatsReported();
@@ -187,9 +187,9 @@ public sealed class MrtService
         {
             return new(MrtLaunchKind.StoppedWaiting, launchedAt, "MRT result unavailable.", "PC Care stopped waiting for MRT. MRT shows its own result on its last screen.", null, null);
         }
-        // A missing log or any status other than Ok leaves the result undetermined; a null log
+        // A missing log or any status other than Found leaves the result undetermined; a null log
         // adds no problem text.
-        if (log is null || log.Status != MrtLogStatus.Ok)
+        if (log is null || log.Status != MrtLogStatus.Found)
         {
             return new(MrtLaunchKind.Closed, launchedAt, "MRT has closed.", "PC Care couldn't determine this run's result. " + log?.Problem + " MRT shows its result on its own last screen; if you missed it, you can open MRT again.", null, log?.Status);
         }

@@ -1,5 +1,3 @@
-using Miravex.PcCare.Security.Diagnostics;
-
 namespace Miravex.PcCare.Security.Operations;
 
 /// <summary>A live security operation, owned or running externally.</summary>
@@ -16,5 +14,5 @@ public sealed record ActiveSecurityOperation(
     DateTimeOffset StartedAt,
     int OwnerProcessId,
     DateTimeOffset? OwnerStartedAt,
-    int? ToolProcessId,
-    DateTimeOffset? ToolStartedAt);
+    int? ToolProcessId = null,
+    DateTimeOffset? ToolStartedAt = null);

@@ -161,7 +161,7 @@ public sealed class SecurityOperationGate : ISecurityActivity
                 LastOperation = new SecurityOperationRecord(
                     active.Kind,
                     active.StartedAt,
-                    CompletedAt: null,
+                    FinishedAt: null,
                     Headline: OutcomeUnavailableHeadline(active.Kind),
                     Detail: "PC Care was closed before it finished, so it couldn't read the result. "
                             + "Open Windows Security to see what Microsoft's tool reported."),

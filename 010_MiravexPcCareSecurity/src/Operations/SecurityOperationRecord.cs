@@ -1,5 +1,3 @@
-using Miravex.PcCare.Security.Diagnostics;
-
 namespace Miravex.PcCare.Security.Operations;
 
 /// <summary>The most recent finished security operation, for the popup line.</summary>

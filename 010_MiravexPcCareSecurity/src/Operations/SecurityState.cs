@@ -1,5 +1,3 @@
-using Miravex.PcCare.Security.Diagnostics;
-
 namespace Miravex.PcCare.Security.Operations;
 
 /// <summary>The persisted security operation state.</summary>

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using Miravex.PcCare.Security.Execution;
-using Miravex.PcCare.Security.Diagnostics;
 
 namespace Miravex.PcCare.Security.Operations;
 
