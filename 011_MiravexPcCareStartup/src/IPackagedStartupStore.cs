@@ -21,5 +21,6 @@ public interface IPackagedStartupStore
     /// Sets a packaged app's startup switch for one task.
     /// </summary>
     /// <exception cref="UnauthorizedAccessException">Windows refused to keep it.</exception>
+    /// <exception cref="InvalidOperationException">Windows holds no record for the app.</exception>
     void WriteState(string packageFamilyName, string taskId, int state);
 }

@@ -164,7 +164,7 @@ public static partial class PackagedStartupReader
 
     /// <returns>The resolved text; null when it can't be resolved, which the caller handles
     /// with the next fallback.</returns>
-    private static string? Resolve(string fullName, string value)
+    private static string? Resolve(string fullName, string? value)
     {
         if (string.IsNullOrWhiteSpace(value))
         {

@@ -5,16 +5,6 @@ using Microsoft.Win32;
 
 namespace Miravex.PcCare.Startup;
 
-/// <summary>Reads and writes one app's startup value.</summary>
-public interface IPackagedStartupStore
-{
-    int? ReadState(string packageFamilyName, string taskId);
-
-    /// <summary>Throws <see cref="InvalidOperationException"/> when Windows holds no record
-    /// for the app.</summary>
-    void WriteState(string packageFamilyName, string taskId, int state);
-}
-
 public sealed class RegistryPackagedStartupStore : IPackagedStartupStore
 {
     public const string SystemAppDataKey = @"Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\SystemAppData";

@@ -1,7 +1,11 @@
 using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Security;
 using System.Threading.Tasks;
 
 using Microsoft.Win32;
+using Miravex.PcCare.Core.Entitlements;
 
 namespace Miravex.PcCare.Startup;
 
@@ -99,4 +103,75 @@ public interface IStartupControl
     /// Turns an entry on or off, where Windows offers a way to.
     /// </summary>
     StartupChangeResult SetEnabled(StartupEntry entry, bool enabled);
+}
+
+/// <summary>
+/// The switching half of <see cref="StartupControl"/>: an entry is changed where Windows keeps its
+/// switch, then read back, so the row shows what Windows now holds rather than what was asked.
+/// </summary>
+public sealed partial class StartupControl
+{
+    public StartupChangeResult SetEnabled(StartupEntry entry, bool enabled)
+    {
+        _access.Demand(ToolArea.StartupApps);
+
+        // Only entries with Windows' own switch are changed here; the others keep their state and
+        // say where the change is made instead.
+        if (entry.Control != StartupControlKind.Toggle)
+        {
+            return new StartupChangeResult(false, entry.Enabled,
+                entry.ControlNote ?? "PC Care can't switch this one. Change it in Windows settings.");
+        }
+
+        var itemKey = entry.ItemKey ?? entry.Name;
+        try
+        {
+            bool? now;
+            switch (entry.Source)
+            {
+                case StartupSourceKind.RegistryRun:
+                case StartupSourceKind.StartupFolder:
+                    var list = ApprovedList(entry);
+                    _store.Write(list, itemKey, enabled, _time.GetUtcNow());
+                    // The store writes only to the current user's hive, so that is where it is read back.
+                    now = _store.Read(RegistryHive.CurrentUser, list, itemKey);
+                    break;
+                case StartupSourceKind.ScheduledTask:
+                    // Location holds the task's full path in Task Scheduler.
+                    _tasks.SetEnabled(entry.Location, enabled);
+                    now = _tasks.IsEnabled(entry.Location);
+                    break;
+                case StartupSourceKind.PackagedApp:
+                    // Location holds the package family name and the item key the startup task id.
+                    _packaged.WriteState(entry.Location, itemKey,
+                        enabled ? PackagedStartupState.Enabled : PackagedStartupState.DisabledByUser);
+                    now = PackagedStartupState.IsOn(_packaged.ReadState(entry.Location, itemKey));
+                    break;
+                default:
+                    return new StartupChangeResult(false, entry.Enabled, "Windows has no switch PC Care can use for this one.");
+            }
+
+            // A value read back the other way means Windows didn't keep the change; an unknown one
+            // is reported as unknown.
+            return now == !enabled
+                ? new StartupChangeResult(false, now, $"Windows didn't keep the change to {entry.DisplayName}.")
+                : new StartupChangeResult(true, now, enabled
+                    ? $"{entry.DisplayName} will start with Windows."
+                    : $"{entry.DisplayName} won't start with Windows from the next sign-in.");
+        }
+        catch (Exception ex) when (ex is UnauthorizedAccessException or SecurityException or IOException
+            or COMException or InvalidOperationException)
+        {
+            return new StartupChangeResult(false, entry.Enabled, $"Windows didn't allow the change to {entry.DisplayName}: {ex.Message}");
+        }
+    }
+
+    /// <summary>
+    /// The StartupApproved list that holds the entry's switch: the Startup folder's, the 32-bit
+    /// machine Run key's own branch, or Run.
+    /// </summary>
+    private static string ApprovedList(StartupEntry entry) =>
+        entry.Source == StartupSourceKind.StartupFolder ? "StartupFolder"
+        : entry.Location.Contains(@"\WOW6432Node\", StringComparison.OrdinalIgnoreCase) ? "Run32"
+        : "Run";
 }

@@ -7,7 +7,7 @@ namespace Miravex.PcCare.Startup;
 /// </summary>
 public sealed record StartupChangeResult(bool Succeeded, bool? EnabledNow, string Message);
 
-public sealed class StartupControl : IStartupControl
+public sealed partial class StartupControl : IStartupControl
 {
     private readonly IStartupApprovedStore _store;
     private readonly IStartupTaskSwitch _tasks;

@@ -47,7 +47,7 @@ public sealed class StartupInventoryService : IStartupInventoryService
     public Task<StartupInventory> CollectAsync(
         bool includeBuiltInWindowsTasks, CancellationToken cancellationToken)
     {
-        _access.Demand(ToolArea.Startup);
+        _access.Demand(ToolArea.StartupApps);
         // Demand runs before Task.Run, so a refused area throws straight to the caller instead of
         // coming back as a faulted task.
         return Task.Run(() => Collect(includeBuiltInWindowsTasks, cancellationToken), cancellationToken);
@@ -339,7 +339,7 @@ public sealed class StartupInventoryService : IStartupInventoryService
                             ItemKey = (string)task.Name,
                             Enabled = (bool)task.Enabled,
                             Notes = fromMicrosoft ? "Built into Windows." : null,
-                            Control = fromMicrosoft ? StartupControlKind.LockedBuiltIn : StartupControlKind.Switchable
+                            Control = fromMicrosoft ? StartupControlKind.None : StartupControlKind.Toggle
                         }));
                     }
                     catch (Exception ex) when (ex is COMException or UnauthorizedAccessException
@@ -403,8 +403,8 @@ public sealed class StartupInventoryService : IStartupInventoryService
                 CompanyFromFileDetails = entry.Publisher,
                 ItemKey = entry.TaskId,
                 Enabled = PackagedStartupState.IsOn(entry.State),
-                Control = entry.IsWindowsComponent ? StartupControlKind.LockedBuiltIn
-                        : byPolicy ? StartupControlKind.LockedPolicy : StartupControlKind.Switchable,
+                Control = entry.IsWindowsComponent ? StartupControlKind.None
+                        : byPolicy ? StartupControlKind.None : StartupControlKind.Toggle,
                 ControlNote = entry.IsWindowsComponent ? "Part of Windows."
                         : byPolicy ? "Set by your organization, so it can't be changed here." : null
             }));

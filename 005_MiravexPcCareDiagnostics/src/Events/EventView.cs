@@ -130,8 +130,8 @@ public static class EventViewBuilder
         // The view reads as empty only when no selected severity has a count and no row survives
         // the filter. Partial reads turn "nothing found" into "nothing found so far".
         var state = critical + error + warning == 0 && rows.Count == 0
-            ? partial ? EventViewState.NoMatchesButPartial : EventViewState.NoMatches
-            : EventViewState.Results;
+            ? partial ? EventViewState.NoMatchingEventsInReadableLogs : EventViewState.NoMatchingEvents
+            : EventViewState.Events;
 
         return new EventView(
             state,

@@ -85,3 +85,22 @@ public sealed record PcInventory
     /// <summary>Areas Windows didn't provide.</summary>
     public IReadOnlyList<string> Unavailable { get; init; }
 }
+
+/// <summary>
+/// One physical disk. MediaType and BusType are plain words ("SSD", "NVMe"); anything Windows
+/// didn't say is null.
+/// </summary>
+public sealed record StorageDevice(string? Model, long? SizeBytes, string? MediaType, string? BusType);
+
+/// <summary>
+/// One drive letter. DriveType is plain words ("Local disk", "Removable"); UsedBytes is total less
+/// free.
+/// </summary>
+public sealed record StorageVolume(
+    string Name,
+    string? Label,
+    string DriveType,
+    string? FileSystem,
+    long? TotalBytes,
+    long? UsedBytes,
+    long? FreeBytes);

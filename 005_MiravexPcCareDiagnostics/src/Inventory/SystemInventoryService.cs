@@ -22,7 +22,7 @@ public sealed class SystemInventoryService
     {
         // The entitlement check runs on the caller's thread before any work is queued, so a denial
         // surfaces from this call itself.
-        _access.Demand(Core.Entitlements.ToolArea.Inventory);
+        _access.Demand(Core.Entitlements.ToolArea.CheckMyPc);
 
         // The token is passed both to the source and to Task.Run, so a cancellation before the
         // task starts means Read never runs.

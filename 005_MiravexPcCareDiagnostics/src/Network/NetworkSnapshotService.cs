@@ -19,16 +19,16 @@ public sealed class NetworkSnapshotService(
     ITcpTableSource tables,
     IProcessNameSource processes,
     TimeProvider? time = null,
-    IToolAccess? access = null)
+    IToolAccess? toolAccess = null)
 {
     private readonly TimeProvider _time = time ?? TimeProvider.System;
-    private readonly IToolAccess _access = access ?? ToolAccess.Unrestricted;
+    private readonly IToolAccess _access = toolAccess ?? ToolAccess.Unrestricted;
 
     public Task<NetworkSnapshot> CollectAsync()
     {
         // Checks access on the caller's thread before any work is queued, so a denial throws here
         // rather than inside the returned task.
-        _access.Demand(ToolArea.CollectorNetwork);
+        _access.Demand(ToolArea.Diagnostics);
 
         return Task.Run(Collect);
     }
