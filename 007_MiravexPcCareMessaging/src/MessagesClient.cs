@@ -94,14 +94,14 @@ public sealed class MessagingApiClient : IMessagingApiClient
         }
         catch (HttpRequestException)
         {
-            return ApiResult<T>.Fail(ApiFailureKind.Transport, null, "Couldn't reach the Miravex server.");
+            return ApiResult<T>.Fail(ApiFailureKind.Network, null, "Couldn't reach the Miravex server.");
         }
         catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             // A timeout from HttpClient surfaces as TaskCanceledException with the caller's token
             // untouched, so it is reported as a transport failure. Cancellation requested by the
             // caller is not caught and propagates.
-            return ApiResult<T>.Fail(ApiFailureKind.Transport, null, "The Miravex server took too long to respond.");
+            return ApiResult<T>.Fail(ApiFailureKind.Network, null, "The Miravex server took too long to respond.");
         }
 
         // The response is disposed on every path once the body has been read.

@@ -23,11 +23,17 @@ public interface IMessagingEnvironment
     /// <summary>Current in-app notification preferences; null when never loaded.</summary>
     PreferencesSnapshot? Preferences();
 
-    /// <summary>Timestamp of the last promotional channel shown, and the last announcement channel shown.</summary>
-    (DateTimeOffset? lastPromotionUtc, DateTimeOffset? lastAnnouncementUtc) LastPromotions();
+    /// <summary>When a promotion was last shown in the app, and when as a Windows notification.</summary>
+    (DateTimeOffset? InApp, DateTimeOffset? Windows) LastPromotions();
 
     /// <summary>Signed account session credential; null when there is none.</summary>
     string? AccountSession();
+
+    /// <summary>Reminder outcomes recorded by the app and not yet sent to the server.</summary>
+    IReadOnlyList<ReminderEventDto> PendingReminderEvents();
+
+    /// <summary>Called once the server has taken the reminder events with these ids.</summary>
+    void ReminderEventsSent(IReadOnlyCollection<string> eventIds);
 }
 
 /// <summary>Delivery channel identifiers.</summary>
@@ -128,5 +134,5 @@ public enum SyncResult
 
     NotDue,
 
-    Failed
+    RetryLater
 }

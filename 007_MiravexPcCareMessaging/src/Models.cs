@@ -21,8 +21,8 @@ public sealed record PreferencesSnapshot(
     bool AllPromotionsOff,
     DateTimeOffset? WindowsConsentAt,
     DateTimeOffset ChangedAt,
-    AgreementSnapshot Agreement,
-    OffersChoiceSnapshot OffersChoice,
+    AgreementSnapshot? Agreement,
+    OffersChoiceSnapshot? OffersChoice,
     PromoPreferenceSnapshot? PromoPreference = null,
     StartupSnapshot? Startup = null,
     ReminderSettingsSnapshot? Reminders = null);
@@ -49,3 +49,33 @@ public sealed record StartupSnapshot(
 public sealed record CleanupRemindersSnapshot(
     [property: JsonPropertyName("mode")] string Mode,
     [property: JsonPropertyName("times")] IReadOnlyList<string> Times);
+
+/// <summary>The legal documents accepted on this PC and when, as reported to the server.</summary>
+public sealed record AgreementSnapshot(
+    [property: JsonPropertyName("licenseAgreementVersion")] string? LicenseAgreementVersion,
+    [property: JsonPropertyName("termsVersion")] string? TermsVersion,
+    [property: JsonPropertyName("privacyPolicyVersion")] string? PrivacyPolicyVersion,
+    [property: JsonPropertyName("acceptedAt")] DateTimeOffset? AcceptedAt,
+    [property: JsonPropertyName("refundPolicyVersion")] string? RefundPolicyVersion);
+
+/// <summary>The offers choice: whether offers are on, when and where it was chosen, and the wording shown.</summary>
+public sealed record OffersChoiceSnapshot(
+    [property: JsonPropertyName("enabled")] bool Enabled,
+    [property: JsonPropertyName("chosenAt")] DateTimeOffset ChosenAt,
+    [property: JsonPropertyName("wordingVersion")] string WordingVersion,
+    [property: JsonPropertyName("source")] string Source);
+
+/// <summary>The reminder settings view sent as <c>reminders</c>.</summary>
+public sealed record ReminderSettingsSnapshot(
+    [property: JsonPropertyName("optionalOff")] bool OptionalOff,
+    [property: JsonPropertyName("cleanupReminders")] CleanupRemindersSnapshot CleanupReminders,
+    [property: JsonPropertyName("trialNoticesPerDay")] int TrialNoticesPerDay,
+    [property: JsonPropertyName("supportReminders")] bool SupportReminders,
+    [property: JsonPropertyName("doNotDisturb")] DoNotDisturbSnapshot? DoNotDisturb,
+    [property: JsonPropertyName("hidePaidOffers")] bool HidePaidOffers);
+
+/// <summary>Whether do-not-disturb is on, what turned it on, and when.</summary>
+public sealed record DoNotDisturbSnapshot(
+    [property: JsonPropertyName("on")] bool On,
+    [property: JsonPropertyName("source")] string? Source,
+    [property: JsonPropertyName("changedAt")] DateTimeOffset? ChangedAt);
