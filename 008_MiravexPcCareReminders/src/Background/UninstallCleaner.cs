@@ -7,7 +7,7 @@ using Miravex.PcCare.Scheduling;
 namespace Miravex.PcCare.Reminders.Background;
 
 /// <summary>
-/// Cleans up Smart Care Reminders when the app is uninstalled or reset.
+/// Cleans up Miravex PC Care's reminders when the app is uninstalled or reset.
 /// </summary>
 public sealed class UninstallCleaner
 {

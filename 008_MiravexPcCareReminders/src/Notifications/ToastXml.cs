@@ -20,8 +20,9 @@ public sealed record NotificationRequest(
     string? Detail,
     string LaunchUri,
     IReadOnlyList<NotificationAction> Actions,
-    bool Silent,
-    DateTimeOffset ExpiresAt);
+    DateTimeOffset ExpiresAt,
+    bool Silent = false,
+    bool RequireInteraction = false);
 
 /// <summary>
 /// Toast XML whose body click and action buttons launch their URIs by protocol activation; a dismiss action
@@ -46,6 +47,11 @@ public static class ToastXml
             new XAttribute("launch", request.LaunchUri),
             new XAttribute("activationType", "protocol"),
             new XElement("visual", visual));
+        // a reminder toast stays on screen until the person acts on it.
+        if (request.RequireInteraction)
+        {
+            toast.SetAttributeValue("scenario", "reminder");
+        }
 
         if (request.Actions.Count > 0)
         {

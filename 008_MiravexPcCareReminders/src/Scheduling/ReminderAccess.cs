@@ -6,11 +6,13 @@ namespace Miravex.PcCare.Reminders.Scheduling;
 public enum ReminderAccess
 {
     /// <summary>
-    /// Uncertain is kept apart from Expired so unconfirmed access is not treated as lapsed.
+    /// Undecided is kept apart from Expired so unconfirmed access is not treated as lapsed.
     /// </summary>
     Trial,
-    Paid,
+    Subscribed,
     Expired,
     NotActivated,
-    Uncertain,
+    Undecided,
+    SignedOut,
+    Offline,
 }

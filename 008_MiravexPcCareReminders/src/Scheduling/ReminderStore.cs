@@ -121,6 +121,15 @@ public sealed class ReminderStore(
         Record(ReminderCategory.Support, channel, "turned_off");
     }
 
+    /// <summary>A cleanup was done: the rest of today's cleanup reminders stay quiet.</summary>
+    public void MarkCleanupDone() =>
+        _ledger.Update(l => l with { CleanupDoneOn = DateOnly.FromDateTime(_time.GetLocalNow().DateTime) });
+
+    /// <summary>The in-app subscription message was shown for this trial end, so the trial-ended
+    /// notice does not repeat it.</summary>
+    public void MarkLockMessageShown(DateTimeOffset trialEndsAt) =>
+        _ledger.Update(l => l with { LockMessageShownFor = trialEndsAt });
+
     /// <summary>Drops outbox events the delivery agent synced, by id (SPEC.md R13).</summary>
     public void RemoveSent(IReadOnlyCollection<string> eventIds) =>
         _ledger.Update(l => l with { Outbox = [.. l.Outbox.Where(e => !eventIds.Contains(e.EventId))] });

@@ -1,4 +1,6 @@
+using Miravex.PcCare.Core.Configuration;
 using Miravex.PcCare.Reminders.Notifications;
+using Miravex.PcCare.Reminders.Upgrade;
 
 namespace Miravex.PcCare.Reminders.Scheduling;
 
@@ -55,8 +57,8 @@ public static class ReminderNotifications
     public static NotificationRequest Cleanup(DateTimeOffset now) => new(
         "cleanup-reminder", "cleanup",
         ReminderTexts.CleanupTitle, ReminderTexts.CleanupBody,
-        Attribution: null,
-        AppLaunchActionId: "miravex-pccare://review-cleanup",
+        Detail: null,
+        LaunchUri: "miravex-pccare://review-cleanup",
         Actions:
         [
             new NotificationAction(ReminderTexts.ReviewCleanup, "miravex-pccare://review-cleanup"),
@@ -68,14 +70,14 @@ public static class ReminderNotifications
         ExpiresAt: now.Add(ReminderPolicy.SlotWindow));
 
     /// <summary>
-    /// Attribution carries the local end time line.
+    /// Detail carries the local end time line.
     /// </summary>
     public static NotificationRequest TrialCountdown(DateTimeOffset trialEndsAt, DateTimeOffset now,
         TimeZoneInfo zone) => new(
         "trial-countdown", "trial",
         ReminderPolicy.TrialCountdownTitle(trialEndsAt, now), ReminderTexts.TrialSubscribeLine,
         ReminderTexts.TrialEndsAtLine(trialEndsAt, zone),
-        AppLaunchActionId: "miravex-pccare://premium",
+        LaunchUri: "miravex-pccare://premium",
         Actions:
         [
             new NotificationAction(ReminderTexts.SeePlans, "miravex-pccare://premium"),
@@ -88,8 +90,8 @@ public static class ReminderNotifications
     public static NotificationRequest TrialEnded(DateTimeOffset now) => new(
         "trial-ended", "trial",
         ReminderTexts.TrialEndedTitle, ReminderTexts.TrialEndedBody,
-        Attribution: null,
-        AppLaunchActionId: "miravex-pccare://premium",
+        Detail: null,
+        LaunchUri: "miravex-pccare://premium",
         Actions:
         [
             new NotificationAction(ReminderTexts.Subscribe, "miravex-pccare://premium"),
@@ -104,8 +106,8 @@ public static class ReminderNotifications
     public static NotificationRequest Support(string phone, DateTimeOffset now) => new(
         "support-reminder", "support",
         ReminderTexts.SupportTitle, ReminderTexts.SupportBody(phone),
-        Attribution: null,
-        AppLaunchActionId: "miravex-pccare://support",
+        Detail: null,
+        LaunchUri: "miravex-pccare://support",
         Actions:
         [
             new NotificationAction(ReminderTexts.ViewSupportDetails, "miravex-pccare://support"),
@@ -115,4 +117,25 @@ public static class ReminderNotifications
         ],
         RequireInteraction: true,
         ExpiresAt: now.AddHours(12));
+
+    /// <summary>
+    /// The subscription offer as a Windows notification, in the same words and with the same price
+    /// line as the in-app offer.
+    /// </summary>
+    public static NotificationRequest Subscription(ProductConfiguration product, DateTimeOffset now)
+    {
+        UpgradeOffer offer = UpgradeOffers.Subscription(product);
+        return new(
+            "subscription-reminder", NotificationGroups.Upgrade,
+            offer.Title, offer.Body,
+            offer.PriceDisclosure,
+            LaunchUri: "miravex-pccare://premium",
+            Actions:
+            [
+                new NotificationAction(offer.PrimaryButton, "miravex-pccare://premium"),
+                new NotificationAction(ReminderTexts.Dismiss, "system:dismiss"),
+                new NotificationAction(ReminderTexts.Settings, "miravex-pccare://settings/offers"),
+            ],
+            ExpiresAt: now.AddDays(1));
+    }
 }

@@ -9,7 +9,7 @@ public enum FeatureDialogKind
     /// <summary>
     /// Callers branch only on these three values, never on the plan itself.
     /// </summary>
-    Unlocked,
+    Proceed,
     Offer,
     Neutral,
 }

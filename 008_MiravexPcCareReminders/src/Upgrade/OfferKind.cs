@@ -35,4 +35,10 @@ public enum OfferKind
     /// A limited-time offer of either kind, for a specific date range.
     /// </summary>
     Campaign,
+
+    /// <summary>
+    /// A critical notice: like an offer that hands off to checkout, the dialog
+    /// puts focus on its calmer button.
+    /// </summary>
+    Critical,
 }

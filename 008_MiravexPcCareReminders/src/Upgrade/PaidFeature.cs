@@ -7,5 +7,5 @@ public enum PaidFeature
 {
     ScheduledCleanup,
     LowStorageAlerts,
-    MaintenanceHistory,
+    HistoryAndActivity,
 }

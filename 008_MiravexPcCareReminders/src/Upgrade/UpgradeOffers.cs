@@ -10,9 +10,9 @@ public sealed record CampaignContent(
     string CampaignId,
     string Title,
     string Body,
-    string PrimaryLabel,
-    string Destination,
-    string DismissLabel,
+    string? PrimaryLabel,
+    string? Destination,
+    string? DismissLabel,
     bool IsTest);
 
 /// <summary>
@@ -78,7 +78,7 @@ public static class UpgradeOffers
             PaidFeature.LowStorageAlerts => (
                 "Get low-storage alerts",
                 "Choose how much free space you want to keep, and PC Care will let you know with a Windows notification when a drive drops below it. Low-storage alerts need an active trial or subscription."),
-            PaidFeature.MaintenanceHistory => (
+            PaidFeature.HistoryAndActivity => (
                 "See your maintenance history",
                 "Review every scan and cleanup on this PC and export the list to a spreadsheet. Maintenance history needs an active trial or subscription."),
             _ => throw new ArgumentOutOfRangeException(nameof(feature), feature, null),

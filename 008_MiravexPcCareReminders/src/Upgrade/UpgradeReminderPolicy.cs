@@ -19,26 +19,26 @@ public static class UpgradeReminderPolicy
     /// Checks run in order and the first match wins, so a disabled channel reports Disabled even
     /// when it is also too soon.
     /// </summary>
-    public static ReminderDecision InApp(UpgradeReminderState state, DateTimeOffset now)
+    public static UpgradeReminderDecision InApp(UpgradeReminderState state, DateTimeOffset now)
     {
-        if (!state.InAppRemindersEnabled) return ReminderDecision.Disabled;
-        if (Within(state.LastInAppReminderAt, now, InAppInterval)) return ReminderDecision.TooSoon;
+        if (!state.InAppRemindersEnabled) return UpgradeReminderDecision.Disabled;
+        if (Within(state.LastInAppReminderAt, now, InAppInterval)) return UpgradeReminderDecision.TooSoon;
         // Example: with a Windows reminder 20 hours ago and the last in-app reminder 8 days ago,
         // the result is OtherChannelRecently.
-        if (Within(state.LastWindowsReminderAt, now, CrossChannelGap)) return ReminderDecision.OtherChannelRecently;
-        return ReminderDecision.Show;
+        if (Within(state.LastWindowsReminderAt, now, CrossChannelGap)) return UpgradeReminderDecision.OtherChannelRecently;
+        return UpgradeReminderDecision.Show;
     }
 
     /// <summary>
     /// Same order as InApp with the shorter 3-day interval; this channel is off by default, so it
     /// answers Disabled until the user opts in.
     /// </summary>
-    public static ReminderDecision Windows(UpgradeReminderState state, DateTimeOffset now)
+    public static UpgradeReminderDecision Windows(UpgradeReminderState state, DateTimeOffset now)
     {
-        if (!state.WindowsRemindersEnabled) return ReminderDecision.Disabled;
-        if (Within(state.LastWindowsReminderAt, now, WindowsInterval)) return ReminderDecision.TooSoon;
-        if (Within(state.LastInAppReminderAt, now, CrossChannelGap)) return ReminderDecision.OtherChannelRecently;
-        return ReminderDecision.Show;
+        if (!state.WindowsRemindersEnabled) return UpgradeReminderDecision.Disabled;
+        if (Within(state.LastWindowsReminderAt, now, WindowsInterval)) return UpgradeReminderDecision.TooSoon;
+        if (Within(state.LastInAppReminderAt, now, CrossChannelGap)) return UpgradeReminderDecision.OtherChannelRecently;
+        return UpgradeReminderDecision.Show;
     }
 
     /// <summary>

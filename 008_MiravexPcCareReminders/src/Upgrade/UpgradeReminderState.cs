@@ -53,7 +53,7 @@ public sealed record UpgradeReminderState
 }
 
 /// <summary>Whether a reminder may show, and if not, why.</summary>
-public enum ReminderDecision
+public enum UpgradeReminderDecision
 {
     /// <summary>
     /// Every check passed and the reminder may appear.
