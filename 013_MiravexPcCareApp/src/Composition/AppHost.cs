@@ -150,9 +150,7 @@ public static class AppHost
         services.AddSingleton(_ => new LockedJsonFile<SecurityState>(paths.SecurityFile));
         services.AddSingleton(sp => new SecurityOperationGate(
             sp.GetRequiredService<LockedJsonFile<SecurityState>>(),
-            sp.GetRequiredService<IProcessLiveness>(),
-            null,
-            "Local\\EvlaNo-Maintenance"));
+            sp.GetRequiredService<IProcessLiveness>()));
         // ISecurityActivity resolves to the same gate instance rather than a second registration.
         // Two gates would each track their own state, and the reminder service would not see a
         // scan that is running.
@@ -202,7 +200,7 @@ public static class AppHost
         // Environment.ProcessPath can be null. The fallback assumes the executable sits in the
         // base directory under this name, and both the scheduled task and the startup entry launch
         // that path.
-        var exePath = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "EvlaNo.exe");
+        var exePath = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "Miravex.PcCare.App.exe");
         services.AddSingleton<INotificationSender, WindowsToastSender>();
         services.AddSingleton<IAppRegistration>(_ => new AppRegistration(
             exePath, Path.Combine(AppContext.BaseDirectory, "Assets", "Logo.png"), "Software\\Classes"));
@@ -420,9 +418,9 @@ public static class AppHost
 
         // Version.ToString(3) throws if the version has fewer than three components;
         // CurrentVersion's fallback of 1.0.0 always has three.
-        client.DefaultRequestHeaders.UserAgent.Add(new System.Net.Http.Headers.ProductInfoHeaderValue("EvlaNo", version.ToString(3)));
+        client.DefaultRequestHeaders.UserAgent.Add(new System.Net.Http.Headers.ProductInfoHeaderValue("MiravexPcCare", version.ToString(3)));
         // The second product token carries only a comment, giving a User-Agent of the form
-        // "EvlaNo/2.1.0 (Windows)".
+        // "MiravexPcCare/2.1.0 (Windows)".
         client.DefaultRequestHeaders.UserAgent.Add(new System.Net.Http.Headers.ProductInfoHeaderValue("(Windows)"));
         return client;
     }

@@ -137,7 +137,7 @@ public sealed class MessagingEnvironment : IMessagingEnvironment
     public string Plan() => _plan.ReportedPlan;
     public bool WindowsNotificationsAllowed()
     {
-        try { return _notifications.GetAvailability() == NotificationAvailability.Ready; }
+        try { return _notifications.GetAvailability() == NotificationAvailability.Allowed; }
         catch (Exception ex) when (ex is InvalidOperationException or System.Runtime.InteropServices.COMException) { return false; }
     }
 
@@ -168,16 +168,16 @@ public sealed class MessagingEnvironment : IMessagingEnvironment
 
         return new PreferencesSnapshot(
             reminders.InAppRemindersEnabled, reminders.WindowsRemindersEnabled, reminders.AllOff,
-            AppRemindersEnablementChangedAt: reminders.WindowsRemindersEnabled ? reminders.WindowsConsentAt : null,
-            PreferencesChangedAt: preferencesChanged,
+            WindowsConsentAt: reminders.WindowsRemindersEnabled ? reminders.WindowsConsentAt : null,
+            ChangedAt: preferencesChanged,
             Agreement: agreement.AcceptedAt is null ? null : new AgreementSnapshot(agreement.LicenseAgreementVersion, agreement.TermsVersion, agreement.PrivacyPolicyVersion, agreement.AcceptedAt, agreement.RefundPolicyVersion),
-            WindowsOffers: agreement.WindowsOffers is { } offers ? new OffersChoiceSnapshot(offers.Enabled, offers.ChosenAt, offers.WordingVersion, offers.Source) : null,
-            Promo: agreement.Promo is { } promo ? new PromoPreferenceSnapshot(promo.Enabled, promo.Preselected, promo.Changed, promo.SupportOffers, promo.WordingVersion, promo.Source, promo.DecidedAt) : null,
+            OffersChoice: agreement.WindowsOffers is { } offers ? new OffersChoiceSnapshot(offers.Enabled, offers.ChosenAt, offers.WordingVersion, offers.Source) : null,
+            PromoPreference: agreement.Promo is { } promo ? new PromoPreferenceSnapshot(promo.Enabled, promo.Preselected, promo.Changed, promo.SupportOffers, promo.WordingVersion, promo.Source, promo.DecidedAt) : null,
             Startup: startup?.Enabled is { } on && startup.ChangedAt is { } startupAt ? new StartupSnapshot(on, startup.Source ?? "unknown", startupAt) : null,
-            ReminderSettings: new ReminderSettingsSnapshot(
+            Reminders: new ReminderSettingsSnapshot(
                 OptionalOff: schedule.OptionalOff,
                 CleanupReminders: new CleanupRemindersSnapshot(
-                    schedule.CleanupMode switch { Reminders.Scheduling.CleanupReminderMode.Off => "off", Reminders.Scheduling.CleanupReminderMode.Once => "once", _ => "up_to_three" },
+                    schedule.CleanupMode switch { Reminders.Scheduling.CleanupReminderMode.Off => "off", Reminders.Scheduling.CleanupReminderMode.OnceDaily => "once", _ => "up_to_three" },
                     schedule.EffectiveCleanupTimes.Select(t => t.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture)).ToList()),
                 TrialNoticesPerDay: Math.Clamp(schedule.TrialNoticesPerDay, 1, 2),
                 SupportReminders: supportReminders,
@@ -192,4 +192,14 @@ public sealed class MessagingEnvironment : IMessagingEnvironment
     }
 
     public string? AccountSession() => _account.SessionToken;
+
+    /// <summary>The reminder outcomes waiting in the ledger's outbox, in the server's snake_case names.</summary>
+    public IReadOnlyList<ReminderEventDto> PendingReminderEvents() =>
+        _schedule.Ledger.Outbox.Select(e => new ReminderEventDto(
+            e.EventId,
+            System.Text.Json.JsonNamingPolicy.SnakeCaseLower.ConvertName(e.Category.ToString()),
+            System.Text.Json.JsonNamingPolicy.SnakeCaseLower.ConvertName(e.Channel.ToString()),
+            e.Outcome, e.Reason, e.At)).ToList();
+
+    public void ReminderEventsSent(IReadOnlyCollection<string> eventIds) => _schedule.RemoveSent(eventIds);
 }

@@ -7,6 +7,6 @@ public enum PlanState { NotActivated, Trial, Paid, Expired, RegisteredElsewhere,
 public enum OutcomeTone { Neutral, Good, Attention, Problem }
 
 /// <summary>
-/// None is the default for an unset scan state.
+/// Idle is the default for an unset scan state.
 /// </summary>
-public enum ScanOperationState { None, Starting, Running, Completed, Failed, OutcomeUnavailable, Cancelled }
+public enum ScanOperationState { Idle, Starting, Running, Completed, Failed, OutcomeUnavailable, Cancelled }

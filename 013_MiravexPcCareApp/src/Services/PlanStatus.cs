@@ -17,7 +17,7 @@ namespace Miravex.PcCare.App.Services;
 /// </summary>
 public sealed class PlanStatus : ObservableObject
 {
-    public const string TrialOfferTitle = "Try all EvlaNo features free for 7 days.";
+    public const string TrialOfferTitle = "Try all Miravex PC Care features free for 7 days.";
 
     public const string TrialOfferText =
         "No card required. After 7 days, a subscription is required to continue using the " +
@@ -154,7 +154,7 @@ public sealed class PlanStatus : ObservableObject
     public string LockMessage => State switch
     {
         PlanState.Expired =>
-            "Subscribe to continue using EvlaNo's tools. Your settings have been saved.",
+            "Subscribe to continue using Miravex PC Care's tools. Your settings have been saved.",
         PlanState.RegisteredElsewhere =>
             "Each account covers one registered PC. Use a separate account for this computer, or " +
             "contact support if you are replacing your licensed PC.",
@@ -200,7 +200,7 @@ public sealed class PlanStatus : ObservableObject
     public async Task RefreshAsync(CancellationToken cancellationToken)
     {
         // Without a credential there is nothing to ask, and a current subscriber needs no startup
-        // check. _lastCheck is cleared so an old Offline result can't force Unknown.
+        // check. _lastCheck is cleared so an old failed check can't force Unknown.
         if (!_license.HasCredential || _license.Current.IsSubscriber)
         {
             _lastCheck = null;
@@ -218,7 +218,7 @@ public sealed class PlanStatus : ObservableObject
         catch (Exception ex) when (ex is OperationCanceledException or HttpRequestException or IOException)
         {
             _log.Info($"Subscription check at startup didn't finish ({ex.GetType().Name}).");
-            _lastCheck = SubscriptionStatus.Offline;
+            _lastCheck = SubscriptionStatus.Unknown;
         }
         finally
         {
@@ -248,7 +248,7 @@ public sealed class PlanStatus : ObservableObject
             _license.ClockRolledBack ? PlanState.Unknown :
             trialLapsed && view.Status is not ("subscription_inactive" or "canceled") ? PlanState.Expired :
             _license.HasCredential &&
-            _lastCheck is SubscriptionStatus.ServerError or SubscriptionStatus.Offline ? PlanState.Unknown :
+            _lastCheck is SubscriptionStatus.Unknown ? PlanState.Unknown :
             view.AccessEnded && _license.HasCredential &&
             LastKnownActiveStatuses.Contains(view.Status ?? "", StringComparer.OrdinalIgnoreCase) ? PlanState.Unknown :
             view.AccessEnded ? PlanState.Expired :

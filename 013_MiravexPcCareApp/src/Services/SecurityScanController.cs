@@ -361,8 +361,8 @@ public sealed partial class SecurityScanController : ObservableObject
             // result is shown on its own.
             var stateText = launch.Kind switch
             {
-                MrtLaunchKind.Completed when launch.Run is { IsComplete: true } => ScanOperationState.Completed,
-                MrtLaunchKind.LaunchFailed or MrtLaunchKind.Cancelled => ScanOperationState.Failed,
+                MrtLaunchKind.Closed when launch.Run is { IsComplete: true } => ScanOperationState.Completed,
+                MrtLaunchKind.CouldNotStart or MrtLaunchKind.Declined => ScanOperationState.Failed,
                 _ => ScanOperationState.OutcomeUnavailable,
             };
 
@@ -401,14 +401,14 @@ public sealed partial class SecurityScanController : ObservableObject
     /// </summary>
     /// <param name="kind">The kind of scan to start.</param>
     /// <param name="folder">
-    /// The folder to scan. Used only for <see cref="DefenderScanKind.CustomFolder"/>;
+    /// The folder to scan. Used only for <see cref="DefenderScanKind.Folder"/>;
     /// when that is left empty, a folder picker opens.
     /// </param>
     /// <param name="withApproval">
     /// Whether the scan runs with administrator approval. A full scan started
     /// this way is not confirmed again.
     /// </param>
-    public async Task ScanAsync(DefenderScanKind kind, string? folder, bool withApproval)
+    public async Task ScanAsync(DefenderScanKind kind, string? folder = null, bool withApproval = false)
     {
         if (!CanStart)
         {
@@ -421,7 +421,7 @@ public sealed partial class SecurityScanController : ObservableObject
 
         // A retry with approval repeats a request already confirmed, so only the first request
         // asks.
-        if (kind == DefenderScanKind.FullScan && !withApproval)
+        if (kind == DefenderScanKind.Full && !withApproval)
         {
             var confirmed = _dialogs.Confirm(
                 "Start a full scan?",
@@ -436,7 +436,7 @@ public sealed partial class SecurityScanController : ObservableObject
         }
 
         // An empty folder string is not null and skips the picker; only null opens it.
-        if (kind == DefenderScanKind.CustomFolder && folder is null)
+        if (kind == DefenderScanKind.Folder && folder is null)
         {
             folder = _dialogs.PickFolder("Choose a folder for Microsoft Defender to scan");
             // Cancelling the picker returns before any state changes, so nothing is shown as
@@ -454,8 +454,8 @@ public sealed partial class SecurityScanController : ObservableObject
 
         var label = kind switch
         {
-            DefenderScanKind.QuickScan => "a quick scan",
-            DefenderScanKind.FullScan => "a full scan",
+            DefenderScanKind.Quick => "a quick scan",
+            DefenderScanKind.Full => "a full scan",
             _ => $"a scan of {folder}",
         };
 
@@ -468,7 +468,7 @@ public sealed partial class SecurityScanController : ObservableObject
                 folder,
                 withApproval,
                 CancellationToken.None,
-                onStarted: () => OnUi(MarkRunning));
+                toolStarted: () => OnUi(MarkRunning));
 
             ShowScanOutcome(outcome);
         }
@@ -680,10 +680,10 @@ public sealed partial class SecurityScanController : ObservableObject
 
         var (state, tone) = outcome.Kind switch
         {
-            ScanOutcomeKind.Clean => (ScanOperationState.Completed, OutcomeTone.Good),
-            ScanOutcomeKind.CompletedWithActionRequired
-                or ScanOutcomeKind.UnresolvedDetections => (ScanOperationState.Completed, OutcomeTone.Attention),
-            ScanOutcomeKind.ScanFailed => (ScanOperationState.Failed, OutcomeTone.Problem),
+            ScanOutcomeKind.NoThreatsReported => (ScanOperationState.Completed, OutcomeTone.Good),
+            ScanOutcomeKind.CompletedNeedsAttention
+                or ScanOutcomeKind.ThreatsReported => (ScanOperationState.Completed, OutcomeTone.Attention),
+            ScanOutcomeKind.CouldNotStart => (ScanOperationState.Failed, OutcomeTone.Problem),
             _ => (ScanOperationState.OutcomeUnavailable, OutcomeTone.Neutral),
         };
 

@@ -56,7 +56,7 @@ public sealed class SupportDirectory : ObservableObject
 
     public string Scope => string.IsNullOrWhiteSpace(current.Scope)
                                        ? "Help with installing, signing in, your subscription and using " +
-                                         "EvlaNo's tools."
+                                         "Miravex PC Care's tools."
                                        : current.Scope;
 
     /// <summary>"Support is included" or the additional-fee label, as the server said, and nothing else (AC 5.2.3).</summary>

@@ -56,10 +56,13 @@ public sealed class UpgradePromptPresenter
     }
 
     /// <summary>
-    /// Nothing is shown after a manual cleanup; this completes at once.
+    /// Nothing is shown after a manual cleanup; the rest of today's cleanup reminders stay quiet.
     /// </summary>
     public Task AfterManualCleanupAsync(CleanupResult result, Func<bool> isIdle)
-        => Task.CompletedTask;
+    {
+        _schedule.MarkCleanupDone();
+        return Task.CompletedTask;
+    }
 
     /// <summary>
     /// For an expired licence, shows one open campaign or else the subscription message while
@@ -91,6 +94,11 @@ public sealed class UpgradePromptPresenter
             if (offer is not null && isIdle() && _plan.IsExpired)
             {
                 await ShowAsync(offer);
+                // The trial-ended notice doesn't repeat what this message has just said.
+                if (_plan.IsTrialExpired && _plan.TrialEndsAt is { } ends)
+                {
+                    _schedule.MarkLockMessageShown(ends);
+                }
             }
         }
         catch (Exception ex) when (ex is IOException or TimeoutException or InvalidOperationException)

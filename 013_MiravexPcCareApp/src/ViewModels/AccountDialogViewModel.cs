@@ -10,7 +10,7 @@ namespace Miravex.PcCare.App.ViewModels;
 /// </summary>
 public sealed class AccountDialogViewModel : ObservableObject
 {
-	public const string RegisterTitle = "Try all EvlaNo features free for 7 days.";
+	public const string RegisterTitle = "Try all Miravex PC Care features free for 7 days.";
 	public const string RegisterDescription = "No card required. After 7 days, a subscription is required to continue using the app's tools. One user account covers one registered PC.";
 	public const string RegisterButton = "Create account";
 	public const string NotNowText = "Not now";

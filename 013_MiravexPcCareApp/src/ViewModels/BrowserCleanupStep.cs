@@ -1,5 +1,3 @@
-using Miravex.PcCare.Cleanup.Browsers;
-using Miravex.PcCare.Cleanup.History;
 using Miravex.PcCare.Diagnostics;
 using Miravex.PcCare.Security;
 

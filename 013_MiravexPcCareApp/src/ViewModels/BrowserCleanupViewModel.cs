@@ -753,7 +753,7 @@ public sealed partial class BrowserCleanupViewModel : PageViewModel
                 continue;
             }
 
-            foreach (CategoryResult outcome in profile.Categories)
+            foreach (Browsers.CategoryResult outcome in profile.Categories)
             {
                 string category = outcome.Category switch
                 {
@@ -770,7 +770,7 @@ public sealed partial class BrowserCleanupViewModel : PageViewModel
             }
         }
 
-        List<CategoryResult> all = report.Profiles.SelectMany(p => p.Categories).ToList();
+        List<Browsers.CategoryResult> all = report.Profiles.SelectMany(p => p.Categories).ToList();
         int failed = all.Count(c => c.Outcome == CleanupOutcome.Failed);
         // A skipped profile has a SkippedReason and no per-category results. It is counted once
         // here so it still shows in the totals. For example, one skipped profile plus two skipped
@@ -797,7 +797,7 @@ public sealed partial class BrowserCleanupViewModel : PageViewModel
     private static string OutcomeText(CleanupOutcome outcome) => outcome switch
     {
         CleanupOutcome.Completed => "Completed",
-        CleanupOutcome.Partial => "Partially completed",
+        CleanupOutcome.PartiallyCompleted => "Partially completed",
         CleanupOutcome.Skipped => "Skipped",
         _ => "Failed",
     };

@@ -157,7 +157,7 @@ public sealed class HistoryViewModel : PageViewModel
         {
             "scan" => entries.Where(e => e.Kind == HistoryEntryKind.Scan),
             "cleanup" => entries.Where(e => e.FreedSpace),
-            "scheduled" => entries.Where(e => e.Kind is HistoryEntryKind.ScheduledCheck or HistoryEntryKind.ScheduledCleanup),
+            "scheduled" => entries.Where(e => e.Kind is HistoryEntryKind.ScheduledRunSkipped or HistoryEntryKind.ScheduledCleanup),
             _ => entries,
         };
 
@@ -170,7 +170,7 @@ public sealed class HistoryViewModel : PageViewModel
         // The full row set above stays the source of truth for filtering; the page
         // below is only what's currently on screen, so a long history doesn't have
         // to be rendered all at once.
-        Page.Reset(Rows, resetToFirst: true);
+        Page.Reset(Rows, firstPage: true);
 
         Selected = Rows.FirstOrDefault();
 

@@ -67,6 +67,9 @@ public sealed class MainViewModel : ObservableObject
         // A page asks to be shown by naming its type; the shell finds the page and switches to it.
         navigation.Requested += (_, type) => Navigate(Pages.First(p => p.GetType() == type));
         settingsHelp.UpdateAvailable += (_, message) => UpdateBanner = message;
+        // The subscription page explains a PC registered elsewhere and offers the way on, so the shell
+        // brings it up wherever the answer arrived.
+        subscription.RegisteredElsewhere += (_, _) => Navigate(subscription);
 
         NavigateToIndexCommand = new RelayCommand(p =>
         {

@@ -348,7 +348,7 @@ public sealed class MessageCardViewModel : ObservableObject
         // The preference is turned off first, so any refresh triggered along the way already sees
         // promotions as not allowed.
         _reminders.TurnOffAllReminders();
-        _agreements.RecordOffersChoice(visible: false, source: "message");
+        _agreements.RecordOffersChoice(enabled: false, source: "message");
         _background.Sync();
         // Promotions already stored are withdrawn on this PC too, not just future ones.
         _messaging.WithdrawPromotionsLocally("preference_off");

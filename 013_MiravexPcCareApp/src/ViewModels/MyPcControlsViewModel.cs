@@ -69,7 +69,7 @@ public sealed class LevelCard : ObservableObject
         : "Unavailable";
 
     public string Explanation => PcControls.Explain(Status.Availability, Status.Detail);
-    public bool HasExplanation => Status.Availability != ControlAvailability.Supported && Explanation.Length > 0;
+    public bool HasExplanation => Status.Availability != ControlAvailability.Available && Explanation.Length > 0;
 
     /// <summary>The slider. Changes land in the device a beat after the hand stops moving.</summary>
     public int Level

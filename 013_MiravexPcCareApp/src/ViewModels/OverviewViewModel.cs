@@ -167,7 +167,7 @@ public sealed class OverviewViewModel : PageViewModel
         : _plan.LockMessage;
     public string TrialEndedText => "Your 7-day trial ended"
         + (_license.View.TrialEndsAt is { } trialEnd ? " on " + Format.ShortDate(trialEnd) : "")
-        + ". Subscribe to continue using EvlaNo's tools. Your settings have been saved, and nothing was charged.";
+        + ". Subscribe to continue using Miravex PC Care's tools. Your settings have been saved, and nothing was charged.";
     public ICommand ViewPlansCommand { get; }
     public ICommand DismissTrialNoticeCommand { get; }
 
@@ -434,7 +434,7 @@ public sealed class OverviewViewModel : PageViewModel
         }
         // The list keeps the page the user was on when history changes, instead of jumping back to
         // the first page.
-        Recent.Reset(activity, restoreCurrentPage: true);
+        Recent.Reset(activity);
         Raise(nameof(HasRecent), nameof(HasNoRecent));
     }
 
@@ -510,9 +510,9 @@ public sealed class OverviewViewModel : PageViewModel
     /// </summary>
     internal static (string Headline, string Detail) Describe(DefenderStatus status)
     {
-        if (status.Availability is DefenderAvailability.NotInstalled or DefenderAvailability.Unavailable)
+        if (status.Availability is DefenderAvailability.NotRunning or DefenderAvailability.Unavailable)
         {
-            return ("Not available", status.Availability == DefenderAvailability.NotInstalled
+            return ("Not available", status.Availability == DefenderAvailability.NotRunning
                 ? "Microsoft Defender isn't your active antivirus on this PC."
                 : "Microsoft Defender's status couldn't be read.");
         }

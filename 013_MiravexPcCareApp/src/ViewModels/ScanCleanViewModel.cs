@@ -462,13 +462,21 @@ public sealed class ScanCleanViewModel : PageViewModel
         {
             result = await _cleanup.ExecuteAsync(request, progress, cts.Token);
         }
+        catch (Core.Entitlements.ToolsLockedException)
+        {
+            // The engine's own plan check refused before anything was touched, so the reviewed list
+            // is shown again unchanged.
+            Stage = ScanStage.Results;
+            _status.Announce("Cleanup needs an active trial or subscription. Nothing was deleted.");
+            return;
+        }
         finally
         {
             _cts = null;
         }
 
         ShowCleanupResult(result);
-        _history.Append(HistoryMapping.FromCleanup(result, HistoryEntryKind.Manual, _scan));
+        _history.Append(HistoryMapping.FromCleanup(result, HistoryEntryKind.ManualCleanup, _scan));
         Stage = ScanStage.Done;
         _status.Announce(ResultHeadline + " " + ResultDetail);
         // Not awaited, so the upgrade prompt never holds up this method. The callback lets the

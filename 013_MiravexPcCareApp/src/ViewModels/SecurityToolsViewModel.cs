@@ -79,13 +79,13 @@ public sealed class SecurityToolsViewModel : PageViewModel
         _log = log;
 
         QuickScanCommand = new AsyncRelayCommand(
-            () => Scans.ScanAsync(DefenderScanKind.QuickScan),
+            () => Scans.ScanAsync(DefenderScanKind.Quick),
             CanStartDefender);
         FullScanCommand = new AsyncRelayCommand(
-            () => Scans.ScanAsync(DefenderScanKind.FullScan),
+            () => Scans.ScanAsync(DefenderScanKind.Full),
             CanStartDefender);
         FolderScanCommand = new AsyncRelayCommand(
-            () => Scans.ScanAsync(DefenderScanKind.CustomScan),
+            () => Scans.ScanAsync(DefenderScanKind.Folder),
             CanStartDefender);
         UpdateDefinitionsCommand = new AsyncRelayCommand(() => Scans.UpdateAsync(), CanStartDefender);
         OpenWindowsSecurityCommand = new RelayCommand(Scans.OpenWindowsSecurity);
@@ -334,22 +334,22 @@ public sealed class SecurityToolsViewModel : PageViewModel
         // Both MRT reads run on the thread pool so file and log access doesn't block the UI
         // thread; the property sets after each await run back on the UI context.
         var info = await Task.Run(_mrt.GetInfo);
-        MrtAvailable = info.Availability == MrtAvailability.Installed;
+        MrtAvailable = info.Availability == MrtAvailability.Available;
         // The download link stays offered for an installed copy that looks outdated, not only when
         // MRT is missing.
         MrtShowDownload = info.Availability == MrtAvailability.NotInstalled || info.IsLikelyOutdated(DateTimeOffset.Now);
         MrtStatusText = info.Availability switch
         {
-            MrtAvailability.Installed => $"Installed: version {info.Version ?? "unknown"}" +
+            MrtAvailability.Available => $"Installed: version {info.Version ?? "unknown"}" +
                 (info.FileDate is { } d ? $" (file dated {d.LocalDateTime.ToString("d MMMM yyyy", CultureInfo.CurrentCulture)})" : "") + ".",
             MrtAvailability.NotInstalled => "Not installed on this PC.",
             _ => "Found, but not started.",
         };
         MrtNote = info.Availability switch
         {
-            MrtAvailability.Installed when info.IsLikelyOutdated(DateTimeOffset.Now) =>
+            MrtAvailability.Available when info.IsLikelyOutdated(DateTimeOffset.Now) =>
                 "Microsoft publishes a new version of MRT most months, usually through Windows Update, so a newer version is probably available. PC Care doesn't check which version is the latest.",
-            MrtAvailability.Installed =>
+            MrtAvailability.Available =>
                 "Microsoft publishes a new version of MRT most months, usually through Windows Update. PC Care doesn't check which version is the latest.",
             MrtAvailability.NotInstalled =>
                 "You can get it from Microsoft's official page. PC Care doesn't download or include it.",

@@ -185,7 +185,7 @@ public sealed class SettingsHelpViewModel : PageViewModel
 
         ThemeChoices =
         [
-            new("Match Windows", ThemePreference.System),
+            new("Match Windows", ThemePreference.MatchWindows),
             new("Light", ThemePreference.Light),
             new("Dark", ThemePreference.Dark)
         ];
@@ -242,8 +242,8 @@ public sealed class SettingsHelpViewModel : PageViewModel
             () => _account.IsSignedIn && !_isSavingAccount && _account.Profile?.AgeGroup is not null);
         SignInCommand = new RelayCommand(() => _subscription.SignInCommand.Execute(null));
         SignOutCommand = new RelayCommand(() => _subscription.SignOutCommand.Execute(null), () => _account.IsSignedIn);
-        OpenLicenseCommand = new RelayCommand(() => DocumentViewerDialog.Show(Core.Legal.LegalDocumentKind.License, null));
-        OpenTermsDocumentCommand = new RelayCommand(() => DocumentViewerDialog.Show(Core.Legal.LegalDocumentKind.TermsOfService, null));
+        OpenLicenseCommand = new RelayCommand(() => DocumentViewerDialog.Show(Core.Legal.LegalDocumentKind.LicenseAgreement, null));
+        OpenTermsDocumentCommand = new RelayCommand(() => DocumentViewerDialog.Show(Core.Legal.LegalDocumentKind.TermsAndConditions, null));
         OpenPrivacyDocumentCommand = new RelayCommand(() => DocumentViewerDialog.Show(Core.Legal.LegalDocumentKind.PrivacyPolicy, null));
         OpenRefundDocumentCommand = new RelayCommand(() => DocumentViewerDialog.Show(Core.Legal.LegalDocumentKind.RefundPolicy, null));
 
@@ -442,7 +442,7 @@ public sealed class SettingsHelpViewModel : PageViewModel
 
     public bool StartWithWindows
     {
-        get => _startup.State == Reminders.Startup.StartupState.Enabled;
+        get => _startup.State == Reminders.Startup.StartupState.On;
         set
         {
             Reminders.Startup.StartupState state;
@@ -463,9 +463,9 @@ public sealed class SettingsHelpViewModel : PageViewModel
             }
             StartupMessage = state switch
             {
-                Reminders.Startup.StartupState.Enabled =>
+                Reminders.Startup.StartupState.On =>
                     "PC Care will start quietly in the notification area when you sign in to Windows. Close its window to keep it there; choose Exit from its icon to stop it.",
-                Reminders.Startup.StartupState.DisabledByWindows =>
+                Reminders.Startup.StartupState.OffInWindows =>
                     "PC Care's startup entry is turned off in Windows' startup settings. Turn it on there if you want PC Care to start with Windows.",
                 _ => "PC Care won't start when you sign in. Reminders appear only while PC Care is open."
             };
@@ -475,7 +475,7 @@ public sealed class SettingsHelpViewModel : PageViewModel
         }
     }
 
-    public bool StartupOffInWindows => _startup.State == Reminders.Startup.StartupState.DisabledByWindows;
+    public bool StartupOffInWindows => _startup.State == Reminders.Startup.StartupState.OffInWindows;
 
     public string StartupMessage
     {
@@ -709,10 +709,10 @@ public sealed class SettingsHelpViewModel : PageViewModel
 
     public string WindowsNotificationStatus => _notifications.GetAvailability() switch
     {
-        NotificationAvailability.Available => "",
-        NotificationAvailability.FocusAssistOn => "Do Not Disturb is on right now, so Windows won't show notifications until it's off.",
-        NotificationAvailability.SettingsTurnedOff => "Notifications from PC Care are turned off in Windows Settings > System > Notifications, so none will appear.",
-        NotificationAvailability.BlockedByPolicy => "Your organization's settings block notifications on this PC.",
+        NotificationAvailability.Allowed => "",
+        NotificationAvailability.DoNotDisturb => "Do Not Disturb is on right now, so Windows won't show notifications until it's off.",
+        NotificationAvailability.DisabledByUser => "Notifications from PC Care are turned off in Windows Settings > System > Notifications, so none will appear.",
+        NotificationAvailability.DisabledByPolicy => "Your organization's settings block notifications on this PC.",
         _ => "Windows notifications aren't available for PC Care on this PC (for example, if it wasn't installed with its installer)."
     };
 

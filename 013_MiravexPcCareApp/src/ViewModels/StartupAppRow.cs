@@ -71,7 +71,7 @@ public sealed partial class StartupAppRow : ObservableObject
     // expanded details, so the table does not repeat a whole sentence down the screen.
     public string SourceShort => Entry.Source switch
     {
-        StartupSourceKind.RegistryUser or StartupSourceKind.RegistryMachine => "Registry",
+        StartupSourceKind.RegistryRun or StartupSourceKind.RegistryRunOnce => "Registry",
         StartupSourceKind.StartupFolder => "Startup folder",
         StartupSourceKind.ScheduledTask => "Sign-in task",
         StartupSourceKind.PackagedApp => "Store app",
@@ -91,7 +91,7 @@ public sealed partial class StartupAppRow : ObservableObject
     public string AccessibleName => $"{Name}. {StateText}.";
     public string? Note => Entry.ControlNote;
     public bool ShowWindowsSettings => Entry.Control == StartupControlKind.WindowsSettings;
-    public bool IsMiravex => Entry.Control == StartupControlKind.OwnService;
+    public bool IsMiravex => Entry.Control == StartupControlKind.Miravex;
 
     public bool IsOn
     {
@@ -148,7 +148,7 @@ public sealed partial class StartupAppRow : ObservableObject
     /// now, and only entries this app or Windows settings controls qualify.
     /// </summary>
     public bool CanCloseNow => Running is { WithWindows: > 0 }
-        && Entry.Control is StartupControlKind.Direct or StartupControlKind.WindowsSettings
+        && Entry.Control is StartupControlKind.Toggle or StartupControlKind.WindowsSettings
         && Entry.TargetPath is not null
         // Closing Explorer takes the whole taskbar with it; that is what Sign out is for.
         && !Entry.TargetPath.EndsWith("explorer.exe", StringComparison.OrdinalIgnoreCase);

@@ -1,7 +1,5 @@
 using Miravex.PcCare.App.Mvvm;
 using Miravex.PcCare.App.Services;
-using Miravex.PcCare.App.Support;
-using Miravex.PcCare.Core.Support;
 using Miravex.PcCare.Licensing;
 using System.Net.Http;
 

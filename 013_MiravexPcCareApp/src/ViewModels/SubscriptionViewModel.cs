@@ -127,9 +127,9 @@ public sealed class SubscriptionViewModel : PageViewModel
             _status.Announce("Notice closed.");
         });
         // The policies open in the app.
-        OpenPrivacyCommand = new RelayCommand(() => DocumentViewerDialog.Show(Core.Legal.LegalDocumentKind.Privacy, null));
-        OpenTermsCommand = new RelayCommand(() => DocumentViewerDialog.Show(Core.Legal.LegalDocumentKind.Terms, null));
-        OpenRefundCommand = new RelayCommand(() => DocumentViewerDialog.Show(Core.Legal.LegalDocumentKind.Refunds, null));
+        OpenPrivacyCommand = new RelayCommand(() => DocumentViewerDialog.Show(Core.Legal.LegalDocumentKind.PrivacyPolicy, null));
+        OpenTermsCommand = new RelayCommand(() => DocumentViewerDialog.Show(Core.Legal.LegalDocumentKind.TermsAndConditions, null));
+        OpenRefundCommand = new RelayCommand(() => DocumentViewerDialog.Show(Core.Legal.LegalDocumentKind.RefundPolicy, null));
         ContactSupportCommand = new RelayCommand(() => navigation.Go<SupportViewModel>());
 
         // React when the backend (or the app's own calls) change the answer, including the background
@@ -303,9 +303,9 @@ public sealed class SubscriptionViewModel : PageViewModel
             || View.Status is not (null or "no_subscription" or "trial_ended" or "trial_ineligible" or "trial_used"));
 
     public string OfferTitle => IsTrial
-        ? "Keep using EvlaNo after your trial"
+        ? "Keep using Miravex PC Care after your trial"
         : ShowTrialOffer
-            ? "Try all EvlaNo features free for 7 days."
+            ? "Try all Miravex PC Care features free for 7 days."
             : $"Subscribe: {PriceSummary}";
 
     public string OfferIntro => IsTrial
@@ -325,7 +325,7 @@ public sealed class SubscriptionViewModel : PageViewModel
     public string TrialEndedText =>
         "Your 7-day trial ended"
         + (View.TrialEndsAt is { } ended ? " on " + Core.Formatting.Format.ShortDate(ended) : "")
-        + ". Subscribe to continue using EvlaNo's tools. Your settings have been saved, and nothing was charged.";
+        + ". Subscribe to continue using Miravex PC Care's tools. Your settings have been saved, and nothing was charged.";
 
     public bool IsSignedIn => _account.IsSignedIn;
     public string? AccountName => _account.Profile?.Name;
@@ -428,7 +428,7 @@ public sealed class SubscriptionViewModel : PageViewModel
             }
             else if (v.IsExpired)
             {
-                lines.Add("Subscribe to continue using EvlaNo's tools. Your settings have been saved.");
+                lines.Add("Subscribe to continue using Miravex PC Care's tools. Your settings have been saved.");
             }
             else if (v.HasCredential && v.Status != null && v.Status != "no_subscription")
             {
@@ -538,6 +538,9 @@ public sealed class SubscriptionViewModel : PageViewModel
         {
             await _account.RefreshAsync();
         }
+
+        // A purchase still awaiting confirmation is asked about again while the person is here.
+        await ResumePendingActivationAsync();
     }
 
     /// <summary>
@@ -751,10 +754,10 @@ public sealed class SubscriptionViewModel : PageViewModel
                 break;
             case "trial_ended":
             case "trial_used":
-                ShowMessage($"{signedIn} This account's 7-day trial has ended. Subscribe to continue using EvlaNo's tools.", error: false);
+                ShowMessage($"{signedIn} This account's 7-day trial has ended. Subscribe to continue using Miravex PC Care's tools.", error: false);
                 break;
             case "trial_ineligible":
-                ShowMessage($"{signedIn} {restored.Message} Subscribe to use EvlaNo's tools.", error: false);
+                ShowMessage($"{signedIn} {restored.Message} Subscribe to use Miravex PC Care's tools.", error: false);
                 break;
             case "subscription_inactive":
                 ShowMessage($"{signedIn} {restored.Message}", error: false);
@@ -990,7 +993,7 @@ public sealed class SubscriptionViewModel : PageViewModel
             var message = result.Succeeded
                 ? View.Problem ?? (View.IsTrial ? $"Trial confirmed. It ends {TrialEndsText}." : "Subscription confirmed.")
                 : result.ErrorCode is "trial_ended" or "trial_used"
-                    ? "Your 7-day trial has ended. Subscribe to continue using EvlaNo's tools. Your settings have been saved."
+                    ? "Your 7-day trial has ended. Subscribe to continue using Miravex PC Care's tools. Your settings have been saved."
                     : result.Message;
             // && binds tighter than ||, so this is an error when the call failed for a reason
             // other than an ended trial, or whenever the view carries a Problem, even after a

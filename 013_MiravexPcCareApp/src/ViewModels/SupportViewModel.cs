@@ -10,7 +10,7 @@ namespace Miravex.PcCare.App.ViewModels;
 /// <summary>The customer's route to our team: one phone number, what it covers, and how much it costs.</summary>
 public sealed class SupportViewModel : PageViewModel
 {
-    public const string Heading = "Need help with EvlaNo?";
+    public const string Heading = "Need help with Miravex PC Care?";
 
     private readonly SupportDirectory _support;
     private readonly ReminderStore _reminders;
@@ -38,7 +38,7 @@ public sealed class SupportViewModel : PageViewModel
         {
             // Only the fixed subject is escaped; the address goes into the mailto URI as the
             // directory gives it.
-            if (!_shell.OpenUrl(new Uri($"mailto:{_support.Email}?subject=" + Uri.EscapeDataString("EvlaNo support"))))
+            if (!_shell.OpenUrl(new Uri($"mailto:{_support.Email}?subject=" + Uri.EscapeDataString("Miravex PC Care support"))))
                 _status.Announce($"Your email app couldn't be opened. Write to {_support.Email}.");
         });
         CopyNumberCommand = new RelayCommand(() =>

@@ -64,5 +64,5 @@ public partial class AccountDialog : Window
     }
 
     private void Privacy_Click(object sender, RoutedEventArgs e) =>
-        DocumentViewerDialog.Show(Core.Legal.LegalDocumentKind.Privacy, this);
+        DocumentViewerDialog.Show(Core.Legal.LegalDocumentKind.PrivacyPolicy, this);
 }

@@ -48,7 +48,7 @@ public partial class CheckoutReviewDialog : Window
     private void Continue_Click(object sender, RoutedEventArgs e) => DialogResult = true;
     private void Cancel_Click(object sender, RoutedEventArgs e) => DialogResult = false;
 
-    private void Terms_Click(object sender, RoutedEventArgs e) => DocumentViewerDialog.Show(LegalDocumentKind.Terms, this);
-    private void Privacy_Click(object sender, RoutedEventArgs e) => DocumentViewerDialog.Show(LegalDocumentKind.Privacy, this);
+    private void Terms_Click(object sender, RoutedEventArgs e) => DocumentViewerDialog.Show(LegalDocumentKind.TermsAndConditions, this);
+    private void Privacy_Click(object sender, RoutedEventArgs e) => DocumentViewerDialog.Show(LegalDocumentKind.PrivacyPolicy, this);
     private void Refund_Click(object sender, RoutedEventArgs e) => DocumentViewerDialog.Show(LegalDocumentKind.RefundPolicy, this);
 }

@@ -31,7 +31,7 @@ public partial class ChoiceDialog : Window
     {
         InitializeComponent();
         DialogScale.Apply(this);
-        Title = "EvlaNo";
+        Title = "Miravex PC Care";
         Heading.Text = title;
         Body.Text = body;
         Detail.Text = detail ?? "";

@@ -83,11 +83,11 @@ public partial class WelcomeDialog : Window
     }
 
     // Every document link opens in the app's own viewer. Each handler marks the click handled.
-    private void License_Click(object sender, RoutedEventArgs e) => OpenDocument(LegalDocumentKind.EndUserLicenseAgreement, e);
+    private void License_Click(object sender, RoutedEventArgs e) => OpenDocument(LegalDocumentKind.LicenseAgreement, e);
 
     private void Refund_Click(object sender, RoutedEventArgs e) => OpenDocument(LegalDocumentKind.RefundPolicy, e);
 
-    private void Privacy_Click(object sender, RoutedEventArgs e) => OpenDocument(LegalDocumentKind.Privacy, e);
+    private void Privacy_Click(object sender, RoutedEventArgs e) => OpenDocument(LegalDocumentKind.PrivacyPolicy, e);
 
     private void OpenDocument(LegalDocumentKind kind, RoutedEventArgs e)
     {
