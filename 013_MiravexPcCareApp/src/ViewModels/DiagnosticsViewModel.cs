@@ -386,7 +386,7 @@ public sealed class DiagnosticsViewModel : PageViewModel
         Scans.RefreshOtherOperation();
         var context = new ScanChooserContext(
             entry,
-            Guidance: null,
+            Guidance: entry is null ? null : KnownEvents.For(entry),
             SearchUrl: entry is null ? null : SearchUrl(entry),
             FromNetworkPanel: fromNetwork,
             DefenderCanScan: defender.CanScan,
