@@ -951,7 +951,7 @@ public sealed class SettingsHelpViewModel : PageViewModel
             _updates.LaunchInstaller(path);
             System.Windows.Application.Current.Shutdown();
         }
-        catch (Exception ex) when (ex is UpdateVerificationException or HttpRequestException or IOException or System.ComponentModel.Win32Exception)
+        catch (Exception ex) when (ex is UpdateVerificationException or HttpRequestException or TaskCanceledException or IOException or System.ComponentModel.Win32Exception)
         {
             _log.Error("Update failed", ex);
             // Verification messages are shown as they are. Other errors are prefixed to say the
