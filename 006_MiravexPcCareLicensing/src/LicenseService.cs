@@ -240,7 +240,7 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
         // reports ActivationPending whatever its failure kind.
         if (refreshResult.ErrorCode == "payment_pending") return SubscriptionStatus.ActivationPending;
         // A rejection that means the key or account no longer grants access.
-        if (refreshResult.Failure == ApiFailureKind.Rejected && _notActiveCodes.Contains(refreshResult.ErrorCode))
+        if (refreshResult.Failure is not (ApiFailureKind.Network or ApiFailureKind.Server) && _notActiveCodes.Contains(refreshResult.ErrorCode))
             return SubscriptionStatus.Locked;
         // A network or server failure, or an unlisted rejection code, leaves the saved state
         // untouched and reports Unknown.
@@ -334,7 +334,7 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
                 return ApiResult<bool>.Ok(true);
             }
 
-            if (result.Failure == ApiFailureKind.Rejected && _notActiveCodes.Contains(result.ErrorCode))
+            if (result.Failure is not (ApiFailureKind.Network or ApiFailureKind.Server) && _notActiveCodes.Contains(result.ErrorCode))
             {
                 _log.Info("Subscription refresh rejected: " + result.ErrorCode + ".");
                 // A trial the server has finished: remember it from now — or from the earlier moment this PC always knew
@@ -605,7 +605,7 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
 
     private void NoteRejection(ApiResult<ActivationResponse> result)
     {
-        if (result.Failure == ApiFailureKind.Rejected && result.ErrorCode == RegisteredElsewhereCode)
+        if (result.Failure is not (ApiFailureKind.Network or ApiFailureKind.Server) && result.ErrorCode == RegisteredElsewhereCode)
             Save(_state with { Token = null, ServerStatus = RegisteredElsewhereCode, LastVerifiedAt = _time.GetUtcNow() });
     }
 

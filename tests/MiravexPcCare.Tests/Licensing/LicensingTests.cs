@@ -66,6 +66,24 @@ public sealed class LicenseServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task A_refusal_sent_as_401_still_withdraws_the_access()
+    {
+        _session.SessionToken = "session-1";
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var token = _signer.Sign(new { v = 1, lid = "l", dev = new FakeDevice().DeviceHash, st = "active", plan = "month", iat = now, exp = now + 86400 });
+        _server.Answer = _ => LicenseServer.Json(HttpStatusCode.OK,
+            $$$"""{"token":"{{{token}}}","license":{"status":"active","cancelAtPeriodEnd":false,"devicesUsed":1,"maxDevices":1}}""");
+        var service = Service();
+        Assert.True((await service.RestoreAccessAsync()).Succeeded);
+        Assert.True(service.Current.IsSubscriber);
+
+        _server.Answer = _ => LicenseServer.Json(HttpStatusCode.Unauthorized, """{"error":"license_revoked","message":"Revoked."}""");
+        Assert.Equal(ApiFailureKind.Unauthorized, (await service.RefreshAsync()).Failure);
+        Assert.False(service.Current.IsSubscriber);
+        Assert.Equal("license_revoked", service.View.Status);
+    }
+
+    [Fact]
     public async Task A_refused_key_shows_the_servers_message_and_saves_nothing()
     {
         var service = Service();
