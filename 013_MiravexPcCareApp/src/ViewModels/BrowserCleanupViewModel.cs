@@ -771,7 +771,7 @@ public sealed partial class BrowserCleanupViewModel : PageViewModel
         }
 
         List<Browsers.CategoryResult> all = report.Profiles.SelectMany(p => p.Categories).ToList();
-        int failed = all.Count(c => c.Outcome == CleanupOutcome.Failed);
+        int failed = all.Count(c => c.Outcome is CleanupOutcome.Failed or CleanupOutcome.Blocked);
         // A skipped profile has a SkippedReason and no per-category results. It is counted once
         // here so it still shows in the totals. For example, one skipped profile plus two skipped
         // categories gives 3.
