@@ -56,7 +56,7 @@ public sealed class BrowserCleanupTests : IDisposable
             "CREATE TABLE moz_cookies(id INTEGER PRIMARY KEY, host TEXT, name TEXT);",
             "INSERT INTO moz_cookies(host, name) VALUES ('.a.example','s'),('.a.example','t');");
 
-        Service = new BrowserCleanupService(new BrowserEnvironment(local, roaming), _processes, new NullLog());
+        Service = new BrowserCleanupService(new BrowserEnvironment(local, roaming), _processes, new QuietLog());
     }
 
     private BrowserCleanupService Service { get; set; }
@@ -177,7 +177,7 @@ public sealed class BrowserCleanupTests : IDisposable
     {
         var open = Service.Analyze(new CleanupSelection(Service.Detect()[0].Profiles, DataCategory.Cache, HistoryRange.AllTime));
         var gate = new LockedAccess();
-        Service = new BrowserCleanupService(new BrowserEnvironment(_temp.Path, _temp.Path), _processes, new NullLog(), toolAccess: gate);
+        Service = new BrowserCleanupService(new BrowserEnvironment(_temp.Path, _temp.Path), _processes, new QuietLog(), toolAccess: gate);
 
         Assert.Throws<ToolsLockedException>(() => Service.Analyze(new CleanupSelection(open.Profiles.Select(p => p.Profile).ToList(), DataCategory.Cache, HistoryRange.AllTime)));
         Assert.Throws<ToolsLockedException>(() => Service.Clean(open));
@@ -254,12 +254,4 @@ public sealed class BrowserCleanupTests : IDisposable
         }
     }
 
-    private sealed class NullLog : IAppLog
-    {
-        public void Info(string message) { }
-
-        public void Warn(string message) { }
-
-        public void Error(string message, Exception? exception = null) { }
-    }
 }

@@ -8,12 +8,6 @@ namespace Miravex.PcCare.Tests.Cleanup;
 internal sealed record FakeKnownFolders(string TempPath, string LocalAppData, string UserProfile,
     IReadOnlyList<string> ProtectedFolders) : IKnownFolders;
 
-internal sealed class TestLog : IAppLog
-{
-    public void Info(string message) { }
-    public void Warn(string message) { }
-    public void Error(string message, Exception? exception = null) { }
-}
 
 internal sealed class FakeMetrics : ISystemMetrics
 {

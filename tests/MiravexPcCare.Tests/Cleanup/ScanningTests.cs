@@ -22,7 +22,7 @@ public sealed class ScanningTests : IDisposable
 
     private static Task<TempScanResult> Scan(IReadOnlyList<ResolvedCategory> categories, TempScanOptions options,
         CancellationToken token = default) =>
-        new TempFileScanner(new TestLog()).ScanAsync(categories, options, null, token);
+        new TempFileScanner(new QuietLog()).ScanAsync(categories, options, null, token);
 
     [Fact]
     public async Task Scan_offers_old_files_under_each_root_and_skips_the_rest_with_reasons()
@@ -155,7 +155,7 @@ public sealed class ScanningTests : IDisposable
         var file = TestFiles.Write(At("Local", "Temp", "old.tmp"), 10, Old);
         var categories = CleanupAllowlist.Resolve(Folders());
         var scan = await Scan(categories, Week);
-        var engine = new CleanupEngine(new FakeMetrics(), new TestLog(), toolAccess: new LockedPlan());
+        var engine = new CleanupEngine(new FakeMetrics(), new QuietLog(), toolAccess: new LockedPlan());
 
         var refused = await Assert.ThrowsAsync<ToolsLockedException>(() =>
             engine.ExecuteAsync(new CleanupRequest(scan.EligibleFiles, categories, TimeSpan.FromDays(7)), null, default));

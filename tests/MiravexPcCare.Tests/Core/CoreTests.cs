@@ -54,7 +54,7 @@ public sealed class StorageTests : IDisposable
     public void SettingsStore_saves_and_reloads_and_falls_back_to_defaults()
     {
         var paths = new AppPaths(_temp.Path);
-        var store = new SettingsStore(paths, new NullLog());
+        var store = new SettingsStore(paths, new QuietLog());
         int saved = 0;
         store.Saved += (_, _) => saved++;
         store.Current.Theme = ThemePreference.Dark;
@@ -62,14 +62,14 @@ public sealed class StorageTests : IDisposable
         store.Current.Schedule.TimeOfDay = new TimeOnly(22, 30);
         store.Save();
 
-        var reloaded = new SettingsStore(paths, new NullLog()).Current;
+        var reloaded = new SettingsStore(paths, new QuietLog()).Current;
         Assert.Equal(1, saved);
         Assert.Equal(ThemePreference.Dark, reloaded.Theme);
         Assert.Equal(["user-temp"], reloaded.Schedule.Categories);
         Assert.Equal(new TimeOnly(22, 30), reloaded.Schedule.TimeOfDay);
 
         File.WriteAllText(paths.SettingsFile, "[broken");
-        var defaults = new SettingsStore(paths, new NullLog()).Current;
+        var defaults = new SettingsStore(paths, new QuietLog()).Current;
         Assert.Equal(7, defaults.TempFileMinimumAgeDays);
         Assert.Equal(10, defaults.LowStorageAlerts.ThresholdPercent);
         defaults.TempFileMinimumAgeDays = 400;
@@ -123,12 +123,6 @@ public sealed class StorageTests : IDisposable
         Assert.True(store.NeedsAcceptance);
     }
 
-    private sealed class NullLog : IAppLog
-    {
-        public void Info(string message) { }
-        public void Warn(string message) { }
-        public void Error(string message, Exception? exception = null) { }
-    }
 }
 
 public sealed class CoreRulesTests

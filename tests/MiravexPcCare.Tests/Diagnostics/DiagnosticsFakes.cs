@@ -53,16 +53,4 @@ internal sealed class FakeInventory(PcInventory inventory) : IInventorySource
     }
 }
 
-internal sealed class LockedPlan : IEntitlementService
-{
-    public static IToolAccess Access => new EntitlementToolAccess(new LockedPlan());
-    public Entitlement Current => Entitlement.Locked;
-    public event EventHandler? Changed { add { } remove { } }
-}
 
-internal sealed class QuietLog : IAppLog
-{
-    public void Info(string message) { }
-    public void Warn(string message) { }
-    public void Error(string message, Exception? exception = null) { }
-}

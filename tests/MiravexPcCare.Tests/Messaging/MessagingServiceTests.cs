@@ -154,7 +154,7 @@ public sealed class MessagingServiceTests
         Assert.Equal(Assert.Single(standIn.Server.Installations), service.InstallationId);
 
         File.WriteAllText(standIn.IdentityFile, "{ not json");
-        Assert.Null(new InstallationIdentityStore(standIn.IdentityFile, new FakeLog()).Load());
+        Assert.Null(new InstallationIdentityStore(standIn.IdentityFile, new QuietLog()).Load());
     }
 
     [Fact]

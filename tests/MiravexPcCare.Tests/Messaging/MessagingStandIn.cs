@@ -43,9 +43,9 @@ internal sealed class MessagingStandIn : IAsyncDisposable
     /// <summary>A new service over the same files, as after a restart of the app.</summary>
     public MessagingService Service() => new(
         new MessagingApiClient(_http, BaseUrl),
-        new InstallationIdentityStore(IdentityFile, new FakeLog()),
+        new InstallationIdentityStore(IdentityFile, new QuietLog()),
         new LockedJsonFile<MessagingState>(Temp.File("messages.json")),
-        Environment, new FakeLog(), BaseUrl, [AllowedHost]);
+        Environment, new QuietLog(), BaseUrl, [AllowedHost]);
 
     /// <summary>Writes the stand-in's feed file; ids in <paramref name="withdrawn"/> are marked withdrawn.</summary>
     public void Feed(IEnumerable<CampaignMessage> messages, IEnumerable<PlacementMessage>? placements = null,
@@ -89,12 +89,6 @@ internal sealed class MessagingStandIn : IAsyncDisposable
     }
 }
 
-internal sealed class FakeLog : IAppLog
-{
-    public void Info(string message) { }
-    public void Warn(string message) { }
-    public void Error(string message, Exception? exception = null) { }
-}
 
 /// <summary>The app-side facts, set by each test.</summary>
 internal sealed class FakeEnvironment : IMessagingEnvironment

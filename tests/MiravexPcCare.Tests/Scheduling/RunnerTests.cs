@@ -80,9 +80,9 @@ public sealed class RunnerTests : IDisposable
     private ScheduledMaintenanceRunner Runner(bool subscriber = true)
     {
         var local = Path.Combine(_temp.Path, "Local");
-        return new ScheduledMaintenanceRunner(_settings, new Plan(subscriber), new TempFileScanner(new TestLog()), _engine,
+        return new ScheduledMaintenanceRunner(_settings, new Plan(subscriber), new TempFileScanner(new QuietLog()), _engine,
             _history, new FakeKnownFolders(Path.Combine(local, "Temp"), local, _temp.Path, [_temp.Path, local]),
-            new TestLog(), new FixedTime(Now), _ledger);
+            new QuietLog(), new FixedTime(Now), _ledger);
     }
 
     [Fact]

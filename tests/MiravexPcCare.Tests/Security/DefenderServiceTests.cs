@@ -86,7 +86,7 @@ public sealed class DefenderServiceTests : IDisposable
         var runner = new FakeRunner(new(ToolRunStatus.Exited, 0));
         var locked = new LockedPlan();
         var defender = _rig.Defender(new FakeDefender(FakeDefender.Active(), History()), verifier, runner, locked);
-        var mrt = new MrtService(_rig.Locator, verifier, runner, _rig.Gate, _rig.Locations, new NullLog(), toolAccess: locked);
+        var mrt = new MrtService(_rig.Locator, verifier, runner, _rig.Gate, _rig.Locations, new QuietLog(), toolAccess: locked);
 
         var scan = await Assert.ThrowsAsync<ToolsLockedException>(() => defender.ScanAsync(DefenderScanKind.Full, null, false, CancellationToken.None));
         await Assert.ThrowsAsync<ToolsLockedException>(() => defender.UpdateDefinitionsAsync(false, CancellationToken.None));

@@ -7,12 +7,6 @@ using Miravex.PcCare.Security.Operations;
 
 namespace Miravex.PcCare.Tests.Security;
 
-internal sealed class NullLog : IAppLog
-{
-    public void Info(string message) { }
-    public void Warn(string message) { }
-    public void Error(string message, Exception? exception = null) { }
-}
 
 internal sealed class LockedPlan : IToolAccess
 {
@@ -122,7 +116,7 @@ internal sealed class SecurityRig : IDisposable
     public TrustedToolLocator Locator => new(Locations);
 
     public DefenderService Defender(FakeDefender defender, IExecutableVerifier verifier, IToolRunner runner, IToolAccess? access = null) =>
-        new(defender, defender, Locator, verifier, runner, Gate, new NullLog(), new FixedClock(Now), toolAccess: access);
+        new(defender, defender, Locator, verifier, runner, Gate, new QuietLog(), new FixedClock(Now), toolAccess: access);
 
     public void Dispose() => Temp.Dispose();
 }

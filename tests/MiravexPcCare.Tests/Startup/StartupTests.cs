@@ -32,19 +32,7 @@ internal sealed class FakePackaged : IPackagedStartupStore
     public void WriteState(string packageFamilyName, string taskId, int state) => States[(packageFamilyName, taskId)] = state;
 }
 
-internal sealed class LockedPlan : IEntitlementService
-{
-    public static IToolAccess Access => new EntitlementToolAccess(new LockedPlan());
-    public Entitlement Current => Entitlement.Locked;
-    public event EventHandler? Changed { add { } remove { } }
-}
 
-internal sealed class QuietLog : IAppLog
-{
-    public void Info(string message) { }
-    public void Warn(string message) { }
-    public void Error(string message, Exception? exception = null) { }
-}
 
 public sealed class StartupTests
 {

@@ -114,10 +114,4 @@ public sealed class UpdateServiceTests : IDisposable
         public SignatureCheck Verify(string filePath) => Result;
     }
 
-    private sealed class QuietLog : IAppLog
-    {
-        public void Info(string message) { }
-        public void Warn(string message) { }
-        public void Error(string message, Exception? exception = null) { }
-    }
 }
