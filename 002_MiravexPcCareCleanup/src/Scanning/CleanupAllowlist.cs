@@ -19,11 +19,13 @@ public sealed record CleanupCategoryDefinition(
 
 /// <summary>A definition bound to this PC's folders. RootPath is normalized (short names expanded).</summary>
 public sealed record ResolvedCategory(
-    string Id,
     CleanupCategoryDefinition Definition,
     string? RootPath,
     bool IsAvailable,
-    string? UnavailableReason);
+    string? UnavailableReason)
+{
+    public string Id => Definition.Id;
+}
 
 /// <summary>
 /// The fixed list of user-level temporary locations PC Care may clean. Browsers, cookies, history and
@@ -71,7 +73,7 @@ public static class CleanupAllowlist
     private static ResolvedCategory Resolve(CleanupCategoryDefinition definition, IKnownFolders folders,
         IReadOnlyList<string> protectedFolders)
     {
-        ResolvedCategory Unavailable(string? root, string reason) => new(definition.Id, definition, root, false, reason);
+        ResolvedCategory Unavailable(string? root, string reason) => new(definition, root, false, reason);
 
         var raw = definition.Root(folders);
         // A relative path would resolve against the current folder, which is never a temp location.
@@ -98,7 +100,7 @@ public static class CleanupAllowlist
             return Unavailable(root, "PC Care couldn't open this folder.");
         }
 
-        return new ResolvedCategory(definition.Id, definition, root, true, null);
+        return new ResolvedCategory(definition, root, true, null);
     }
 
     // An empty base (a known folder Windows didn't report) yields null rather than a relative path.

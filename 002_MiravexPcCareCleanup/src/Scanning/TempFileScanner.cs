@@ -48,14 +48,12 @@ public sealed class TempFileScanner : ITempFileScanner
         var inaccessible = new List<InaccessibleLocation>();
         var summaries = new List<CategoryScanSummary>();
         var filesExamined = 0;
-        var skippedTotal = 0;
         var cancelled = false;
         var progressClock = Stopwatch.StartNew();
         var lastProgress = TimeSpan.Zero;
 
         void Skip(string categoryId, string path, SkipReason reason)
         {
-            skippedTotal++;
             skipCounts[reason] = skipCounts.GetValueOrDefault(reason) + 1;
             if (skippedItems.Count < options.MaxSkippedItems)
                 skippedItems.Add(new SkippedFile(categoryId, path, reason));
@@ -157,6 +155,7 @@ public sealed class TempFileScanner : ITempFileScanner
 
         // The final report is always sent. An empty CurrentFolder marks completion.
         progress?.Report(new ScanProgress(filesExamined, eligible.Count, eligibleBytes, ""));
+        var skippedTotal = skipCounts.Values.Sum();
 
         _log.Info($"Scan {(cancelled ? "cancelled" : "finished")}: {filesExamined} files examined, " +
                   $"{eligible.Count} eligible ({eligibleBytes} bytes), {skippedTotal} skipped, " +

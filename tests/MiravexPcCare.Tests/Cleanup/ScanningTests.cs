@@ -143,19 +143,13 @@ public sealed class ScanningTests : IDisposable
             definition, TimeSpan.FromDays(7), Now));
     }
 
-    private sealed class LockedPlan : IToolAccess
-    {
-        public bool IsUnlocked => false;
-        public void Demand(ToolArea area) => throw new ToolsLockedException(area);
-    }
-
     [Fact]
     public async Task CleanupEngine_refuses_a_locked_plan_before_touching_anything()
     {
         var file = TestFiles.Write(At("Local", "Temp", "old.tmp"), 10, Old);
         var categories = CleanupAllowlist.Resolve(Folders());
         var scan = await Scan(categories, Week);
-        var engine = new CleanupEngine(new FakeMetrics(), new QuietLog(), toolAccess: new LockedPlan());
+        var engine = new CleanupEngine(new FakeMetrics(), new QuietLog(), toolAccess: LockedPlan.Access);
 
         var refused = await Assert.ThrowsAsync<ToolsLockedException>(() =>
             engine.ExecuteAsync(new CleanupRequest(scan.EligibleFiles, categories, TimeSpan.FromDays(7)), null, default));
