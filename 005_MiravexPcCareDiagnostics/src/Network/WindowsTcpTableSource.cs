@@ -31,15 +31,16 @@ public sealed class WindowsTcpTableSource : ITcpTableSource
     public TcpTableResult Read(AddressFamily family)
     {
         var ipv6 = family == AddressFamily.InterNetworkV6;
+        var addressFamily = ipv6 ? AfInet6 : AfInet;
         var size = 0;
-        var error = GetExtendedTcpTable(IntPtr.Zero, ref size, false, ipv6 ? AfInet6 : AfInet, TcpTableOwnerPidAll, 0);
+        var error = GetExtendedTcpTable(IntPtr.Zero, ref size, false, addressFamily, TcpTableOwnerPidAll, 0);
 
         for (var attempt = 0; attempt < Attempts && error == ErrorInsufficientBuffer; attempt++)
         {
             var buffer = Marshal.AllocHGlobal(size);
             try
             {
-                error = GetExtendedTcpTable(buffer, ref size, false, ipv6 ? AfInet6 : AfInet, TcpTableOwnerPidAll, 0);
+                error = GetExtendedTcpTable(buffer, ref size, false, addressFamily, TcpTableOwnerPidAll, 0);
                 if (error == 0)
                 {
                     return new TcpTableResult(true, 0, ipv6 ? ReadIpv6(buffer) : ReadIpv4(buffer));

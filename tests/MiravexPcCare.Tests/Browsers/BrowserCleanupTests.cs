@@ -1,7 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Miravex.PcCare.Browsers;
 using Miravex.PcCare.Core.Entitlements;
-using Miravex.PcCare.Core.Logging;
 
 namespace Miravex.PcCare.Tests.Browsers;
 
@@ -176,12 +175,10 @@ public sealed class BrowserCleanupTests : IDisposable
     public void A_locked_plan_stops_analysis_and_cleanup_before_anything_is_read()
     {
         var open = Service.Analyze(new CleanupSelection(Service.Detect()[0].Profiles, DataCategory.Cache, HistoryRange.AllTime));
-        var gate = new LockedAccess();
-        Service = new BrowserCleanupService(new BrowserEnvironment(_temp.Path, _temp.Path), _processes, new QuietLog(), toolAccess: gate);
+        Service = new BrowserCleanupService(new BrowserEnvironment(_temp.Path, _temp.Path), _processes, new QuietLog(), toolAccess: LockedPlan.Access);
 
-        Assert.Throws<ToolsLockedException>(() => Service.Analyze(new CleanupSelection(open.Profiles.Select(p => p.Profile).ToList(), DataCategory.Cache, HistoryRange.AllTime)));
-        Assert.Throws<ToolsLockedException>(() => Service.Clean(open));
-        Assert.Equal([ToolArea.BrowserCleanup, ToolArea.BrowserCleanup], gate.Asked);
+        Assert.Equal(ToolArea.BrowserCleanup, Assert.Throws<ToolsLockedException>(() => Service.Analyze(new CleanupSelection(open.Profiles.Select(p => p.Profile).ToList(), DataCategory.Cache, HistoryRange.AllTime))).Area);
+        Assert.Equal(ToolArea.BrowserCleanup, Assert.Throws<ToolsLockedException>(() => Service.Clean(open)).Area);
         Assert.True(File.Exists(Path.Combine(_chrome, "Cache", "Cache_Data", "f_000001")));
     }
 
@@ -240,18 +237,4 @@ public sealed class BrowserCleanupTests : IDisposable
 
         public int RequestClose(BrowserDefinition browser) => 0;
     }
-
-    private sealed class LockedAccess : IToolAccess
-    {
-        public List<ToolArea> Asked { get; } = [];
-
-        public bool IsUnlocked => false;
-
-        public void Demand(ToolArea area)
-        {
-            Asked.Add(area);
-            throw new ToolsLockedException(area);
-        }
-    }
-
 }

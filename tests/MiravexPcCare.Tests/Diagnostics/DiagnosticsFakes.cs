@@ -1,6 +1,4 @@
 using System.Net.Sockets;
-using Miravex.PcCare.Core.Entitlements;
-using Miravex.PcCare.Core.Logging;
 using Miravex.PcCare.Diagnostics.Events;
 using Miravex.PcCare.Diagnostics.Inventory;
 using Miravex.PcCare.Diagnostics.Network;
@@ -52,5 +50,3 @@ internal sealed class FakeInventory(PcInventory inventory) : IInventorySource
         return inventory;
     }
 }
-
-

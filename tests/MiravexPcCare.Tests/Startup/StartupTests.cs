@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using Miravex.PcCare.Core.Entitlements;
-using Miravex.PcCare.Core.Logging;
 using Miravex.PcCare.Startup;
 
 namespace Miravex.PcCare.Tests.Startup;
@@ -31,8 +30,6 @@ internal sealed class FakePackaged : IPackagedStartupStore
     public int? ReadState(string packageFamilyName, string taskId) => States.TryGetValue((packageFamilyName, taskId), out var s) ? s : null;
     public void WriteState(string packageFamilyName, string taskId, int state) => States[(packageFamilyName, taskId)] = state;
 }
-
-
 
 public sealed class StartupTests
 {
