@@ -64,21 +64,10 @@ public sealed class UpgradeReminderService
 
     /// <summary>
     /// The subscription message, when the in-app rules allow one now, no security tool is running
-    /// and the plan is confirmed lapsed. Returning an offer counts it as shown.
+    /// and the plan is confirmed lapsed: the same gate as a promotion. Returning an offer counts it as shown.
     /// </summary>
-    public async Task<UpgradeOffer?> TryGetSubscriptionMessageAsync(CancellationToken cancellationToken)
-    {
-        if (_active.IsSecurityOperationActive
-            || UpgradeReminderPolicy.InApp(State, _time.GetUtcNow()) != UpgradeReminderDecision.Show)
-        {
-            return null;
-        }
-        if (await _status.CheckAsync(cancellationToken) != SubscriptionStatus.Locked)
-        {
-            return null;
-        }
-        return TryClaimInApp() ? UpgradeOffers.Subscription(Product) : null;
-    }
+    public async Task<UpgradeOffer?> TryGetSubscriptionMessageAsync(CancellationToken cancellationToken) =>
+        (await CheckInAppPromotionAsync(isTest: false, cancellationToken)).IsAllowed ? UpgradeOffers.Subscription(Product) : null;
 
     /// <summary>
     /// What a paid feature shows: nothing for a subscriber, a neutral status screen while the

@@ -37,12 +37,6 @@ internal sealed class FakeDevices : IRadioControl, IAudioControl, IBrightnessCon
     }
 }
 
-internal sealed class LockedPlan : IToolAccess
-{
-    public bool IsUnlocked => false;
-    public void Demand(ToolArea area) => throw new ToolsLockedException(area);
-}
-
 public sealed class PcControlsTests
 {
     [Fact]
@@ -77,7 +71,7 @@ public sealed class PcControlsTests
     public async Task A_locked_plan_stops_every_control_before_Windows_is_asked_but_not_the_connection_line()
     {
         var devices = new FakeDevices();
-        var controls = new PcControls(devices, devices, devices, devices, new LockedPlan());
+        var controls = new PcControls(devices, devices, devices, devices, LockedPlan.Access);
 
         var refused = await Assert.ThrowsAsync<ToolsLockedException>(() => controls.RadioAsync(RadioType.WiFi));
         await Assert.ThrowsAsync<ToolsLockedException>(() => controls.SetRadioAsync(RadioType.Bluetooth, true));

@@ -84,9 +84,9 @@ public sealed class DefenderServiceTests : IDisposable
     {
         var verifier = new FakeVerifier(true);
         var runner = new FakeRunner(new(ToolRunStatus.Exited, 0));
-        var locked = new LockedPlan();
+        var locked = LockedPlan.Access;
         var defender = _rig.Defender(new FakeDefender(FakeDefender.Active(), History()), verifier, runner, locked);
-        var mrt = new MrtService(_rig.Locator, verifier, runner, _rig.Gate, _rig.Locations, new QuietLog(), toolAccess: locked);
+        var mrt = _rig.Mrt(verifier, runner, locked);
 
         var scan = await Assert.ThrowsAsync<ToolsLockedException>(() => defender.ScanAsync(DefenderScanKind.Full, null, false, CancellationToken.None));
         await Assert.ThrowsAsync<ToolsLockedException>(() => defender.UpdateDefinitionsAsync(false, CancellationToken.None));

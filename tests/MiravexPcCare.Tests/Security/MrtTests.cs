@@ -92,7 +92,7 @@ public sealed class MrtTests : IDisposable
     public void The_last_run_is_labelled_by_whether_PC_Care_started_it()
     {
         WriteLog(CleanRun + InfectedRun, Encoding.Unicode);
-        var mrt = new MrtService(_rig.Locator, new FakeVerifier(true), new FakeRunner(new(ToolRunStatus.Exited)), _rig.Gate, _rig.Locations, new QuietLog());
+        var mrt = _rig.Mrt(new FakeVerifier(true));
 
         var (_, before) = mrt.GetLastRun();
         Assert.False(before!.IsFromLastPcCareLaunch);
@@ -129,7 +129,7 @@ public sealed class MrtTests : IDisposable
     public void MRT_is_offered_only_when_found_and_verified_and_an_old_file_reads_as_outdated()
     {
         var path = Path.Combine(_rig.Locations.WindowsDirectory, "System32", TrustedToolLocator.MrtFileName);
-        var missing = new MrtService(_rig.Locator, new FakeVerifier(true), new FakeRunner(new(ToolRunStatus.Exited)), _rig.Gate, _rig.Locations, new QuietLog());
+        var missing = _rig.Mrt(new FakeVerifier(true));
         Assert.Equal(MrtAvailability.NotInstalled, missing.GetInfo().Availability);
 
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -137,11 +137,11 @@ public sealed class MrtTests : IDisposable
         File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddDays(-90));
         _rig.Locations.Files.Add(path);
 
-        var forged = new MrtService(_rig.Locator, new FakeVerifier(false), new FakeRunner(new(ToolRunStatus.Exited)), _rig.Gate, _rig.Locations, new QuietLog());
+        var forged = _rig.Mrt(new FakeVerifier(false));
         Assert.Equal(MrtAvailability.NotVerified, forged.GetInfo().Availability);
 
         var verifier = new FakeVerifier(true, "5.120.24040.1 (WinBuild)");
-        var info = new MrtService(_rig.Locator, verifier, new FakeRunner(new(ToolRunStatus.Exited)), _rig.Gate, _rig.Locations, new QuietLog()).GetInfo();
+        var info = _rig.Mrt(verifier).GetInfo();
         Assert.Equal(MrtAvailability.Available, info.Availability);
         Assert.Equal("5.120", info.Version);
         Assert.True(info.IsLikelyOutdated(DateTimeOffset.Now));

@@ -3,16 +3,10 @@ using Miravex.PcCare.Core.Logging;
 using Miravex.PcCare.Core.Storage;
 using Miravex.PcCare.Security.Defender;
 using Miravex.PcCare.Security.Execution;
+using Miravex.PcCare.Security.Mrt;
 using Miravex.PcCare.Security.Operations;
 
 namespace Miravex.PcCare.Tests.Security;
-
-
-internal sealed class LockedPlan : IToolAccess
-{
-    public bool IsUnlocked => false;
-    public void Demand(ToolArea area) => throw new ToolsLockedException(area);
-}
 
 internal sealed class FakeDefender(DefenderStatus status, DetectionHistory history)
     : IDefenderStatusSource, IDefenderDetectionSource
@@ -117,6 +111,9 @@ internal sealed class SecurityRig : IDisposable
 
     public DefenderService Defender(FakeDefender defender, IExecutableVerifier verifier, IToolRunner runner, IToolAccess? access = null) =>
         new(defender, defender, Locator, verifier, runner, Gate, new QuietLog(), new FixedClock(Now), toolAccess: access);
+
+    public MrtService Mrt(IExecutableVerifier verifier, IToolRunner? runner = null, IToolAccess? access = null) =>
+        new(Locator, verifier, runner ?? new FakeRunner(new(ToolRunStatus.Exited)), Gate, Locations, new QuietLog(), toolAccess: access);
 
     public void Dispose() => Temp.Dispose();
 }
