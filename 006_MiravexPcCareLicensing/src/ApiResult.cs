@@ -43,6 +43,12 @@ public sealed record ApiResult<T>(T? Value, ApiFailureKind Failure, string? Erro
 {
     public bool Succeeded => Failure == ApiFailureKind.None;
 
+    /// <summary>
+    /// The service answered and refused: a rejection, refused credentials or an expired session.
+    /// Network and server failures are not refusals.
+    /// </summary>
+    public bool Refused => Failure is ApiFailureKind.Rejected or ApiFailureKind.Unauthorized or ApiFailureKind.SessionExpired;
+
     public static ApiResult<T> Ok(T value) => new(value, ApiFailureKind.None, null, null);
 
     /// <summary>

@@ -240,7 +240,7 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
         // reports ActivationPending whatever its failure kind.
         if (refreshResult.ErrorCode == "payment_pending") return SubscriptionStatus.ActivationPending;
         // A rejection that means the key or account no longer grants access.
-        if (refreshResult.Failure is not (ApiFailureKind.Network or ApiFailureKind.Server) && _notActiveCodes.Contains(refreshResult.ErrorCode))
+        if (refreshResult.Refused && _notActiveCodes.Contains(refreshResult.ErrorCode))
             return SubscriptionStatus.Locked;
         // A network or server failure, or an unlisted rejection code, leaves the saved state
         // untouched and reports Unknown.
@@ -334,7 +334,7 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
                 return ApiResult<bool>.Ok(true);
             }
 
-            if (result.Failure is not (ApiFailureKind.Network or ApiFailureKind.Server) && _notActiveCodes.Contains(result.ErrorCode))
+            if (result.Refused && _notActiveCodes.Contains(result.ErrorCode))
             {
                 _log.Info("Subscription refresh rejected: " + result.ErrorCode + ".");
                 // A trial the server has finished: remember it from now — or from the earlier moment this PC always knew
@@ -457,7 +457,7 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
 
             // Only a refusal ends the claim loop. Network and server failures retry after the
             // poll interval.
-            if (!claim.Succeeded && claim.Failure is not (ApiFailureKind.Network or ApiFailureKind.Server))
+            if (!claim.Succeeded && claim.Refused)
                 return ApiResult<bool>.Fail(claim.Failure, claim.ErrorCode, claim.Message);
 
             await Task.Delay(_pollInterval, _time, cancellationToken);
@@ -551,7 +551,7 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
                     : await _api.DeactivateAccountAsync(session!, _device.DeviceHash, cancellationToken);
                 // A rejection, such as an unknown key, still clears local access. Only network or
                 // server failures leave it in place.
-                if (!result.Succeeded && result.Failure is ApiFailureKind.Network or ApiFailureKind.Server) return result;
+                if (!result.Succeeded && !result.Refused) return result;
             }
             ClearAccessHere();
             _log.Info("Trial or subscription details removed from this PC (the PC stays registered to the account).");
@@ -605,7 +605,7 @@ public sealed class LicenseService : IEntitlementService, ISubscriptionStatusChe
 
     private void NoteRejection(ApiResult<ActivationResponse> result)
     {
-        if (result.Failure is not (ApiFailureKind.Network or ApiFailureKind.Server) && result.ErrorCode == RegisteredElsewhereCode)
+        if (result.Refused && result.ErrorCode == RegisteredElsewhereCode)
             Save(_state with { Token = null, ServerStatus = RegisteredElsewhereCode, LastVerifiedAt = _time.GetUtcNow() });
     }
 

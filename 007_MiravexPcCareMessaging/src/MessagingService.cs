@@ -255,15 +255,11 @@ public sealed class MessagingService
     {
         var now = DateTimeOffset.UtcNow;
         var m = message.Message;
-        var attribute = kind == MessageEvents.Clicked && m.Promotional;
-        _state.Update(s => s with
+        _state.Update(s => Record(s, m, kind, reason, now) with
         {
             Messages = to is { } state
                 ? s.Messages.Select(x => Same(x.Message, m) ? x with { State = state } : x).ToList()
                 : s.Messages,
-            PendingEvents = [.. s.PendingEvents, NewEvent(m, kind, reason, now)],
-            AttributedCampaignId = attribute ? m.CampaignId : s.AttributedCampaignId,
-            AttributedAt = attribute ? now : s.AttributedAt,
         });
         Changed?.Invoke(this, EventArgs.Empty);
     }
@@ -272,21 +268,28 @@ public sealed class MessagingService
     private void MarkPlacement(StoredPlacement placement, Func<StoredPlacement, StoredPlacement?> change, string kind)
     {
         var now = DateTimeOffset.UtcNow;
-        var m = placement.Message;
-        var attribute = kind == MessageEvents.Clicked && m.Promotional;
         var changed = _state.WithLock(s =>
         {
             var stored = s.Placements.FirstOrDefault(p => SamePlacement(p, placement)) ?? placement;
             if (change(stored) is not { } updated) return ((MessagingState?)null, false);
-            return (s with
+            return (Record(s, placement.Message, kind, "", now) with
             {
                 Placements = s.Placements.Select(p => SamePlacement(p, placement) ? updated : p).ToList(),
-                PendingEvents = [.. s.PendingEvents, NewEvent(m, kind, "", now)],
-                AttributedCampaignId = attribute ? m.CampaignId : s.AttributedCampaignId,
-                AttributedAt = attribute ? now : s.AttributedAt,
             }, true);
         });
         if (changed) Changed?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>Queues the event; a click on a promotion also makes it the campaign credited with a purchase.</summary>
+    private static MessagingState Record(MessagingState s, CampaignMessage m, string kind, string reason, DateTimeOffset now)
+    {
+        var attribute = kind == MessageEvents.Clicked && m.Promotional;
+        return s with
+        {
+            PendingEvents = [.. s.PendingEvents, NewEvent(m, kind, reason, now)],
+            AttributedCampaignId = attribute ? m.CampaignId : s.AttributedCampaignId,
+            AttributedAt = attribute ? now : s.AttributedAt,
+        };
     }
 
     /// <summary>
