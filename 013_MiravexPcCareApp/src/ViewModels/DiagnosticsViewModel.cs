@@ -128,7 +128,7 @@ public sealed class DiagnosticsViewModel : PageViewModel
                 Report("Your web browser couldn't be opened.", error: true);
             }
         }, () => Selected is not null);
-        RefreshNetworkCommand = new AsyncRelayCommand(LoadNetworkAsync, () => !IsNetworkLoading);
+        RefreshNetworkCommand = new AsyncRelayCommand(LoadNetworkAsync);
         ScanFromNetworkCommand = new AsyncRelayCommand(() => InvestigateAsync(null, fromNetwork: true));
         CreateReportCommand = new RelayCommand(CreateReport, () => IncludeEvents || IncludeConnections || IncludeScanResults);
     }
@@ -326,11 +326,8 @@ public sealed class DiagnosticsViewModel : PageViewModel
     public IReadOnlyList<ListeningRow> Listening { get => _listening; private set => Set(ref _listening, value); }
     public string NetworkText { get => _networkText; private set => Set(ref _networkText, value); }
 
-    public bool IsNetworkLoading
-    {
-        get => _isNetworkLoading;
-        private set { if (Set(ref _isNetworkLoading, value)) CommandManager.InvalidateRequerySuggested(); }
-    }
+    /// <summary>Shows the progress bar; the command itself is already disabled while it runs.</summary>
+    public bool IsNetworkLoading { get => _isNetworkLoading; private set => Set(ref _isNetworkLoading, value); }
 
     public AsyncRelayCommand RefreshNetworkCommand { get; }
     public AsyncRelayCommand ScanFromNetworkCommand { get; }
@@ -345,9 +342,8 @@ public sealed class DiagnosticsViewModel : PageViewModel
             Connections = snapshot.Connections;
             Listening = snapshot.Listening;
             _networkProblem = snapshot.Succeeded ? null : "Windows didn't return its connection tables.";
-            NetworkText = snapshot.Succeeded
-                ? $"{Format.Count(snapshot.EstablishedCount, "connection")} established, {Format.Count(snapshot.Listening.Count, "program")} waiting for connections. Read {Format.Relative(snapshot.CollectedAt, DateTimeOffset.Now)}. A connection isn't a sign of malware."
-                : "Windows didn't return its connection tables.";
+            NetworkText = _networkProblem
+                ?? $"{Format.Count(snapshot.EstablishedCount, "connection")} established, {Format.Count(snapshot.Listening.Count, "program")} waiting for connections. Read {Format.Relative(snapshot.CollectedAt, DateTimeOffset.Now)}. A connection isn't a sign of malware.";
             if (snapshot.Problems.Count > 0) NetworkText += " " + string.Join(" ", snapshot.Problems);
             _status.Announce(NetworkText);
         }

@@ -14,17 +14,15 @@ public static class Motion
     private static readonly Duration EnterDuration = TimeSpan.FromMilliseconds(180);
 
     /// <summary>
-    /// PC Care's own reduce-motion choice, kept in step with <see cref="Services.ThemeService.AnimationsAllowed"/>
-    /// by whoever applies the theme. The Windows settings are checked again on every call.
+    /// Kept in step with <see cref="Services.ThemeService.AnimationsAllowed"/> by whoever applies the theme,
+    /// which re-applies on every change to PC Care's choice or the Windows settings it reads.
     /// </summary>
     public static bool Enabled { get; set; } = true;
-
-    private static bool Allowed => Enabled && SystemParameters.ClientAreaAnimation && !SystemParameters.HighContrast;
 
     /// <summary>Fades a newly shown panel in while it rises a few pixels into place.</summary>
     public static void EnterPage(UIElement element)
     {
-        if (!Allowed)
+        if (!Enabled)
         {
             // Without motion the panel simply appears, fully opaque and in place.
             element.BeginAnimation(UIElement.OpacityProperty, null);
