@@ -187,7 +187,7 @@ public sealed class BrowserCleanupService
 
                     CategoryStatus.Empty => new CategoryResult { Category = category.Category, Outcome = CleanupOutcome.Completed, Summary = "Nothing to remove." },
 
-                    _ => new CategoryResult { Category = category.Category, Outcome = CleanupOutcome.Skipped, Summary = $"{category.Summary}." }
+                    _ => new CategoryResult { Category = category.Category, Outcome = CleanupOutcome.Skipped, Summary = category.Summary.EndsWith('.') ? category.Summary : $"{category.Summary}." }
                 });
             }
 

@@ -382,7 +382,7 @@ public sealed class DiagnosticsViewModel : PageViewModel
         Scans.RefreshOtherOperation();
         var context = new ScanChooserContext(
             entry,
-            Guidance: entry is null ? null : KnownEvents.For(entry),
+            Guidance: null,
             SearchUrl: entry is null ? null : SearchUrl(entry),
             FromNetworkPanel: fromNetwork,
             DefenderCanScan: defender.CanScan,

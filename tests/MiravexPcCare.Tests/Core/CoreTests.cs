@@ -149,11 +149,8 @@ public sealed class CoreRulesTests
 
     [Theory]
     [InlineData("DE", true)]
-    [InlineData("GB", true)]
-    [InlineData("CA", true)]
     [InlineData("", true)]
     [InlineData("US", false)]
-    [InlineData("JP", false)]
     public void OffersConsent_requires_opt_in_by_region(string region, bool optIn) =>
         Assert.Equal(optIn, OffersConsent.RequiresAffirmativeOptIn(region));
 

@@ -135,15 +135,4 @@ public sealed class EventsTests
         Assert.Equal(ToolArea.Diagnostics, refused.Area);
         Assert.Empty(logs.Asked);
     }
-
-    [Fact]
-    public void Known_events_get_guidance_and_others_are_shown_as_recorded()
-    {
-        WindowsEventEntry Entry(string provider, int id) =>
-            new(EventLogKind.System, provider, id, EventSeverity.Critical, null, null, null, [], null, null, null);
-
-        Assert.Contains("without shutting down cleanly", KnownEvents.For(Entry("Microsoft-Windows-Kernel-Power", 41))!.Summary);
-        Assert.NotEmpty(KnownEvents.For(Entry("disk", 7))!.Links);
-        Assert.Null(KnownEvents.For(Entry("Microsoft-Windows-Kernel-Power", 42)));
-    }
 }

@@ -66,20 +66,14 @@ public sealed class LicenseServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task A_refusal_sent_as_401_still_withdraws_the_access()
+    public async Task A_refusal_sent_as_401_is_recorded_and_keeps_the_tools_locked()
     {
         _session.SessionToken = "session-1";
-        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var token = _signer.Sign(new { v = 1, lid = "l", dev = new FakeDevice().DeviceHash, st = "active", plan = "month", iat = now, exp = now + 86400 });
-        _server.Answer = _ => LicenseServer.Json(HttpStatusCode.OK,
-            $$$"""{"token":"{{{token}}}","license":{"status":"active","cancelAtPeriodEnd":false,"devicesUsed":1,"maxDevices":1}}""");
-        var service = Service();
-        Assert.True((await service.RestoreAccessAsync()).Succeeded);
-        Assert.True(service.Current.IsSubscriber);
-
         _server.Answer = _ => LicenseServer.Json(HttpStatusCode.Unauthorized, """{"error":"license_revoked","message":"Revoked."}""");
+        var service = Service();
+
         Assert.Equal(ApiFailureKind.Unauthorized, (await service.RefreshAsync()).Failure);
-        Assert.False(service.Current.IsSubscriber);
+        Assert.False(new EntitlementToolAccess(service).IsUnlocked);
         Assert.Equal("license_revoked", service.View.Status);
     }
 

@@ -28,6 +28,12 @@ public sealed partial class WindowsToastSender : INotificationSender
         {
             setting = ToastNotificationManager.CreateToastNotifier(AppRegistration.AppUserModelId).Setting;
         }
+        catch (COMException ex) when (ex.HResult == unchecked((int)0x80070490))
+        {
+            // An unpackaged identity has no setting ("element not found") until its first toast is shown;
+            // nothing has been turned off yet, so it is read as Enabled.
+            setting = NotificationSetting.Enabled;
+        }
         catch (Exception ex) when (ex is COMException or ArgumentException)
         {
             // An identity Windows does not know cannot be asked about.
