@@ -167,7 +167,9 @@ public static class BrowserLocator
             yield break;
         var expanded = Environment.ExpandEnvironmentVariables(value.Trim());
         // App Paths values may carry a whole command line, not just a path.
-        var exe = expanded.StartsWith('"') ? expanded[1..Math.Max(1, expanded.IndexOf('"', 1))] : expanded.Split(' ', 2)[0];
+        var exeEnd = expanded.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+        var exe = expanded.StartsWith('"') ? expanded[1..Math.Max(1, expanded.IndexOf('"', 1))]
+            : exeEnd >= 0 ? expanded[..(exeEnd + 4)] : expanded.Split(' ', 2)[0];
         if (exe.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
             yield return exe;
     }
