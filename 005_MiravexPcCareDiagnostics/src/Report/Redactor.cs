@@ -112,7 +112,7 @@ public sealed class Redactor
     /// out-of-range parts are rejected later by parsing.
     /// </summary>
     private static readonly Regex s_ipv4Candidate =
-        new(@"(?<![\d.])(?:\d{1,3}\.){3}\d{1,3}(?![\d.])");
+        new(@"(?<![\d.])(?:\d{1,3}\.){3}\d{1,3}(?!\.?\d)");
 
     private static readonly Regex s_emailAddress =
         new(@"[A-Za-z0-9._%+'-]+@[A-Za-z0-9-]+(?:\.[A-Za-z0-9-]+)*\.[A-Za-z]{2,}");

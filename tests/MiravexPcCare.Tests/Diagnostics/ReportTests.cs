@@ -12,7 +12,7 @@ public sealed class ReportTests
     {
         var logs = new FakeEventLogs();
         logs.Logs["Application"] = () =>
-            [FakeEventLogs.Raw(2, 1, 7, @"C:\Users\jdoe\AppData\Local\tool.dll failed for JDoe on DESK-42; mail jane@example.org")];
+            [FakeEventLogs.Raw(2, 1, 7, @"C:\Users\jdoe\AppData\Local\tool.dll failed for JDoe on DESK-42; mail jane@example.org; peer 10.0.0.7.")];
         var filter = new EventFilter(
             new HashSet<EventLogKind> { EventLogKind.Application, EventLogKind.System }, new HashSet<EventSeverity> { EventSeverity.Error });
         var events = EventViewBuilder.Build(
@@ -37,10 +37,10 @@ public sealed class ReportTests
             new ReportSelection(Events: true, Connections: true, ScanResults: false, RedactionOptions.All), ThisPc);
 
         Assert.Contains("Filters: Application and System logs; Error", text);
-        Assert.Contains(@"%USERPROFILE%\AppData\Local\tool.dll failed for <user> on <computer>; mail <email address>", text);
+        Assert.Contains(@"%USERPROFILE%\AppData\Local\tool.dll failed for <user> on <computer>; mail <email address>; peer <IPv4 address>.", text);
         Assert.Contains("browser | PID 100 | <IPv4 address> | port 443", text);
         Assert.Contains(DiagnosticsReportBuilder.RedactionWarning, text);
-        foreach (var leak in new[] { "jdoe", "JDoe", "DESK-42", "jane@example.org", "203.0.113.9", "== Scan results" })
+        foreach (var leak in new[] { "jdoe", "JDoe", "DESK-42", "jane@example.org", "203.0.113.9", "10.0.0.7", "== Scan results" })
         {
             Assert.DoesNotContain(leak, text);
         }
