@@ -256,9 +256,9 @@ public static class ReminderPolicy
         }
         // A snooze that has passed takes precedence over the regular slots, and it replays only
         // within one hour of its expiry.
-        if (ledger.CleanupSnoozedUntil is { } snooze && c.Now >= snooze)
+        if (ledger.CleanupSnoozedUntil is { } snooze && c.Now >= snooze && c.Now - snooze < SlotWindow)
         {
-            return c.Now - snooze < SlotWindow ? (snooze, true) : null;
+            return (snooze, true);
         }
         (DateTimeOffset Slot, bool Snooze)? due = null;
         // The latest qualifying slot wins, so when a time list is unordered its last matching

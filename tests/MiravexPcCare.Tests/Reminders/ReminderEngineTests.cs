@@ -61,9 +61,14 @@ public sealed class ReminderEngineTests : IDisposable
         Assert.Null(At(11).Delivered);
         Assert.Equal(ReminderCategory.Cleanup, At(12.2).Delivered);
 
+        // A replay missed by more than its hour leaves the next day's slot to come as usual.
+        Assert.Equal(ReminderCategory.Cleanup, At(34.1).Delivered);
+        _store.SnoozeCleanup(ReminderChannel.Windows);
+        Assert.Equal(ReminderCategory.Cleanup, At(58.1).Delivered);
+
         _store.TurnOffCleanupReminders(ReminderChannel.Windows);
-        Assert.Null(At(34.1).Delivered);
-        Assert.Equal(new[] { "snoozed", "turned_off" }, _store.Ledger.Outbox.Select(e => e.Outcome));
+        Assert.Null(At(82.1).Delivered);
+        Assert.Equal(new[] { "snoozed", "snoozed", "turned_off" }, _store.Ledger.Outbox.Select(e => e.Outcome));
     }
 
     [Fact]
