@@ -112,7 +112,7 @@ public sealed class ToolRunner : IToolRunner
             await process.WaitForExitAsync(stopWaiting);
             // The readers are awaited after exit so the last lines written before exit are in the
             // output.
-            await Task.WhenAll(stdout, stderr);
+            await Task.WhenAll(stdout, stderr).WaitAsync(stopWaiting);
         }
         catch (OperationCanceledException)
         {
