@@ -14,5 +14,5 @@ public sealed record ActiveSecurityOperation(
     DateTimeOffset StartedAt,
     int OwnerProcessId,
     DateTimeOffset? OwnerStartedAt,
-    int? ToolProcessId = null,
-    DateTimeOffset? ToolStartedAt = null);
+    int? ToolProcessId,
+    DateTimeOffset? ToolStartedAt);

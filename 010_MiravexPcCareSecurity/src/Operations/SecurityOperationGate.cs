@@ -118,7 +118,7 @@ public sealed class SecurityOperationGate : ISecurityActivity
             // mistaken for the owner.
             var (pid, startedAt) = _liveness.Current;
             // This timestamp later identifies the operation in AttachTool and End.
-            var active = new ActiveSecurityOperation(kind, _time.GetUtcNow(), pid, startedAt);
+            var active = new ActiveSecurityOperation(kind, _time.GetUtcNow(), pid, startedAt, ToolProcessId: null, ToolStartedAt: null);
             _state.Update(s => s with { Active = active });
             _current = new SecurityOperationLease(this, kind, active.StartedAt, osLock);
             busyReason = null;
