@@ -388,7 +388,9 @@ public static class AppHost
         // to parse falls back to 1.0.0, as does a missing attribute, so the app never starts
         // without a version.
         var numeric = raw.Split('+', '-')[0];
-        return Version.TryParse(numeric, out var version) ? version : new Version(1, 0, 0);
+        return Version.TryParse(numeric, out var version)
+            ? (version.Build < 0 ? new Version(version.Major, version.Minor, 0) : version)
+            : new Version(1, 0, 0);
     }
 
     private static ProductConfiguration LoadProduct()
@@ -417,7 +419,7 @@ public static class AppHost
         };
 
         // Version.ToString(3) throws if the version has fewer than three components;
-        // CurrentVersion's fallback of 1.0.0 always has three.
+        // CurrentVersion always gives at least three.
         client.DefaultRequestHeaders.UserAgent.Add(new System.Net.Http.Headers.ProductInfoHeaderValue("MiravexPcCare", version.ToString(3)));
         // The second product token carries only a comment, giving a User-Agent of the form
         // "MiravexPcCare/2.1.0 (Windows)".
