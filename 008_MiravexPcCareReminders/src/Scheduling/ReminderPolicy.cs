@@ -231,16 +231,16 @@ public static class ReminderPolicy
             return false;
         }
         // TrialNoticesPerDay is the user's daily cap (0–2) for trial countdown notices.
-        List<ReminderDelivery> today2 = [.. ledger.Deliveries.Where(d =>
+        List<ReminderDelivery> todaysNotices = [.. ledger.Deliveries.Where(d =>
             d.Category == ReminderCategory.TrialCountdown && LocalDate(d.At, c.Zone) == today)];
         // Values above 2 are capped at 2 notices per local day.
-        if (today2.Count >= Math.Min(2, settings.TrialNoticesPerDay))
+        if (todaysNotices.Count >= Math.Min(2, settings.TrialNoticesPerDay))
         {
             return false;
         }
         // A second notice the same day needs six hours after the first; for example, after one at
         // 09:00 the next can come at 15:00.
-        return today2.Count == 0 || c.Now - today2.Max(d => d.At) >= SecondTrialNoticeGap;
+        return todaysNotices.Count == 0 || c.Now - todaysNotices.Max(d => d.At) >= SecondTrialNoticeGap;
     }
 
     /// <summary>The most recent uncovered cleanup slot inside its delivery window, as

@@ -323,8 +323,8 @@ public sealed class SecurityToolsViewModel : PageViewModel
             var severity = DefenderDetectionRules.Describe(
                 DefenderDetectionRules.Classify(d.ThreatStatusId, d.ThreatIsActive));
             // Times are shown in local time in the user's culture, e.g. "3 Mar 2025, 2:05 PM".
-            var when2 = when is { } t ? t.ToLocalTime().ToString("d MMM yyyy, h:mm tt", CultureInfo.CurrentCulture) : "Date not reported";
-            HistoricalDetections.Add(new HistoricalDetection(summaryName, severity, when2, DefenderDetectionRules.DescribeSource(d.DetectionSourceTypeId)));
+            var detectedAt = when is { } t ? t.ToLocalTime().ToString("d MMM yyyy, h:mm tt", CultureInfo.CurrentCulture) : "Date not reported";
+            HistoricalDetections.Add(new HistoricalDetection(summaryName, severity, detectedAt, DefenderDetectionRules.DescribeSource(d.DetectionSourceTypeId)));
         }
     }
 

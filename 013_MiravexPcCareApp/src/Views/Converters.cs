@@ -30,7 +30,7 @@ public sealed class HasValueToVisibilityConverter : IValueConverter
             _ => true,
         };
         // Only the exact lowercase text "invert" flips the result.
-        if (parameter is string s2 && s2 == "invert")
+        if (parameter is string mode && mode == "invert")
             hasValue = !hasValue;
         return hasValue ? Visibility.Visible : Visibility.Collapsed;
     }
