@@ -3,11 +3,11 @@ using Miravex.PcCare.Core.Logging;
 
 namespace Miravex.PcCare.Licensing;
 
-/// <summary>Result of a successful verify (sign-in / sign-up) — the account the token was minted for, plus whether that email already had one and its trial (3.6).</summary>
+/// <summary>Result of a successful verify (sign-in / sign-up) — the account the token was minted for, plus whether that email already had one and its trial.</summary>
 public sealed record VerifyOutcome(AccountProfile Profile, bool ExistingAccount, TrialInfo? Trial = null);
 
 /// <summary>
-/// Who's signed in on this PC, and account operations against the server (3.4). IsSignedIn means a
+/// Who's signed in on this PC, and account operations against the server. IsSignedIn means a
 /// session token is on disk — never "verified right now": the app never waits on the server, and a
 /// stale token is discovered the next time a fetch uses it (then the account is signed out here too).
 /// </summary>
@@ -66,7 +66,7 @@ public sealed class AccountService : IAccountSession
             if (normalizedPhone.Length == 0)
                 return ApiResult<CodeSentResponse>.Fail(ApiFailureKind.Rejected, "phone_required",
                     "Please enter your phone number. So our support team can identify your account when you call and contact you about your account or subscription if needed. We never use it for marketing calls or texts.");
-            // Age group is OPTIONAL (3.4); "unanswered" leaves it NULL, any other unrecognized value is refused.
+            // Age group is OPTIONAL; "unanswered" leaves it NULL, any other unrecognized value is refused.
             if (!AgeGroups.IsValid(ageGroup))
                 return ApiResult<CodeSentResponse>.Fail(ApiFailureKind.Rejected, "invalid_age_group",
                     "Choose one of the age-group options, or leave it unanswered.");
@@ -92,18 +92,18 @@ public sealed class AccountService : IAccountSession
         if (normalizedEmail is null || normalizedCode.Length != 6)
             return ApiResult<VerifyOutcome>.Fail(ApiFailureKind.Rejected, "invalid_code",
                 "Please enter the six-digit code from the email.");
-        // Age group is OPTIONAL (3.4); "unanswered" leaves it NULL, any other unrecognized value is refused.
+        // Age group is OPTIONAL; "unanswered" leaves it NULL, any other unrecognized value is refused.
         if (!AgeGroups.IsValid(ageGroup))
             return ApiResult<VerifyOutcome>.Fail(ApiFailureKind.Rejected, "invalid_age_group",
                 "Choose one of the age-group options, or leave it unanswered.");
-        // Same boundary on sign-up: a phone number that isn't a complete number is refused up front (3.5).
+        // Same boundary on sign-up: a phone number that isn't a complete number is refused up front.
         var normalizedPhone = AccountInput.NormalizePhone(phone);
         // A non-null name marks this as sign-up; only then are phone rules enforced, and the null
         // check above makes the later null-forgiving access sound.
         if (name is not null && normalizedPhone is null)
             return ApiResult<VerifyOutcome>.Fail(ApiFailureKind.Rejected, "invalid_phone",
                 "That phone number doesn't look complete. Check the country code and the number, like +1 202 555 0199 or +44 20 7946 0958.");
-        // Sign-up: a phone number is required (3.5).
+        // Sign-up: a phone number is required.
         if (name is not null && normalizedPhone!.Length == 0)
             return ApiResult<VerifyOutcome>.Fail(ApiFailureKind.Rejected, "phone_required",
                 "Please enter your phone number. So our support team can identify your account when you call and contact you about your account or subscription if needed. We never use it for marketing calls or texts.");
@@ -128,7 +128,7 @@ public sealed class AccountService : IAccountSession
         return ApiResult<VerifyOutcome>.Ok(new VerifyOutcome(result.Value.Account, result.Value.Existing, result.Value.Trial));
     }
 
-    /// <summary>Refresh the locally shown account (and the trial riding along with it, 3.6) from
+    /// <summary>Refresh the locally shown account (and the trial riding along with it) from
     /// the server — signing out locally when the server says the session is gone.</summary>
     public async Task<ApiResult<AccountResponse>> RefreshAsync(CancellationToken cancellationToken = default)
     {
@@ -152,13 +152,13 @@ public sealed class AccountService : IAccountSession
         return result;
     }
 
-    /// <summary>3.5: edit the name, phone, marketing-email preference and age group. The email
+    /// <summary>Edit the name, phone, marketing-email preference and age group. The email
     /// address is not editable here, and a stored phone number may not be cleared
     /// (<c>phone_required</c> below).</summary>
     public async Task<ApiResult<AccountProfile>> UpdateAsync(string? name = null, string? phone = null,
         bool? marketingEmailOptIn = null, AgeGroupUpdate? ageGroupUpdate = null, CancellationToken cancellationToken = default)
     {
-        // Age group is OPTIONAL (3.4); validated before the sign-in check like any other input error.
+        // Age group is OPTIONAL; validated before the sign-in check like any other input error.
         if (ageGroupUpdate is not null && !AgeGroups.IsValid(ageGroupUpdate.Value))
             return ApiResult<AccountProfile>.Fail(ApiFailureKind.Rejected, "invalid_age_group",
                 "Choose one of the age-group options, or leave it unanswered.");
@@ -173,7 +173,7 @@ public sealed class AccountService : IAccountSession
             if (normalizedName is null)
                 return ApiResult<AccountProfile>.Fail(ApiFailureKind.Rejected, "invalid_name", "Please enter your name (up to 100 characters).");
         }
-        // Phone (3.5): "unanswered" -> null (leave the stored value alone); answered -> one normalized
+        // Phone: "unanswered" -> null (leave the stored value alone); answered -> one normalized
         // number or a Rejected result naming the problem; empty means the phone is being cleared, which
         // is refused once one is stored (phone_required).
         string? normalizedPhone = null;

@@ -7,7 +7,7 @@ using Miravex.PcCare.Core.Storage;
 namespace Miravex.PcCare.Licensing;
 
 /// <summary>
-/// Who's signed in on this PC (3.4): a session token and the account it belongs to, plus the in-memory
+/// Who's signed in on this PC: a session token and the account it belongs to, plus the in-memory
 /// trial snapshot. This object lives in <see cref="AccountStateStore"/>'s DPAPI-protected file.
 /// </summary>
 public sealed record AccountState
@@ -28,13 +28,13 @@ public sealed record AccountState
     public DateTimeOffset? SignedInAt { get; init; }
 
     /// <summary>
-    /// The account's trial (3.6), as the server last reported it — display only, re-fetched on every
+    /// The account's trial, as the server last reported it — display only, re-fetched on every
     /// account fetch. <c>null</c> while signed out or before the first server answer.
     /// </summary>
     public TrialInfo? Trial { get; init; }
 }
 
-/// <summary>On-disk account across app restarts (3.4).</summary>
+/// <summary>On-disk account across app restarts.</summary>
 public interface IAccountStateStore
 {
     AccountState Load();

@@ -4,7 +4,7 @@ using Miravex.PcCare.Core.Storage;
 namespace Miravex.PcCare.Licensing;
 
 /// <summary>
-/// The plan labels from the last server fetch (3.4), kept on disk so the paid buttons can label
+/// The plan labels from the last server fetch, kept on disk so the paid buttons can label
 /// themselves. Display metadata — plain JSON, nothing in it affects entitlements. A cache in which
 /// any entry lacks a display string is not used (<see cref="Read"/> then returns nothing).
 /// </summary>

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace Miravex.PcCare.Messaging;
 
-/// <summary>The messages delivery and its withdrawal signal (spec §3.4, §6.2).</summary>
+/// <summary>The messages delivery and its withdrawal signal.</summary>
 public sealed record MessagesResponse(
     [property: JsonPropertyName("messages")] IReadOnlyList<CampaignMessage> Messages,
     [property: JsonPropertyName("withdrawn")] IReadOnlyList<string> Withdrawn,

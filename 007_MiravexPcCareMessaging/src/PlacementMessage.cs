@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace Miravex.PcCare.Messaging;
 
 /// <summary>A sponsor placement shipped to the browser, where the trusted rendering layer
-/// transforms it into a presentation-time message (spec §3.2, §5.4).</summary>
+/// transforms it into a presentation-time message.</summary>
 /// <remarks>
 /// Deliberately carries the slot, placement state label and advertiser — a trusted client
 /// renderer is the only consumer — while a <see cref="CampaignMessage"/> never does. The

@@ -3,9 +3,9 @@ using System.Text.Json.Serialization;
 namespace Miravex.PcCare.Messaging;
 
 /// <summary>The effective support display — a projection of the effective configuration at
-/// response time (spec §3.5, §4.1). Display remains distinct from the eligibility truth the
+/// response time. Display remains distinct from the eligibility truth the
 /// server uses to license a cleanup, so this record carries the shop's scope statement for every
-/// request source. Schedule and additional help are the display-only block (PcCare2-2):
+/// request source. Schedule and additional help are the display-only block:
 /// <para>
 /// <see cref="Schedule"/> is a label projection, not truth — it cannot gate any action and the
 /// client must not infer one from it. When a remote-help override is in force and the effective

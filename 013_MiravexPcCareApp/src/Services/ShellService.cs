@@ -86,10 +86,10 @@ public sealed partial class ShellService : IShellService
     public bool OpenFolder(string folderPath)
         => Directory.Exists(folderPath) && Start(folderPath);
 
-    /// <summary>True when there's an app registered to handle tel: links. (AC 5.2.2, 3.1.21)</summary>
+    /// <summary>True when there's an app registered to handle tel: links.</summary>
     public bool CanStartCall() => HasProtocolHandler("tel");
 
-    /// <summary>Starts a call, if there's an app that starts calls. (AC 5.2.3)</summary>
+    /// <summary>Starts a call, if there's an app that starts calls.</summary>
     /// <returns>Whether a handler accepted the number.</returns>
     public bool StartCall(string phoneNumber)
     {
@@ -98,7 +98,7 @@ public sealed partial class ShellService : IShellService
         string digits = new(phoneNumber.Where(char.IsAsciiDigit).ToArray());
         if (digits.Length == 10)
         {
-            digits = "1" + digits; // make sure a US service desk number has its country code, AC 5.2.3
+            digits = "1" + digits; // make sure a US service desk number has its country code
         }
 
         // After the 10-digit case has been padded, 11 to 15 digits is the accepted range. Anything
@@ -132,7 +132,7 @@ public sealed partial class ShellService : IShellService
             string executable = new string(buffer, 0, (int)Math.Max(0, Math.Min(length, buffer.Length) - 1));
             // Windows answers with the literal string "Undecided" when nothing's in the frame for a scheme,
             // which isn't a handler - treating it as one just sends a PC with no dialler into StartCall for
-            // a launch that can't work. (AC 5.2.2, 3.1.21)
+            // a launch that can't work.
             if (executable.Length > 0 && !executable.Equals("Undecided", StringComparison.OrdinalIgnoreCase))
             {
                 return true;
@@ -152,15 +152,15 @@ public sealed partial class ShellService : IShellService
     public bool OpenStartupSettings()
         => Start("ms-settings:startupapps");
 
-    /// <summary>Opens the Notifications settings pane. (AC 5.6.4.3)</summary>
+    /// <summary>Opens the Notifications settings pane.</summary>
     public bool OpenNotificationSettings()
         => Start("ms-settings:notifications");
 
-    /// <summary>Opens Windows Security. (AC 5.5.3.3)</summary>
+    /// <summary>Opens Windows Security.</summary>
     public bool OpenWindowsSecurity()
         => Start("ms-settings:windowsdefender");
 
-    /// <summary>Opens a Windows settings page, but only one on the fixed list (AC 5.6.2.1).</summary>
+    /// <summary>Opens a Windows settings page, but only one on the fixed list.</summary>
     public bool OpenSettingsPage(string page)
     {
         // The page is only ever started when it appears verbatim on the fixed list. Nothing from

@@ -12,7 +12,7 @@ namespace Miravex.PcCare.App.Services;
 /// <summary>
 ///     The support line as it's actually being shown. The built-in config's number is what everything
 ///     starts from, but a signed server response can replace it, and the replacement is saved so it
-///     survives a restart (AC 5.2.1). Everything that shows support details reads through here so there's
+///     survives a restart. Everything that shows support details reads through here so there's
 ///     one definition of "is support configured".
 /// </summary>
 public sealed class SupportDirectory : ObservableObject
@@ -50,7 +50,7 @@ public sealed class SupportDirectory : ObservableObject
     /// <summary>Who answers, falling back to the publisher for support config that only carried a number.</summary>
     public string Owner => string.IsNullOrWhiteSpace(current.Owner) ? product.PublisherName : current.Owner;
 
-    /// <summary>The business-hours line under the number (AC 5.2.3).</summary>
+    /// <summary>The business-hours line under the number.</summary>
     public string Hours => string.IsNullOrWhiteSpace(current.Hours)
         ? "Business hours (Eastern Time)" : current.Hours;
 
@@ -59,14 +59,14 @@ public sealed class SupportDirectory : ObservableObject
                                          "Miravex PC Care's tools."
                                        : current.Scope;
 
-    /// <summary>"Support is included" or the additional-fee label, as the server said, and nothing else (AC 5.2.3).</summary>
+    /// <summary>"Support is included" or the additional-fee label, as the server said, and nothing else.</summary>
     public string? ChargesText => current.ChargesText;
 
-    /// <summary>When a support call can actually be answered; falls back to the built-in schedule (AC 5.2.3).</summary>
+    /// <summary>When a support call can actually be answered; falls back to the built-in schedule.</summary>
     public SupportSchedule Schedule => current.Schedule ?? product.SupportPhone.Schedule;
 
     /// <summary>
-    /// Commercial off-hours answering and follow-up, independent of app subscription support (AC 5.2.3).
+    /// Commercial off-hours answering and follow-up, independent of app subscription support.
     /// </summary>
     public AdditionalHelpConfiguration AdditionalHelp => current.AdditionalHelp ?? product.SupportPhone.AdditionalHelp;
 
@@ -74,7 +74,7 @@ public sealed class SupportDirectory : ObservableObject
 
     public string Email => product.SupportEmail;
 
-    /// <summary>The reminder body: "call … for help" when there's a number, "email support" otherwise (AC 3.3.7).</summary>
+    /// <summary>The reminder body: "call … for help" when there's a number, "email support" otherwise.</summary>
     public string ReminderBody
     {
         get
@@ -90,7 +90,7 @@ public sealed class SupportDirectory : ObservableObject
 
     /// <summary>
     ///     Applies a number the portal returned, saving it if it's actually different. Only call this on a
-    ///     signed response: the transport alone isn't enough to trust what's in the body (AC 3.1.15).
+    ///     signed response: the transport alone isn't enough to trust what's in the body.
     /// </summary>
     public void Apply(SupportConfigDto? server)
     {

@@ -10,12 +10,11 @@ namespace Miravex.PcCare.App.Services;
 ///     Picks the window palette. High contrast by system colours comes first - with the high-contrast flag
 ///     set so every control template in the app can back off its own colours and follow suit - then the
 ///     customer's own light/dark/system choice. Roles come out the same either way, so a page never has to
-///     know which was in effect
-///     (AC 5.6.2.3).
+///     know which was in effect.
 /// </summary>
 public sealed class ThemeService
 {
-    /// <summary>Resource the app applies text scaling through (AC 4.9.3).</summary>
+    /// <summary>Resource the app applies text scaling through.</summary>
     public const string TextScaleKey = "App.TextScale";
 
     /// <summary>
@@ -125,7 +124,7 @@ public sealed class ThemeService
     public event EventHandler? Changed;
 
     /// <summary>
-    ///     Whether state animations are allowed (AC 5.6.2.2): our own toggle, the system reduce-motion
+    ///     Whether state animations are allowed: our own toggle, the system reduce-motion
     ///     setting, and always under high contrast, where a fading border is a trap, not decoration.
     /// </summary>
     public bool AnimationsAllowed => !settings.Current.ReduceMotion
@@ -133,7 +132,7 @@ public sealed class ThemeService
                                      && !SystemParameters.HighContrast;
 
     /// <summary>High-contrast palette, built from live system colours so it agrees to the last inversion
-    /// instead of being a stylesheet that's merely close (AC 5.6.2.3).</summary>
+    /// instead of being a stylesheet that's merely close.</summary>
     private static ResourceDictionary BuildHighContrastPalette()
     {
         var brushes = new Dictionary<string, Brush>

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 namespace Miravex.PcCare.App.Services;
 
 /// <summary>Just the tray icon, nothing else - the notification area is where the application is seated,
-/// everything else lives in the window (AC 4.1.3).</summary>
+/// everything else lives in the window.</summary>
 public sealed class TrayIcon : IDisposable
 {
     private readonly NotifyIcon icon;

@@ -7,7 +7,7 @@ using Miravex.PcCare.Startup;
 
 namespace Miravex.PcCare.App.ViewModels;
 
-/// <summary>One app that starts with Windows (V8.7). The switch is the main control; the others are
+/// <summary>One app that starts with Windows. The switch is the main control; the others are
 /// secondary and appear only when the app can be changed, moved or opened.</summary>
 public sealed partial class StartupAppRow : ObservableObject
 {
@@ -129,7 +129,7 @@ public sealed partial class StartupAppRow : ObservableObject
         }
     }
 
-    /// <summary>Whether the app behind this entry is open right now (V8.7).</summary>
+    /// <summary>Whether the app behind this entry is open right now.</summary>
     public RunningAppInfo Running
     {
         get => _running;
