@@ -256,16 +256,16 @@ public partial class App : Application
                 main.ShowPage<SupportViewModel>();
                 break;
             case ProtocolCommand.ShowSettings:
-                navigation.GoToSettings(2, 0);
+                navigation.GoToSettings(SettingsHelpViewModel.NotificationsTab, SettingsHelpViewModel.StartupSection);
                 break;
             case ProtocolCommand.ShowCleanupReminderSettings:
-                navigation.GoToSettings(2, 1);
+                navigation.GoToSettings(SettingsHelpViewModel.NotificationsTab, SettingsHelpViewModel.CleanupRemindersSection);
                 break;
             case ProtocolCommand.ShowTrialNoticeSettings:
-                navigation.GoToSettings(2, 2);
+                navigation.GoToSettings(SettingsHelpViewModel.NotificationsTab, SettingsHelpViewModel.TrialNoticesSection);
                 break;
             case ProtocolCommand.ShowOfferSettings:
-                navigation.GoToSettings(2, 3);
+                navigation.GoToSettings(SettingsHelpViewModel.NotificationsTab, SettingsHelpViewModel.OffersSection);
                 break;
         }
     }

@@ -34,9 +34,9 @@ public sealed class MessageActions
             case "app:history": _navigation.Go<HistoryViewModel>(); return true;
             case "app:check-my-pc": _navigation.Go<CheckMyPcViewModel>(); return true;
             case "app:support": _navigation.Go<SupportViewModel>(); return true;
-            case "app:updates": _navigation.GoToSettings(4, null); return true;
-            case "app:notifications": _navigation.GoToSettings(2, null); return true;
-            case "app:help": _navigation.GoToSettings(5, null); return true;
+            case "app:updates": _navigation.GoToSettings(SettingsHelpViewModel.UpdatesTab, null); return true;
+            case "app:notifications": _navigation.GoToSettings(SettingsHelpViewModel.NotificationsTab, null); return true;
+            case "app:help": _navigation.GoToSettings(SettingsHelpViewModel.HelpTab, null); return true;
             default:
                 // The allow-list check runs before parsing, and anything that isn't an absolute
                 // URI is still rejected, so only approved, well-formed addresses are opened.

@@ -187,7 +187,7 @@ public sealed class ReminderHost : ObservableObject
                     Banner = null;
                     _store.TurnOffCleanupReminders(ReminderChannel.InApp);
                 }),
-                SettingsCommand = Settings(1),
+                SettingsCommand = Settings(SettingsHelpViewModel.CleanupRemindersSection),
                 CloseCommand = close,
             },
             ReminderCategory.TrialCountdown when context.TrialEndsAt is { } ends => new ReminderBanner
@@ -198,7 +198,7 @@ public sealed class ReminderHost : ObservableObject
                 Detail = ReminderTexts.TrialEndsAtLine(ends, context.Zone),
                 PrimaryLabel = ReminderTexts.SeePlans,
                 PrimaryCommand = Open<SubscriptionViewModel>(category),
-                SettingsCommand = Settings(2),
+                SettingsCommand = Settings(SettingsHelpViewModel.TrialNoticesSection),
                 CloseCommand = close,
             },
             ReminderCategory.TrialEnded => new ReminderBanner
@@ -230,7 +230,7 @@ public sealed class ReminderHost : ObservableObject
                     Banner = null;
                     _store.TurnOffSupportReminders(ReminderChannel.InApp);
                 }),
-                SettingsCommand = Settings(3),
+                SettingsCommand = Settings(SettingsHelpViewModel.OffersSection),
                 CloseCommand = close,
             },
             _ => null,
@@ -245,7 +245,7 @@ public sealed class ReminderHost : ObservableObject
     });
 
     /// <summary>Settings, Notifications tab, at the section for this reminder.</summary>
-    private ICommand Settings(int section) => new RelayCommand(() => _navigation.GoToSettings(2, section));
+    private ICommand Settings(int section) => new RelayCommand(() => _navigation.GoToSettings(SettingsHelpViewModel.NotificationsTab, section));
 
     private void Close(ReminderCategory category, string outcome)
     {

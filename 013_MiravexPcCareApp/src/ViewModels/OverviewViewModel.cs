@@ -89,7 +89,7 @@ public sealed class OverviewViewModel : PageViewModel
         DismissTrialNoticeCommand = new RelayCommand(() => _license.DismissTrialNotice());
         DismissQuietHoursNoticeCommand = new RelayCommand(() => _reminders.DismissQuietHoursNotice());
         ReviewDoNotDisturbCommand = new RelayCommand(
-            () => navigation.GoToSettings(tab: 2, section: 4));
+            () => navigation.GoToSettings(tab: SettingsHelpViewModel.NotificationsTab, section: SettingsHelpViewModel.TimingSection));
         // The quiet-hours notice can change from outside this page, for example when it is
         // dismissed. The event may arrive off the UI thread, so the update goes through OnUi.
         _reminders.SettingsChanged += (_, _) => OnUi(() => Raise(nameof(ShowQuietHoursNotice)));
