@@ -145,7 +145,7 @@ public static class ReminderPolicy
     /// </summary>
     public static bool IsOvernight(TimeOnly now) => now >= OvernightStart || now < OvernightEnd;
 
-    /// <summary>Folds the legacy quiet-hours window into the general DND toggle (SPEC.md R9).
+    /// <summary>Folds the legacy quiet-hours window into the general DND toggle.
     /// A non-default legacy window turns DND on (with a notice) and is cleared; the default
     /// 21:00–08:00 — which matched overnight quiet hours anyway — is cleared silently. Returns
     /// the settings unchanged once migrated.</summary>

@@ -4,7 +4,7 @@ namespace Miravex.PcCare.Reminders.Scheduling;
 
 /// <summary>Reminder settings (<c>reminders.json</c>) and the delivery ledger
 /// (<c>reminder-ledger.json</c>). The store applies bookkeeping — <c>ChangedAt</c> stamps,
-/// ledger lock scoping — and lets Core decide (SPEC.md R11).</summary>
+/// ledger lock scoping — and lets Core decide.</summary>
 public sealed class ReminderStore(
     LockedJsonFile<ReminderSettings> settings,
     LockedJsonFile<ReminderLedger> ledger,
@@ -18,7 +18,7 @@ public sealed class ReminderStore(
     public ReminderLedger Ledger => _ledger.Read();
 
     /// <summary>Raised after any settings change lands on disk, so the delivery agent can
-    /// re-resolve its schedule (SPEC.md R17).</summary>
+    /// re-resolve its schedule.</summary>
     public event EventHandler? SettingsChanged;
 
     public void ChangeSettings(Func<ReminderSettings, ReminderSettings> change)
@@ -54,7 +54,7 @@ public sealed class ReminderStore(
     /// <summary>Turns Do Not Disturb on or off. Turning it on without a verified paid
     /// entitlement, while it is off, returns false and leaves the store unchanged; every other
     /// call writes the setting and returns true. Callers must use this result rather than
-    /// assuming the toggle succeeded (SPEC.md R9).</summary>
+    /// assuming the toggle succeeded.</summary>
     public bool SetDoNotDisturb(bool on, bool paidVerified)
     {
         // Turning DND off, or turning it on again while it is already on, is always allowed; only
@@ -73,7 +73,7 @@ public sealed class ReminderStore(
 
     /// <summary>Prune → decide → persist under the ledger lock: the whole decision happens inside
     /// the lock so no other process interleaves a competing delivery read-decide-send
-    /// (SPEC.md R10). <paramref name="decide"/> must be side-effect free and complete synchronously
+    /// <paramref name="decide"/> must be side-effect free and complete synchronously
     /// — it must NOT re-enter the ledger store or block: the file lock is not reentrant, so any
     /// nested ledger I/O or hold time freezes every other process. Callers that need to deliver a
     /// surface afterwards do it after this returns, then UpdateLedger to mark it Shown.</summary>
@@ -89,11 +89,11 @@ public sealed class ReminderStore(
         });
 
     /// <summary>Ledger updates are locked read-modify-write — two delivery agents can never drop
-    /// each other's records (SPEC.md R6/R10). For engine use: record delivery flags, dismissal
+    /// each other's records. For engine use: record delivery flags, dismissal
     /// counters — never decisions.</summary>
     public void UpdateLedger(Func<ReminderLedger, ReminderLedger> change) => _ledger.Update(change);
 
-    /// <summary>Appends the synced-later outbox event (SPEC.md R12; capped).</summary>
+    /// <summary>Appends the synced-later outbox event (capped).</summary>
     public void Record(ReminderCategory category, ReminderChannel channel, string outcome, string? reason = null) =>
         _ledger.Update(l => ReminderPolicy.WithEvent(l, category, channel, outcome, reason, _time.GetUtcNow()));
 
@@ -130,7 +130,7 @@ public sealed class ReminderStore(
     public void MarkLockMessageShown(DateTimeOffset trialEndsAt) =>
         _ledger.Update(l => l with { LockMessageShownFor = trialEndsAt });
 
-    /// <summary>Drops outbox events the delivery agent synced, by id (SPEC.md R13).</summary>
+    /// <summary>Drops outbox events the delivery agent synced, by id.</summary>
     public void RemoveSent(IReadOnlyCollection<string> eventIds) =>
         _ledger.Update(l => l with { Outbox = [.. l.Outbox.Where(e => !eventIds.Contains(e.EventId))] });
 }

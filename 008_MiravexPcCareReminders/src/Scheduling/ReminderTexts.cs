@@ -4,7 +4,7 @@ using Miravex.PcCare.Reminders.Upgrade;
 
 namespace Miravex.PcCare.Reminders.Scheduling;
 
-/// <summary>Notification and surface copy (SPEC.md R14) — wording is part of the acceptance
+/// <summary>Notification and surface copy — wording is part of the acceptance
 /// contract, identical in app surfaces and Windows toasts.</summary>
 public static class ReminderTexts
 {
@@ -47,7 +47,7 @@ public static class ReminderTexts
     }
 }
 
-/// <summary>Windows notification requests for the reminder events (SPEC.md R14).</summary>
+/// <summary>Windows notification requests for the reminder events.</summary>
 public static class ReminderNotifications
 {
     /// <summary>

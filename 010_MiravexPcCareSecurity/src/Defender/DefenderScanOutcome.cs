@@ -5,7 +5,7 @@ namespace Miravex.PcCare.Security.Defender;
 ///
 /// Falls out of comparing Get-MpComputerStatus's cumulative counters across a scan — there is no
 /// cmdlet that reports "threats found in scan X". Computed in
-/// <see cref="DefenderTelemetryService"/>, shaped here so none of the Defender-02 screens have to
+/// <see cref="DefenderService"/>, shaped here so none of the Defender screens have to
 /// redo the arithmetic and none of them can slip back into implying that a scan guarantees anything.
 /// </summary>
 public sealed record DefenderScanOutcome(

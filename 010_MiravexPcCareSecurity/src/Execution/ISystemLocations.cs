@@ -15,7 +15,7 @@ public interface ISystemLocations
     bool Is64BitProcess { get; }
     bool Is64BitOperatingSystem { get; }
 
-    /// <summary>The registered service image path for MsMpSvc (Defender's antimalware engine service), or null
+    /// <summary>The registered service image path for WinDefend (Defender's antimalware engine service), or null
     /// if the registry/service can't be read.</summary>
     string? DefenderServiceImagePath { get; }
 
