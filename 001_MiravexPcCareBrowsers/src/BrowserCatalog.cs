@@ -26,7 +26,7 @@ public static class BrowserCatalog
             // keep GX and Air paths from matching its broader "\Opera\" marker.
             Id = "edge", Name = "Microsoft Edge", Engine = BrowserEngine.Chromium,
             ProcessName = "msedge.exe", PathMarkers = [@"\Microsoft\Edge\"],
-            DataRoot = Chromium(env, "Microsoft", "Edge", "User Data"),
+            DataRoot = Local(env, "Microsoft", "Edge", "User Data"),
             BackgroundHelp = "Microsoft Edge can keep running after its windows close when \"Startup " +
                 "boost\" or \"Continue running background extensions and apps\" is on. Turn them off " +
                 "in Edge: Settings > System and performance. Or sign out of Windows and back in, " +
@@ -36,7 +36,7 @@ public static class BrowserCatalog
         {
             Id = "chrome", Name = "Google Chrome", Engine = BrowserEngine.Chromium,
             ProcessName = "chrome.exe", PathMarkers = [@"\Google\Chrome\"],
-            DataRoot = Chromium(env, "Google", "Chrome", "User Data"),
+            DataRoot = Local(env, "Google", "Chrome", "User Data"),
             BackgroundHelp = "Google Chrome " + TrayHelp + " To stop this in future, turn off " +
                 "\"Continue running background apps when Google Chrome is closed\" in Chrome: " +
                 "Settings > System.",
@@ -45,21 +45,21 @@ public static class BrowserCatalog
         {
             Id = "brave", Name = "Brave", Engine = BrowserEngine.Chromium,
             ProcessName = "brave.exe", PathMarkers = [@"\BraveSoftware\Brave-Browser\"],
-            DataRoot = Chromium(env, "BraveSoftware", "Brave-Browser", "User Data"),
+            DataRoot = Local(env, "BraveSoftware", "Brave-Browser", "User Data"),
             BackgroundHelp = "Brave " + TrayHelp,
         },
         new()
         {
             Id = "vivaldi", Name = "Vivaldi", Engine = BrowserEngine.Chromium,
             ProcessName = "vivaldi.exe", PathMarkers = [@"\Vivaldi\"],
-            DataRoot = Chromium(env, "Vivaldi", "User Data"),
+            DataRoot = Local(env, "Vivaldi", "User Data"),
             BackgroundHelp = "Vivaldi " + TrayHelp,
         },
         new()
         {
             Id = "chromium", Name = "Chromium", Engine = BrowserEngine.Chromium,
             ProcessName = "chrome.exe", PathMarkers = [@"\Chromium\"],
-            DataRoot = Chromium(env, "Chromium", "User Data"),
+            DataRoot = Local(env, "Chromium", "User Data"),
             BackgroundHelp = "Chromium " + TrayHelp,
         },
         new()
@@ -68,7 +68,7 @@ public static class BrowserCatalog
             ProcessName = "opera.exe", PathMarkers = [@"\Opera\"],
             PathExclusions = [@"\Opera GX\", @"\Opera Air\"],
             DataRoot = Roaming(env, "Opera Software", "Opera Stable"),
-            LocalDataRoot = Chromium(env, "Opera Software", "Opera Stable"),
+            LocalDataRoot = Local(env, "Opera Software", "Opera Stable"),
             SingleProfile = true,
             BackgroundHelp = "Opera " + TrayHelp,
         },
@@ -77,7 +77,7 @@ public static class BrowserCatalog
             Id = "operagx", Name = "Opera GX", Engine = BrowserEngine.Chromium,
             ProcessName = "opera.exe", PathMarkers = [@"\Opera GX\"],
             DataRoot = Roaming(env, "Opera Software", "Opera GX Stable"),
-            LocalDataRoot = Chromium(env, "Opera Software", "Opera GX Stable"),
+            LocalDataRoot = Local(env, "Opera Software", "Opera GX Stable"),
             SingleProfile = true,
             BackgroundHelp = "Opera GX " + TrayHelp,
         },
@@ -86,7 +86,7 @@ public static class BrowserCatalog
             Id = "firefox", Name = "Mozilla Firefox", Engine = BrowserEngine.Firefox,
             ProcessName = "firefox.exe",
             DataRoot = Roaming(env, "Mozilla", "Firefox"),
-            LocalDataRoot = Chromium(env, "Mozilla", "Firefox"),
+            LocalDataRoot = Local(env, "Mozilla", "Firefox"),
             BackgroundHelp = "Firefox is still running without a window, for example while it " +
                 "finishes closing or installs an update. Wait a minute, then choose Check again. " +
                 "If it stays, sign out of Windows and back in.",
@@ -386,7 +386,7 @@ public static class BrowserCatalog
 
     internal sealed record IniSection(string Name, Dictionary<string, string> Values);
 
-    private static string Chromium(BrowserEnvironment env, params string[] parts) =>
+    private static string Local(BrowserEnvironment env, params string[] parts) =>
         Path.Combine([env.LocalAppData, .. parts]);
 
     private static string Roaming(BrowserEnvironment env, params string[] parts) =>

@@ -65,10 +65,10 @@ public sealed class WindowsRadioControl : IRadioControl
             for (int attempt = 0; attempt < 10; attempt++)
             {
                 // The radio is looked up again on each attempt to read its fresh state.
-                var radios = await Find(type);
+                var refreshed = await Find(type);
                 // Success means the re-read state matches the request: on must read On, off must
                 // read anything but On.
-                if (radios is not null && (radios.State == RadioState.On) == on) return new(true, "");
+                if (refreshed is not null && (refreshed.State == RadioState.On) == on) return new(true, "");
                 // Ten attempts 300 ms apart wait about 3 seconds before giving up.
                 await Task.Delay(300);
             }

@@ -82,7 +82,7 @@ internal sealed class FirefoxHistoryCleaner : IDataCleaner
         // Measured before opening, so the saving covers both databases that this cleaner changes.
         var sizeBefore = BrowserDatabase.FileSize(path) + BrowserDatabase.FileSize(favicons);
         var notes = new List<string>();
-        long visits, places, doomed;
+        long visits, pagesRemoved, pagesKept;
         try
         {
             using var db = BrowserDatabase.OpenExclusive(path);
@@ -90,7 +90,7 @@ internal sealed class FirefoxHistoryCleaner : IDataCleaner
             var schema = BrowserDatabase.Schema(db, "main");
             using (var tx = db.BeginTransaction())
             {
-                (visits, places, doomed) = DeleteVisits(db, tx, schema, range);
+                (visits, pagesRemoved, pagesKept) = DeleteVisits(db, tx, schema, range);
                 // When nothing matched, the transaction is rolled back, so the temp tables and the
                 // file are left untouched and no compaction runs.
                 if (visits == 0)
@@ -126,7 +126,7 @@ internal sealed class FirefoxHistoryCleaner : IDataCleaner
         // Compaction may fail or the browser may write in the meantime, so a growth is reported as
         // zero freed rather than a negative number.
         var saved = Math.Max(0, sizeBefore - BrowserDatabase.FileSize(path) - BrowserDatabase.FileSize(favicons));
-        return HistoryAnalysis.Result(Category, visits, places, doomed, saved, notes);
+        return HistoryAnalysis.Result(Category, visits, pagesRemoved, pagesKept, saved, notes);
     }
 
     /// <summary>Versions outside the known range, or without the columns this cleaner uses, are refused
@@ -145,7 +145,7 @@ internal sealed class FirefoxHistoryCleaner : IDataCleaner
 
     /// <summary>Removes the visits, every place left with no visit and no bookmark, and the per-URL data
     /// Firefox keeps about those places in other tables.</summary>
-    private static (long Visits, long Places, long Doomed) DeleteVisits(
+    private static (long Visits, long PagesRemoved, long PagesKept) DeleteVisits(
         SqliteConnection db, SqliteTransaction tx, Dictionary<string, HashSet<string>> schema, ResolvedRange range)
     {
         var start = range.FirefoxStart ?? 0;
@@ -226,8 +226,6 @@ internal sealed class FirefoxHistoryCleaner : IDataCleaner
         if (Has("moz_origins", ["recalc_frecency"]) && Has("moz_places", ["origin_id"]))
             Run("UPDATE moz_origins SET recalc_frecency = 1"
                 + " WHERE id IN (SELECT origin_id FROM moz_places WHERE id IN (SELECT id FROM temp.pccare_places))");
-        // The second value is the number of deleted places and the third the number of updated
-        // places, which is the reverse of the names in the tuple declaration.
         return (visits, doomed, places);
     }
 
