@@ -101,9 +101,9 @@ public static class DiagnosticsReportBuilder
         // was not asked for is not counted, even though the view carries a number for it).
         var counts = new[]
         {
-            (Severity: EventSeverity.Critical, Count: (int?)view.CriticalCount),
-            (Severity: EventSeverity.Error, Count: (int?)view.ErrorCount),
-            (Severity: EventSeverity.Warning, Count: (int?)view.WarningCount)
+            (Severity: EventSeverity.Critical, Count: view.CriticalCount),
+            (Severity: EventSeverity.Error, Count: view.ErrorCount),
+            (Severity: EventSeverity.Warning, Count: view.WarningCount)
         }
         .Where(c => input.EventFilter.Severities.Contains(c.Severity))
         .Select(c => $"{c.Severity} {view.CountText(c.Count)}")
@@ -131,11 +131,11 @@ public static class DiagnosticsReportBuilder
                 break;
         }
 
-        foreach (var WindowsEvent in view.Rows)
+        foreach (var entry in view.Rows)
         {
-            text.AppendLine($"{(WindowsEvent.TimeCreated is { } when ? Stamp(when) : "time not recorded")} | " +
-                            $"{WindowsEvent.Severity} | {WindowsEvent.Log} | {WindowsEvent.Provider} | " +
-                            $"Event ID {WindowsEvent.EventId} | {WindowsEvent.ShortDescription}");
+            text.AppendLine($"{(entry.TimeCreated is { } when ? Stamp(when) : "time not recorded")} | " +
+                            $"{entry.Severity} | {entry.Log} | {entry.Provider} | " +
+                            $"Event ID {entry.EventId} | {entry.ShortDescription}");
         }
 
         text.AppendLine();
