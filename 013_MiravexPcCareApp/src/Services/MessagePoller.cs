@@ -87,8 +87,8 @@ public sealed class MessagePoller : IDisposable
         if (_running || now < _firstCheckAt) return;
         var urgent = _soonAt is { } soon && now >= soon;
         // While the window is visible, a due refresh is enough to check.
-        var visible = WindowVisible?.Invoke() == true ? _messaging.IsRefreshDue(now) : false;
-        if (!urgent && !visible && !_messaging.IsSyncDue(now)) return;
+        var visibleRefreshDue = WindowVisible?.Invoke() == true ? _messaging.IsRefreshDue(now) : false;
+        if (!urgent && !visibleRefreshDue && !_messaging.IsSyncDue(now)) return;
         _running = true;
         // The urgent flag is cleared before the await, so a SyncSoon that arrives during the sync
         // schedules another check.
@@ -97,7 +97,7 @@ public sealed class MessagePoller : IDisposable
         {
             // The flag passed in is true for urgent or visible-refresh checks and false for a
             // routine due sync.
-            if (await _messaging.SyncAsync(urgent || visible, CancellationToken.None) == SyncResult.RetryLater)
+            if (await _messaging.SyncAsync(urgent || visibleRefreshDue, CancellationToken.None) == SyncResult.RetryLater)
                 _log.Info("Message check didn't complete; it will be retried later.");
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)

@@ -359,7 +359,7 @@ public sealed partial class SecurityScanController : ObservableObject
 
             // MRT records its detections separately from Defender, so its
             // result is shown on its own.
-            var stateText = launch.Kind switch
+            var state = launch.Kind switch
             {
                 MrtLaunchKind.Closed when launch.Run is { IsComplete: true } => ScanOperationState.Completed,
                 MrtLaunchKind.CouldNotStart or MrtLaunchKind.Declined => ScanOperationState.Failed,
@@ -368,7 +368,7 @@ public sealed partial class SecurityScanController : ObservableObject
 
             // ReportsInfection is read only for Completed, which the switch above grants only when
             // Run is present and complete, so the null-forgiving access holds.
-            var tone = stateText switch
+            var tone = state switch
             {
                 ScanOperationState.Completed => launch.Run!.ReportsInfection
                     ? OutcomeTone.Attention
@@ -381,7 +381,7 @@ public sealed partial class SecurityScanController : ObservableObject
             // new state is raised.
             ShowMrtRun(launch.Run);
 
-            Finish(stateText, launch.Headline, launch.Detail, note: null, tone,
+            Finish(state, launch.Headline, launch.Detail, note: null, tone,
                 suggestWindowsSecurity: false, canRetry: false, keepExtras: true);
         }
         catch (Exception exception) when (

@@ -129,11 +129,11 @@ public sealed partial class ShellService : IShellService
         if (hr == 0)
         {
             // outLength counts its own terminator, so strip it off before checking whether it's blank.
-            string executable = new string(buffer, 0, (int)Math.Max(0, Math.Min(length, buffer.Length) - 1));
+            string progId = new string(buffer, 0, (int)Math.Max(0, Math.Min(length, buffer.Length) - 1));
             // Windows answers with the literal string "Undecided" when nothing's in the frame for a scheme,
             // which isn't a handler - treating it as one just sends a PC with no dialler into StartCall for
             // a launch that can't work.
-            if (executable.Length > 0 && !executable.Equals("Undecided", StringComparison.OrdinalIgnoreCase))
+            if (progId.Length > 0 && !progId.Equals("Undecided", StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }

@@ -125,9 +125,9 @@ public sealed class BentoGrid : Panel
             double childWidth = span * columnWidth + (span - 1) * gap;
             // A Fill tile with a positive MinHeight is measured at that minimum rather than at its
             // natural height, then measured again once its row height is final.
-            bool minHeight = GetFill(child) && child is FrameworkElement minHeightElement && minHeightElement.MinHeight > 0;
+            bool measuredAtMinHeight = GetFill(child) && child is FrameworkElement minHeightElement && minHeightElement.MinHeight > 0;
             double measuredHeight;
-            if (minHeight)
+            if (measuredAtMinHeight)
             {
                 fillRows.Add(row);
                 measuredHeight = ((FrameworkElement)child).MinHeight;
@@ -146,7 +146,7 @@ public sealed class BentoGrid : Panel
             }
 
             _rowHeights[row] = Math.Max(_rowHeights[row], measuredHeight);
-            _placements.Add(new Placement(child, row, used, span, minHeight));
+            _placements.Add(new Placement(child, row, used, span, measuredAtMinHeight));
 
             used += span;
         }
@@ -173,8 +173,7 @@ public sealed class BentoGrid : Panel
         // Fill cards with a minimum height are re-measured at their row's final height.
         foreach (Placement placement in _placements)
         {
-            // IsList marks the tiles that were measured at MinHeight.
-            if (placement.IsList)
+            if (placement.MeasuredAtMinHeight)
             {
                 placement.Element.Measure(new Size(placement.Span * columnWidth + (placement.Span - 1) * gap, _rowHeights[placement.Row]));
             }
@@ -210,5 +209,5 @@ public sealed class BentoGrid : Panel
         return finalSize;
     }
 
-    private sealed record Placement(UIElement Element, int Row, int Column, int Span, bool IsList);
+    private sealed record Placement(UIElement Element, int Row, int Column, int Span, bool MeasuredAtMinHeight);
 }
