@@ -266,18 +266,16 @@ public sealed class DefenderService
         // something shaped like an error code then can't be read as the tool's own error.
         var output = folder is null ? run.Output : run.Output.Replace(folder, "", StringComparison.OrdinalIgnoreCase);
 
-        const string cantReadResult = "Microsoft Defender scan completed.";
-
         // A code found in the output is only acted on when the exit code isn't 0. A clean exit
         // whose text happens to contain a matching pattern still goes on to the detection history.
-        var locatedError = run.ExitCode is 0 ? null : MpCmdRunResult.FindError(output);
+        var locatedError = run.ExitCode is MpCmdRunResult.Success ? null : MpCmdRunResult.FindError(output);
         if (locatedError is uint error)
         {
             var errorCode = MpCmdRunResult.Format(error);
             // Only access denied (0x80070005) on a run without approval suggests trying again with
             // administrator approval. If the run already had approval, asking again would not
             // help, so the flag stays false.
-            var suggestElevation = error == 0x80070005u && !elevated;
+            var suggestElevation = error == MpCmdRunResult.AccessDenied && !elevated;
             // The split decides the wording. A start failure is reported as "could not start" with
             // no finish time. Every other located code means the tool ran, so the outcome is
             // unavailable instead of "no threats".
@@ -295,7 +293,7 @@ public sealed class DefenderService
 
         // After the error search, only 0 and 2 are trusted. A null exit code also lands here and
         // is shown as "unknown" rather than as a number.
-        if (run.ExitCode is not (0 or 2))
+        if (run.ExitCode is not (MpCmdRunResult.Success or MpCmdRunResult.AttentionOrError))
             return new DefenderScanOutcome(ScanOutcomeKind.OutcomeUnavailable, kind, started, finished,
                 "Scan outcome unavailable.",
                 $"Microsoft Defender's tool ended without a recognised result (exit code "
@@ -310,7 +308,7 @@ public sealed class DefenderService
         // unavailable.
         if (!detections.Available)
             return new DefenderScanOutcome(ScanOutcomeKind.CompletedResultUnavailable, kind, started,
-                finished, cantReadResult,
+                finished, "Microsoft Defender scan completed.",
                 $"Scan outcome unavailable. {detections.Problem} Open Windows Security "
                 + "to see what this scan found.", [], SuggestWindowsSecurity: true);
 
@@ -320,7 +318,7 @@ public sealed class DefenderService
         var split = DefenderDetectionRules.Split(detections.Detections, started, finished);
         // Passive mode is read from the status taken before the scan, so the note reflects the
         // state the scan ran under.
-        var notDisabled = before.RemediatesThreats
+        var passiveModeNote = before.RemediatesThreats
             ? ""
             : " Microsoft Defender is in passive mode here, so it doesn't remove what it finds; "
               + "your main antivirus decides.";
@@ -330,13 +328,13 @@ public sealed class DefenderService
             return new DefenderScanOutcome(ScanOutcomeKind.ThreatsReported, kind, started, finished,
                 "Microsoft Defender scan completed.",
                 "Microsoft Defender reported threats. Open Windows Security to review actions."
-                + notDisabled, split.DuringScan, EarlierDetectionCount: split.Earlier.Count,
+                + passiveModeNote, split.DuringScan, EarlierDetectionCount: split.Earlier.Count,
                 SuggestWindowsSecurity: true);
 
         // Detections inside the window take priority over exit code 2, so threats are reported
         // even when the tool also flagged attention. With administrator approval the details
         // behind exit code 2 are treated as unreadable, so no cause is offered.
-        if (run.ExitCode is 2 && elevated)
+        if (run.ExitCode is MpCmdRunResult.AttentionOrError && elevated)
             return new DefenderScanOutcome(ScanOutcomeKind.OutcomeUnavailable, kind, started, finished,
                 "Scan outcome unavailable.",
                 "Microsoft Defender's tool reported a problem or something that needs attention, and PC "
@@ -346,7 +344,7 @@ public sealed class DefenderService
 
         // Exit code 2 without approval, and with no dated detections in the window, is reported as
         // needing attention with example causes only, never as clean.
-        if (run.ExitCode is 2)
+        if (run.ExitCode is MpCmdRunResult.AttentionOrError)
             return new DefenderScanOutcome(ScanOutcomeKind.CompletedNeedsAttention, kind, started,
                 finished, "Microsoft Defender scan completed.",
                 "Microsoft Defender reported that something needs attention, for example a threat "
@@ -464,19 +462,19 @@ public sealed class DefenderService
 
         // Any non-zero exit is Failed. Unless the located code is access denied, the reason falls
         // back to a connectivity message, and the code is appended only when one was found.
-        if (run.ExitCode != 0)
+        if (run.ExitCode != MpCmdRunResult.Success)
         {
             var located = MpCmdRunResult.FindError(run.Output);
             var code = located is null ? null : MpCmdRunResult.Format(located.Value);
             // A null located code compares unequal to 0x80070005, so AdministratorApprovalMayHelp is true only
             // for access denied.
-            var reason = located == 0x80070005u
-                ? MpCmdRunResult.Explain(0x80070005u)
+            var reason = located == MpCmdRunResult.AccessDenied
+                ? MpCmdRunResult.Explain(MpCmdRunResult.AccessDenied)
                 : "Microsoft Defender couldn't download new security intelligence. Check that this PC is "
                   + "connected to the internet, then try again.";
             return new DefinitionUpdateOutcome(UpdateOutcomeKind.Failed, "The update didn't finish.",
                 code is null ? reason : $"{reason} (Microsoft Defender error {code})", signatureBefore,
-                null, code, located == 0x80070005u);
+                null, code, located == MpCmdRunResult.AccessDenied);
         }
 
         // An after-version that is missing or marked unknown is treated as unread, so no claim is

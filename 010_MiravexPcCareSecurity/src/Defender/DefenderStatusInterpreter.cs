@@ -54,7 +54,7 @@ public static class DefenderStatusInterpreter
 
         // Active and Unavailable leave Problem null here; an unread mode with nothing known still
         // classifies as Unavailable but carries no explanation.
-        string? why_ = availability switch
+        string? problemText = availability switch
         {
             DefenderAvailability.NotRunning =>
                 "Microsoft Defender Antivirus isn't running as your antivirus. Windows turns it off " +
@@ -82,7 +82,7 @@ public static class DefenderStatusInterpreter
             LastQuickScanEnd: Time(properties, "QuickScanEndTime"),
             LastFullScanEnd: Time(properties, "FullScanEndTime"),
             ProductVersion: String(properties, "AMProductVersion"),
-            Problem: why_);
+            Problem: problemText);
     }
 
     /// <summary>
