@@ -126,7 +126,7 @@ public sealed partial class StartupControl
         var itemKey = entry.ItemKey ?? entry.Name;
         try
         {
-            bool? now;
+            bool? enabledNow;
             switch (entry.Source)
             {
                 case StartupSourceKind.RegistryRun:
@@ -134,18 +134,18 @@ public sealed partial class StartupControl
                     var list = ApprovedList(entry);
                     _store.Write(list, itemKey, enabled, _time.GetUtcNow());
                     // The store writes only to the current user's hive, so that is where it is read back.
-                    now = _store.Read(RegistryHive.CurrentUser, list, itemKey);
+                    enabledNow = _store.Read(RegistryHive.CurrentUser, list, itemKey);
                     break;
                 case StartupSourceKind.ScheduledTask:
                     // Location holds the task's full path in Task Scheduler.
                     _tasks.SetEnabled(entry.Location, enabled);
-                    now = _tasks.IsEnabled(entry.Location);
+                    enabledNow = _tasks.IsEnabled(entry.Location);
                     break;
                 case StartupSourceKind.PackagedApp:
                     // Location holds the package family name and the item key the startup task id.
                     _packaged.WriteState(entry.Location, itemKey,
                         enabled ? PackagedStartupState.Enabled : PackagedStartupState.DisabledByUser);
-                    now = PackagedStartupState.IsOn(_packaged.ReadState(entry.Location, itemKey));
+                    enabledNow = PackagedStartupState.IsOn(_packaged.ReadState(entry.Location, itemKey));
                     break;
                 default:
                     return new StartupChangeResult(false, entry.Enabled, "Windows has no switch PC Care can use for this one.");
@@ -153,9 +153,9 @@ public sealed partial class StartupControl
 
             // A value read back the other way means Windows didn't keep the change; an unknown one
             // is reported as unknown.
-            return now == !enabled
-                ? new StartupChangeResult(false, now, $"Windows didn't keep the change to {entry.DisplayName}.")
-                : new StartupChangeResult(true, now, enabled
+            return enabledNow == !enabled
+                ? new StartupChangeResult(false, enabledNow, $"Windows didn't keep the change to {entry.DisplayName}.")
+                : new StartupChangeResult(true, enabledNow, enabled
                     ? $"{entry.DisplayName} will start with Windows."
                     : $"{entry.DisplayName} won't start with Windows from the next sign-in.");
         }

@@ -278,7 +278,7 @@ public sealed class StartupInventoryService : IStartupInventoryService
                         dynamic definition = task.Definition;
 
                         // A task counts only if it starts at logon or at boot.
-                        var boot = false;
+                        var startsAtLogonOrBoot = false;
                         string? runAs = null;
 
                         foreach (var trigger in definition.Triggers)
@@ -286,17 +286,17 @@ public sealed class StartupInventoryService : IStartupInventoryService
                             int t = trigger.Type;
                             if (t == TaskTriggerLogon)
                             {
-                                boot = true;
+                                startsAtLogonOrBoot = true;
                                 // Reading UserId can fail on some triggers. The task is still
                                 // listed, with no account, and so counts as all users.
                                 try { runAs = trigger.UserId as string; }
                                 catch (COMException) { }
                                 continue;
                             }
-                            if (t == TaskTriggerBoot) boot = true;
+                            if (t == TaskTriggerBoot) startsAtLogonOrBoot = true;
                         }
 
-                        if (!boot) continue;
+                        if (!startsAtLogonOrBoot) continue;
 
                         // Tasks kept under \Microsoft are Windows's own; they're listed only
                         // when asked for.
