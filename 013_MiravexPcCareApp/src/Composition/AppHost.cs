@@ -51,8 +51,7 @@ public static class AppHost
     /// <param name="logSource">The source name the log writes its entries under.</param>
     public static ServiceProvider Build(string logSource)
     {
-        string? baseDirectory = null;
-        var paths = new AppPaths(string.IsNullOrWhiteSpace(baseDirectory) ? null : baseDirectory);
+        var paths = new AppPaths(null);
         // The directories are created before the log is constructed, because the log writes into
         // them.
         paths.EnsureCreated();
@@ -187,8 +186,7 @@ public static class AppHost
         services.AddSingleton(sp => new SystemInventoryService(
             new WindowsInventorySource(log), sp.GetRequiredService<IToolAccess>()));
 
-        var browserEnv = BrowserEnvironment.Current();
-        services.AddSingleton(browserEnv);
+        services.AddSingleton(BrowserEnvironment.Current());
         services.AddSingleton<IBrowserProcesses>(sp =>
             new WindowsBrowserProcesses(sp.GetRequiredService<BrowserEnvironment>()));
         services.AddSingleton(sp => new BrowserCleanupService(
