@@ -217,7 +217,7 @@ internal sealed class FirefoxHistoryCleaner : IDataCleaner
         // Counts are recomputed from the remaining visits rather than decremented, so they stay
         // right however many visits of one page were removed. A page with no visits left gets a
         // NULL last_visit_date.
-        var places = BrowserDatabase.ExecuteCount(
+        BrowserDatabase.Execute(
             db,
             "UPDATE moz_places SET visit_count = (SELECT COUNT(*) FROM moz_historyvisits v WHERE v.place_id = moz_places.id"
             + $" AND v.visit_type NOT IN ({UncountedTypes})), last_visit_date = (SELECT MAX(v.visit_date) FROM moz_historyvisits v WHERE v.place_id = moz_places.id){recalc}"
@@ -226,6 +226,8 @@ internal sealed class FirefoxHistoryCleaner : IDataCleaner
         if (Has("moz_origins", ["recalc_frecency"]) && Has("moz_places", ["origin_id"]))
             Run("UPDATE moz_origins SET recalc_frecency = 1"
                 + " WHERE id IN (SELECT origin_id FROM moz_places WHERE id IN (SELECT id FROM temp.pccare_places))");
+        var places = BrowserDatabase.Long(db, "SELECT COUNT(*) FROM temp.pccare_places p"
+            + " WHERE EXISTS (SELECT 1 FROM moz_historyvisits v WHERE v.place_id = p.id)", tx);
         return (visits, doomed, places);
     }
 

@@ -145,7 +145,7 @@ public sealed class WindowsInventorySource : IInventorySource
             firmwareVersion = Text(item["SMBIOSBIOSVersion"]);
             if (Text(item["ReleaseDate"]) is { } released)
             {
-                firmwareDate = DateOnly.FromDateTime(ManagementDateTimeConverter.ToDateTime(released));
+                firmwareDate = DateOnly.ParseExact(released[..8], "yyyyMMdd", CultureInfo.InvariantCulture);
             }
         }));
 

@@ -74,7 +74,7 @@ public sealed class HistoryViewModel : PageViewModel
                 Load();
                 Export();
             },
-            () => Rows.Count > 0);
+            () => _totalCount > 0);
         ShowFullHistoryCommand = new AsyncRelayCommand(async () =>
         {
             if (await _prompts.RequestFeatureAsync(PaidFeature.HistoryAndActivity))
@@ -116,7 +116,7 @@ public sealed class HistoryViewModel : PageViewModel
         set => Set(ref _selected, value);
     }
 
-    public bool HasNoMatches => !IsEmpty && Rows.Count == 0;
+    public bool HasNoMatches => IsSubscriber && !IsEmpty && Rows.Count == 0;
 
     public ICommand GoToCleanupCommand { get; }
 
@@ -177,7 +177,7 @@ public sealed class HistoryViewModel : PageViewModel
         // Non-subscribers see zero bytes recovered while the record count still covers every
         // stored entry, so the totals line never reveals results that the plan doesn't unlock.
         IReadOnlyList<HistoryEntry> lifetimeSource = IsSubscriber ? allEntries : Array.Empty<HistoryEntry>();
-        var totalFreed = lifetimeSource.Where(e => e.IsCleanup).Sum(e => e.BytesFreed);
+        var totalFreed = lifetimeSource.Where(e => e.FreedSpace).Sum(e => e.BytesFreed);
         TotalsText = $"{Format.Count(_totalCount, "record")} · {Format.Bytes(totalFreed)} recovered in total";
 
         Raise(nameof(IsSubscriber), nameof(ShowUpgradeNote), nameof(UpgradeNote), nameof(IsEmpty), nameof(TotalsText), nameof(HasNoMatches));

@@ -424,7 +424,7 @@ public sealed class OverviewViewModel : PageViewModel
         var activity = new List<RecentActivity>();
         foreach (HistoryEntry item in history.Take(12))
         {
-            string detail = item.IsCleanup
+            string detail = item.FreedSpace
                 ? item.BytesFreed > 0 ? $"{Format.Bytes(item.BytesFreed)} recovered" : "nothing removed"
                 : item.EligibleFiles > 0 ? $"{Format.Bytes(item.EligibleBytes)} of old files found" : "nothing to remove";
             activity.Add(new RecentActivity(

@@ -48,8 +48,8 @@ public sealed class BrowserCleanupTests : IDisposable
             "PRAGMA user_version = 80;",
             "CREATE TABLE moz_places(id INTEGER PRIMARY KEY, url TEXT, visit_count INTEGER, last_visit_date INTEGER, foreign_count INTEGER);",
             "CREATE TABLE moz_historyvisits(id INTEGER PRIMARY KEY, place_id INTEGER, visit_date INTEGER, visit_type INTEGER);",
-            "INSERT INTO moz_places VALUES (1,'https://old.example/',1,0,0),(2,'https://new.example/',1,0,0),(3,'https://bookmarked.example/',1,0,1),(4,'https://file.example/a.zip',0,0,0);",
-            $"INSERT INTO moz_historyvisits VALUES (1,1,{Firefox(Old)},1),(2,2,{Firefox(Recent)},1),(3,3,{Firefox(Recent)},1),(4,4,{Firefox(Recent)},7);");
+            "INSERT INTO moz_places VALUES (1,'https://old.example/',1,0,0),(2,'https://new.example/',1,0,0),(3,'https://bookmarked.example/',1,0,1),(4,'https://file.example/a.zip',0,0,0),(5,'https://both.example/',2,0,1);",
+            $"INSERT INTO moz_historyvisits VALUES (1,1,{Firefox(Old)},1),(2,2,{Firefox(Recent)},1),(3,3,{Firefox(Recent)},1),(4,4,{Firefox(Recent)},7),(5,5,{Firefox(Old)},1),(6,5,{Firefox(Recent)},1);");
         Sql(Path.Combine(_firefox, "cookies.sqlite"),
             "PRAGMA user_version = 12;",
             "CREATE TABLE moz_cookies(id INTEGER PRIMARY KEY, host TEXT, name TEXT);",
@@ -82,12 +82,12 @@ public sealed class BrowserCleanupTests : IDisposable
         Assert.Equal((1L, 300L), (firefoxAnalysis.For(DataCategory.Cache)!.Items, firefoxAnalysis.For(DataCategory.Cache)!.ReclaimableBytes));
         Assert.Equal((2L, 1L), (firefoxAnalysis.For(DataCategory.Cookies)!.Items, firefoxAnalysis.For(DataCategory.Cookies)!.Groups));
         // The download visit is not browsing history.
-        Assert.Equal((2L, 2L), (firefoxAnalysis.For(DataCategory.History)!.Items, firefoxAnalysis.For(DataCategory.History)!.Groups));
+        Assert.Equal((3L, 3L), (firefoxAnalysis.For(DataCategory.History)!.Items, firefoxAnalysis.For(DataCategory.History)!.Groups));
 
         var report = Service.Clean(analysis);
         Assert.All(report.Profiles.SelectMany(p => p.Categories), c => Assert.Equal(CleanupOutcome.Completed, c.Outcome));
         Assert.Equal(2, report.Count(CleanupOutcome.Completed));
-        Assert.Equal((5L, 5L, 3L), (report.Removed(DataCategory.History), report.Removed(DataCategory.Cookies), report.Removed(DataCategory.Cache)));
+        Assert.Equal((6L, 5L, 3L), (report.Removed(DataCategory.History), report.Removed(DataCategory.Cookies), report.Removed(DataCategory.Cache)));
 
         // Cache: the files go, the cache folders themselves stay.
         Assert.Empty(Directory.GetFiles(Path.Combine(_chrome, "Cache"), "*", SearchOption.AllDirectories));
@@ -103,10 +103,11 @@ public sealed class BrowserCleanupTests : IDisposable
         string history = Path.Combine(_chrome, "History");
         Assert.Equal("1,2,5", Ids(history, "SELECT id FROM visits ORDER BY id"));
         Assert.Equal("1:2,3:1", Ids(history, "SELECT id || ':' || visit_count FROM urls ORDER BY id"));
-        // Firefox: the bookmarked page and the download stay.
+        // Firefox: the bookmarked page and the download stay; only the page with an older visit left is counted as keeping one.
         string places = Path.Combine(_firefox, "places.sqlite");
-        Assert.Equal("1,4", Ids(places, "SELECT id FROM moz_historyvisits ORDER BY id"));
-        Assert.Equal("1,3,4", Ids(places, "SELECT id FROM moz_places ORDER BY id"));
+        Assert.Equal("1,4,5", Ids(places, "SELECT id FROM moz_historyvisits ORDER BY id"));
+        Assert.Equal("1,3,4,5", Ids(places, "SELECT id FROM moz_places ORDER BY id"));
+        Assert.StartsWith("Removed 3 visits and 1 page from the history; 1 page you also visited before the range keep those earlier visits.", report.Profiles[1].Categories[2].Summary);
     }
 
     [Fact]
