@@ -49,9 +49,9 @@ public sealed class LevelCard : ObservableObject
         get => _status;
         set
         {
-            // Nothing is raised when the status is unchanged, so an identical poll result leaves
-            // the slider alone.
-            if (!Set(ref _status, value)) return;
+            // Nothing is raised when the status is unchanged and the slider already shows its level,
+            // so an identical poll result still snaps back a slider the device didn't follow.
+            if (!Set(ref _status, value) && (value.Level ?? _level) == _level) return;
             // Don't yank the slider out from under the user mid-drag; follow it once they stop.
             if (DateTime.UtcNow - _userChangedAt > TimeSpan.FromSeconds(2) && value.Level is { } l && l != _level)
             {
